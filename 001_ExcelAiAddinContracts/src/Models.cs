@@ -12,7 +12,10 @@ namespace ExcelAiAddin.Contracts
         Low,
         Medium,
         High,
-        Destructive
+        Destructive,
+        Confirm = Medium,
+        Critical = High,
+        Danger = Destructive
     }
 
     public sealed class RiskAssessment

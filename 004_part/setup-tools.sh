@@ -1,0 +1,14 @@
+#!/usr/bin/env bash
+# Installs the tools the setup program calls on a machine without Windows:
+# the real PowerShell (NuGet tool package) under the Windows name powershell.exe,
+# and puts the reg.exe stand-in (stubs/reg) beside it.
+# Prints the folders to add to PATH, e.g.: export PATH="$(bash 004_part/setup-tools.sh):$PATH"
+set -euo pipefail
+toolDir="${EXCELAI_TOOLS_DIR:-$HOME/.dotnet-tools-excelai}"
+stubDir="$(cd "$(dirname "$0")/../stubs/reg" && pwd)"
+if [ ! -x "$toolDir/pwsh" ]; then
+    dotnet tool install PowerShell --version 7.6.10 --tool-path "$toolDir" >&2
+fi
+ln -sf "$toolDir/pwsh" "$toolDir/powershell.exe"
+chmod +x "$stubDir/reg.exe"
+echo "$toolDir:$stubDir"
