@@ -23,25 +23,14 @@ namespace ExcelAiAddin.GatewayStub
     {
         private static int Main(string[] args)
         {
-            string prefix = "http://127.0.0.2:18080/";
-            // Same "clientId:secret" list the client uses as its default gateway key.
-            string clients = "excel-ai-vsto:change-me-client-secret;excel-ai-wps:change-me-wps-client-secret";
-            bool exitOnStdinClose = false;
-            for (int i = 0; i < args.Length; i++)
-            {
-                if (args[i] == "--exit-on-stdin-close")
-                {
-                    exitOnStdinClose = true;
-                }
-                else if (args[i] == "--clients" && i + 1 < args.Length)
-                {
-                    clients = args[++i];
-                }
-                else
-                {
-                    prefix = args[i].EndsWith("/", StringComparison.Ordinal) ? args[i] : args[i] + "/";
-                }
-            }
+            // Usage: [prefix] [--clients "id:secret;id:secret"] [--exit-on-stdin-close]. The default
+            // client list is the one the add-in uses as its default gateway key.
+            int clientsAt = Array.IndexOf(args, "--clients");
+            string clients = clientsAt >= 0 && clientsAt + 1 < args.Length
+                ? args[clientsAt + 1]
+                : "excel-ai-vsto:change-me-client-secret;excel-ai-wps:change-me-wps-client-secret";
+            string prefix = args.Where((a, i) => !a.StartsWith("--", StringComparison.Ordinal) && (clientsAt < 0 || i != clientsAt + 1)).FirstOrDefault() ?? "http://127.0.0.2:18080/";
+            prefix = prefix.TrimEnd('/') + "/";
 
             Uri uri = new Uri(prefix);
             IPAddress address;
@@ -54,10 +43,10 @@ namespace ExcelAiAddin.GatewayStub
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add(prefix);
             listener.Start();
-            GatewayServer server = new GatewayServer(clients, uri.AbsolutePath);
+            GatewayServer server = new GatewayServer(clients);
             Console.WriteLine("listening " + prefix);
             Console.Out.Flush();
-            if (exitOnStdinClose)
+            if (args.Contains("--exit-on-stdin-close"))
             {
                 new Thread(() =>
                 {
@@ -77,9 +66,9 @@ namespace ExcelAiAddin.GatewayStub
         }
     }
 
-    internal sealed class GatewayException : Exception
+    internal sealed class ApiError : Exception
     {
-        public GatewayException(int status, string code, string message)
+        public ApiError(int status, string code, string message)
             : base(message)
         {
             Status = status;
@@ -93,24 +82,14 @@ namespace ExcelAiAddin.GatewayStub
 
     internal sealed class User
     {
-        public string Id;
-        public string Email;
-        public string Phone;
-        public string Salt;
-        public string PasswordHash;
-        public string CountryCode;
-        public string Language;
-        public int TimeZoneOffsetMinutes;
-        public int Credits;
+        public string Id, Email, Phone, Salt, PasswordHash, CountryCode, Language;
+        public int TimeZoneOffsetMinutes, Credits;
     }
 
     internal sealed class Session
     {
-        public string UserId;
-        public string AccessToken;
-        public string RefreshToken;
-        public DateTimeOffset AccessExpiresAt;
-        public DateTimeOffset RefreshExpiresAt;
+        public string UserId, AccessToken, RefreshToken;
+        public DateTimeOffset AccessExpiresAt, RefreshExpiresAt;
     }
 
     internal sealed class IssuedCode
@@ -122,12 +101,8 @@ namespace ExcelAiAddin.GatewayStub
     internal sealed class Ticket
     {
         public long Id;
-        public string Owner;
-        public string Category;
-        public string Status;
-        public string Subject;
-        public int UserUnread;
-        public int AdminUnread;
+        public string Owner, Category, Status, Subject;
+        public int UserUnread, AdminUnread;
         public DateTimeOffset CreatedAt;
         public List<JObject> Messages = new List<JObject>();
     }
@@ -136,7 +111,6 @@ namespace ExcelAiAddin.GatewayStub
     {
         private readonly object _lock = new object();
         private readonly Dictionary<string, string> _clientSecrets = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        private readonly string _basePath;
         private readonly List<User> _users = new List<User>();
         private readonly List<Session> _sessions = new List<Session>();
         private readonly Dictionary<string, IssuedCode> _codes = new Dictionary<string, IssuedCode>();
@@ -144,7 +118,7 @@ namespace ExcelAiAddin.GatewayStub
         private readonly List<Ticket> _tickets = new List<Ticket>();
         private long _nextId = 1000;
 
-        public GatewayServer(string clients, string basePath)
+        public GatewayServer(string clients)
         {
             foreach (string entry in clients.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
@@ -154,8 +128,6 @@ namespace ExcelAiAddin.GatewayStub
                     _clientSecrets[entry.Substring(0, separator).Trim()] = entry.Substring(separator + 1).Trim();
                 }
             }
-
-            _basePath = basePath.Trim('/');
         }
 
         public void Handle(HttpListenerContext context)
@@ -177,20 +149,11 @@ namespace ExcelAiAddin.GatewayStub
                 }
                 catch (JsonException)
                 {
-                    throw new GatewayException(400, "invalid_json", "请求体不是有效的 JSON。");
+                    throw new ApiError(400, "invalid_json", "请求体不是有效的 JSON。");
                 }
 
-                // Routes are matched on the path below the listener prefix, with an optional "v1/".
-                string path = request.Url.AbsolutePath.Trim('/');
-                if (_basePath.Length > 0 && path.StartsWith(_basePath + "/", StringComparison.Ordinal))
-                {
-                    path = path.Substring(_basePath.Length + 1);
-                }
-
-                if (path.StartsWith("v1/", StringComparison.Ordinal))
-                {
-                    path = path.Substring(3);
-                }
+                // Routes are matched on the path with an optional leading "v1/".
+                string path = Regex.Replace(request.Url.AbsolutePath.Trim('/'), "^v1/", string.Empty);
 
                 string method = request.HttpMethod.ToUpperInvariant();
                 object result;
@@ -198,7 +161,7 @@ namespace ExcelAiAddin.GatewayStub
                 {
                     if (!IPAddress.IsLoopback(request.RemoteEndPoint.Address))
                     {
-                        throw new GatewayException(403, "forbidden", "仅限本机调用。");
+                        throw new ApiError(403, "forbidden", "仅限本机调用。");
                     }
 
                     result = HandleAdmin(method + " " + path, body);
@@ -206,11 +169,6 @@ namespace ExcelAiAddin.GatewayStub
                 else if (path == "chat/completions" && string.IsNullOrEmpty(request.Headers["X-Client-Id"]))
                 {
                     // No gateway client id: the developer-mode (Direct) model call.
-                    if (method != "POST")
-                    {
-                        throw new GatewayException(405, "method_not_allowed", "仅支持 POST。");
-                    }
-
                     AnswerChat(context, body);
                     return;
                 }
@@ -232,7 +190,7 @@ namespace ExcelAiAddin.GatewayStub
 
                 WriteJson(context.Response, 200, result);
             }
-            catch (GatewayException ex)
+            catch (ApiError ex)
             {
                 WriteJson(context.Response, ex.Status, new { error = ex.Code, code = ex.Code, message = ex.Message });
             }
@@ -251,20 +209,20 @@ namespace ExcelAiAddin.GatewayStub
             string signature = request.Headers["X-Signature"];
             if (new[] { clientId, timestamp, nonce, signature }.Any(string.IsNullOrWhiteSpace))
             {
-                throw new GatewayException(401, "signature_missing", "缺少请求签名。");
+                throw new ApiError(401, "signature_missing", "缺少请求签名。");
             }
 
             string secret;
             if (!_clientSecrets.TryGetValue(clientId.Trim(), out secret))
             {
-                throw new GatewayException(401, "client_unknown", "未知的客户端：" + clientId);
+                throw new ApiError(401, "client_unknown", "未知的客户端：" + clientId);
             }
 
             DateTimeOffset signedAt;
             if (!DateTimeOffset.TryParse(timestamp, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out signedAt)
                 || Math.Abs((DateTimeOffset.UtcNow - signedAt).TotalMinutes) > 5)
             {
-                throw new GatewayException(401, "timestamp_invalid", "请求时间戳无效或已过期。");
+                throw new ApiError(401, "timestamp_invalid", "请求时间戳无效或已过期。");
             }
 
             // The signer's canonical string: timestamp, nonce, method, path with query, body hash.
@@ -283,7 +241,7 @@ namespace ExcelAiAddin.GatewayStub
 
             if (!string.Equals(expected, signature.Trim(), StringComparison.OrdinalIgnoreCase))
             {
-                throw new GatewayException(401, "signature_invalid", "请求签名不正确。");
+                throw new ApiError(401, "signature_invalid", "请求签名不正确。");
             }
         }
 
@@ -321,26 +279,17 @@ namespace ExcelAiAddin.GatewayStub
                 case "POST auth/logout":
                     return Logout(request, body);
                 case "GET entitlements/me":
-                    return Entitlement(RequireUser(request));
+                    return Entitlement(FindUserByToken(request, true) ?? throw new ApiError(401, "user_token_required", "请先登录。"));
                 case "GET support/unread-count":
-                {
-                    string owner = RequireOwner(request);
-                    return new { unreadCount = _tickets.Where(t => t.Owner == owner).Sum(t => t.UserUnread) };
-                }
                 case "GET support/tickets":
                 {
                     string owner = RequireOwner(request);
+                    List<Ticket> mine = _tickets.Where(t => t.Owner == owner).OrderByDescending(t => (string)t.Messages.Last()["createdAt"]).ToList();
                     int limit;
-                    if (!int.TryParse(request.QueryString["limit"], out limit))
-                    {
-                        limit = 30;
-                    }
-
-                    List<Ticket> mine = _tickets.Where(t => t.Owner == owner).ToList();
                     return new
                     {
                         unreadCount = mine.Sum(t => t.UserUnread),
-                        tickets = mine.OrderByDescending(LastMessageAt).Take(Math.Max(1, limit)).Select(Summary).ToList()
+                        tickets = mine.Take(int.TryParse(request.QueryString["limit"], out limit) ? Math.Max(1, limit) : 30).Select(Summary).ToList()
                     };
                 }
                 case "POST support/tickets":
@@ -373,7 +322,7 @@ namespace ExcelAiAddin.GatewayStub
                 }
             }
 
-            throw new GatewayException(404, "not_found", "接口不存在：" + method + " /" + path);
+            throw new ApiError(404, "not_found", "接口不存在：" + method + " /" + path);
         }
 
         private object HandleAdmin(string route, JObject body)
@@ -387,7 +336,7 @@ namespace ExcelAiAddin.GatewayStub
                     User user = _users.FirstOrDefault(u => (email.Length > 0 && u.Email == email) || (phone.Length > 0 && u.Phone == phone));
                     if (user == null)
                     {
-                        throw new GatewayException(404, "user_missing", "账号不存在。");
+                        throw new ApiError(404, "user_missing", "账号不存在。");
                     }
 
                     user.Credits += body.Value<int?>("credits") ?? 0;
@@ -399,7 +348,7 @@ namespace ExcelAiAddin.GatewayStub
                     Ticket ticket = _tickets.FirstOrDefault(t => t.Id == (body.Value<long?>("ticketId") ?? 0));
                     if (ticket == null)
                     {
-                        throw new GatewayException(404, "ticket_not_found", "反馈不存在。");
+                        throw new ApiError(404, "ticket_not_found", "反馈不存在。");
                     }
 
                     AddMessage(ticket, "support", "客服", body);
@@ -409,7 +358,7 @@ namespace ExcelAiAddin.GatewayStub
                 }
             }
 
-            throw new GatewayException(404, "not_found", "接口不存在：" + route);
+            throw new ApiError(404, "not_found", "接口不存在：" + route);
         }
 
         private object AnonymousSession(JObject body)
@@ -437,21 +386,7 @@ namespace ExcelAiAddin.GatewayStub
         private object StartCode(string kind, string identifier, JObject body)
         {
             string purpose = Purpose(body);
-            User user = FindUser(kind, identifier);
-            if (purpose == "login" && user == null)
-            {
-                throw new GatewayException(404, "user_not_registered", "该账号尚未注册。");
-            }
-
-            if (purpose == "register")
-            {
-                CheckLegal(body);
-                if (user != null)
-                {
-                    throw new GatewayException(409, kind + "_already_registered", "该账号已经注册。");
-                }
-            }
-
+            CheckPurpose(kind, purpose, FindUser(kind, identifier), body);
             IssuedCode code = new IssuedCode
             {
                 Value = SixDigitCode(),
@@ -473,22 +408,10 @@ namespace ExcelAiAddin.GatewayStub
         {
             User user = FindUser(kind, identifier);
             string password = (string)body["password"] ?? string.Empty;
-            if (purpose == "register")
+            CheckPurpose(kind, purpose, user, body);
+            if (purpose == "register" && (password.Length < 8 || password.Length > 128))
             {
-                CheckLegal(body);
-                if (password.Length < 8 || password.Length > 128)
-                {
-                    throw new GatewayException(400, "weak_password", "密码长度需要为 8 到 128 个字符。");
-                }
-
-                if (user != null)
-                {
-                    throw new GatewayException(409, kind + "_already_registered", "该账号已经注册。");
-                }
-            }
-            else if (user == null)
-            {
-                throw new GatewayException(404, "user_not_registered", "该账号尚未注册。");
+                throw new ApiError(400, "weak_password", "密码长度需要为 8 到 128 个字符。");
             }
 
             string key = kind + ":" + purpose + ":" + identifier;
@@ -496,33 +419,30 @@ namespace ExcelAiAddin.GatewayStub
             IssuedCode code;
             if (given.Length == 0)
             {
-                throw new GatewayException(400, "invalid_" + kind + "_code", "请输入验证码。");
+                throw new ApiError(400, "invalid_" + kind + "_code", "请输入验证码。");
             }
 
             if (!_codes.TryGetValue(key, out code) || code.Value != given)
             {
-                throw new GatewayException(400, kind + "_code_invalid", "验证码不正确。");
+                throw new ApiError(400, kind + "_code_invalid", "验证码不正确。");
             }
 
             _codes.Remove(key);
             if (code.ExpiresAt < DateTimeOffset.UtcNow)
             {
-                throw new GatewayException(400, kind + "_code_expired", "验证码已过期。");
+                throw new ApiError(400, kind + "_code_expired", "验证码已过期。");
             }
 
             if (user == null)
             {
-                user = new User { Id = "u_" + (++_nextId).ToString(CultureInfo.InvariantCulture), Salt = RandomHex(16) };
+                user = new User
+                {
+                    Id = "u_" + (++_nextId).ToString(CultureInfo.InvariantCulture),
+                    Email = kind == "email" ? identifier : null,
+                    Phone = kind == "phone" ? identifier : null,
+                    Salt = RandomHex(16)
+                };
                 user.PasswordHash = HashPassword(password, user.Salt);
-                if (kind == "email")
-                {
-                    user.Email = identifier;
-                }
-                else
-                {
-                    user.Phone = identifier;
-                }
-
                 _users.Add(user);
             }
 
@@ -535,7 +455,7 @@ namespace ExcelAiAddin.GatewayStub
             string password = (string)body["password"] ?? string.Empty;
             if (user == null || user.PasswordHash == null || user.PasswordHash != HashPassword(password, user.Salt))
             {
-                throw new GatewayException(401, "invalid_credentials", "邮箱或密码不正确。");
+                throw new ApiError(401, "invalid_credentials", "邮箱或密码不正确。");
             }
 
             return SignIn(user, body);
@@ -546,13 +466,13 @@ namespace ExcelAiAddin.GatewayStub
             string token = Normalize((string)body["refreshToken"]);
             if (token.Length == 0)
             {
-                throw new GatewayException(400, "refresh_token_required", "缺少刷新令牌。");
+                throw new ApiError(400, "refresh_token_required", "缺少刷新令牌。");
             }
 
             Session session = _sessions.FirstOrDefault(s => s.RefreshToken == token);
             if (session == null || session.RefreshExpiresAt < DateTimeOffset.UtcNow)
             {
-                throw new GatewayException(401, "refresh_token_invalid", "刷新令牌无效。");
+                throw new ApiError(401, "refresh_token_invalid", "刷新令牌无效。");
             }
 
             // The refresh token is used once: the old session is replaced.
@@ -562,7 +482,7 @@ namespace ExcelAiAddin.GatewayStub
 
         private object Logout(HttpListenerRequest request, JObject body)
         {
-            User user = FindUserByToken(request);
+            User user = FindUserByToken(request, false);
             string refresh = Normalize((string)body["refreshToken"]);
             bool all = body.Value<bool?>("allSessions") ?? true;
             int revoked = _sessions.RemoveAll(s => (all && user != null && s.UserId == user.Id) || (refresh.Length > 0 && s.RefreshToken == refresh));
@@ -573,9 +493,9 @@ namespace ExcelAiAddin.GatewayStub
         {
             if (body != null)
             {
-                user.CountryCode = Normalize((string)body["countryCode"]).ToUpperInvariant();
-                user.Language = Normalize((string)body["language"]);
-                user.TimeZoneOffsetMinutes = body.Value<int?>("timeZoneOffsetMinutes") ?? 0;
+                user.CountryCode = ((string)body["countryCode"] ?? user.CountryCode)?.Trim().ToUpperInvariant();
+                user.Language = ((string)body["language"] ?? user.Language)?.Trim();
+                user.TimeZoneOffsetMinutes = body.Value<int?>("timeZoneOffsetMinutes") ?? user.TimeZoneOffsetMinutes;
             }
 
             Session session = new Session
@@ -605,7 +525,6 @@ namespace ExcelAiAddin.GatewayStub
             {
                 user = UserJson(user),
                 market,
-                siteDomain = string.Empty,
                 serverTime = DateTimeOffset.UtcNow.ToString("O"),
                 entitlement = new
                 {
@@ -613,19 +532,12 @@ namespace ExcelAiAddin.GatewayStub
                     displayName = credits > 0 ? "额度用户" : "普通会员",
                     source = credits > 0 ? "grant" : "none",
                     credits,
-                    baseCredits = 0,
                     bonusCredits = credits,
-                    imageCredits = 0,
-                    deviceLimit = 1,
                     market,
-                    homeMarket = market,
                     marketMatched = true,
                     ledgerBalance = credits,
                     effectiveCredits = credits,
-                    available = credits,
-                    featureFlags = new JObject(),
-                    modelModes = new string[0],
-                    appliedGrantTypes = credits > 0 ? new[] { "stub_grant" } : new string[0]
+                    available = credits
                 },
                 controls = new { enforcementEnabled = true, creditDebitPerRequest = 1 }
             };
@@ -633,27 +545,17 @@ namespace ExcelAiAddin.GatewayStub
 
         private void TakeModelCredit(HttpListenerRequest request)
         {
-            User user = FindUserByToken(request);
+            User user = FindUserByToken(request, true);
             if (user == null)
             {
-                string id = Normalize(request.Headers["X-ExcelAi-Anonymous-Id"]);
-                string known;
-                if (id.Length == 0)
-                {
-                    throw new GatewayException(401, "user_token_required", "请先登录。");
-                }
-
-                if (!_anonymousTokens.TryGetValue(id, out known) || known != Normalize(request.Headers["X-ExcelAi-Anonymous-Token"]))
-                {
-                    throw new GatewayException(401, "anonymous_token_invalid", "试用状态已失效。");
-                }
-
-                throw new GatewayException(402, "trial_exhausted", "未登录试用次数已用完，请注册或登录后继续使用。");
+                // No trial uses are granted here, so an anonymous call is always refused.
+                RequireOwner(request);
+                throw new ApiError(402, "trial_exhausted", "未登录试用次数已用完，请注册或登录后继续使用。");
             }
 
             if (user.Credits <= 0)
             {
-                throw new GatewayException(402, "insufficient_credits", "额度不足，请充值后继续使用。");
+                throw new ApiError(402, "insufficient_credits", "额度不足，请充值后继续使用。");
             }
 
             user.Credits--;
@@ -664,7 +566,7 @@ namespace ExcelAiAddin.GatewayStub
             string text = Normalize((string)body["body"]);
             if (text.Length == 0)
             {
-                throw new GatewayException(400, "invalid_ticket", "请填写反馈内容。");
+                throw new ApiError(400, "invalid_ticket", "请填写反馈内容。");
             }
 
             Ticket ticket = new Ticket
@@ -726,7 +628,7 @@ namespace ExcelAiAddin.GatewayStub
             Ticket ticket = long.TryParse(idText, out id) ? _tickets.FirstOrDefault(t => t.Id == id && t.Owner == owner) : null;
             if (ticket == null)
             {
-                throw new GatewayException(404, "ticket_not_found", "反馈不存在。");
+                throw new ApiError(404, "ticket_not_found", "反馈不存在。");
             }
 
             return ticket;
@@ -755,19 +657,17 @@ namespace ExcelAiAddin.GatewayStub
             };
         }
 
-        private static string LastMessageAt(Ticket ticket)
-        {
-            return (string)ticket.Messages.Last()["createdAt"];
-        }
-
         private static JToken Field(JObject item, string name)
         {
             return item.GetValue(name, StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>
+        /// The signed-in user's id, else a valid anonymous id from the signed headers.
+        /// </summary>
         private string RequireOwner(HttpListenerRequest request)
         {
-            User user = FindUserByToken(request);
+            User user = FindUserByToken(request, true);
             if (user != null)
             {
                 return user.Id;
@@ -775,44 +675,33 @@ namespace ExcelAiAddin.GatewayStub
 
             string id = Normalize(request.Headers["X-ExcelAi-Anonymous-Id"]);
             string known;
-            if (id.Length > 0 && _anonymousTokens.TryGetValue(id, out known) && known == Normalize(request.Headers["X-ExcelAi-Anonymous-Token"]))
+            if (id.Length == 0)
             {
-                return id;
+                throw new ApiError(401, "user_token_required", "请先登录。");
             }
 
-            throw new GatewayException(401, "user_token_required", "请先登录。");
-        }
-
-        private User RequireUser(HttpListenerRequest request)
-        {
-            User user = FindUserByToken(request);
-            if (user == null)
+            if (!_anonymousTokens.TryGetValue(id, out known) || known != Normalize(request.Headers["X-ExcelAi-Anonymous-Token"]))
             {
-                throw new GatewayException(401, "user_token_required", "请先登录。");
+                throw new ApiError(401, "anonymous_token_invalid", "试用状态已失效。");
             }
 
-            return user;
+            return id;
         }
 
         /// <summary>
-        /// Null when no bearer token was sent; a token that is unknown or expired is refused.
+        /// Null when no bearer token was sent (or, unless strict, when it is unknown or expired).
         /// </summary>
-        private User FindUserByToken(HttpListenerRequest request)
+        private User FindUserByToken(HttpListenerRequest request, bool strict)
         {
             string header = Normalize(request.Headers["Authorization"]);
-            if (!header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
+            string token = header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? header.Substring(7).Trim() : string.Empty;
+            Session session = _sessions.FirstOrDefault(s => s.AccessToken == token && s.AccessExpiresAt > DateTimeOffset.UtcNow);
+            if (session == null && strict && token.Length > 0)
             {
-                return null;
+                throw new ApiError(401, "user_token_invalid", "登录状态已失效。");
             }
 
-            string token = header.Substring(7).Trim();
-            Session session = _sessions.FirstOrDefault(s => s.AccessToken == token);
-            if (session == null || session.AccessExpiresAt < DateTimeOffset.UtcNow)
-            {
-                throw new GatewayException(401, "user_token_invalid", "登录状态已失效。");
-            }
-
-            return _users.First(u => u.Id == session.UserId);
+            return session == null ? null : _users.First(u => u.Id == session.UserId);
         }
 
         private User FindUser(string kind, string identifier)
@@ -840,7 +729,7 @@ namespace ExcelAiAddin.GatewayStub
             string email = Normalize((string)body["email"]).ToLowerInvariant();
             if (!Regex.IsMatch(email, @"^[^@\s]+@[^@\s]+\.[^@\s]+$"))
             {
-                throw new GatewayException(400, "invalid_email", "邮箱地址无效。");
+                throw new ApiError(400, "invalid_email", "邮箱地址无效。");
             }
 
             return email;
@@ -851,7 +740,7 @@ namespace ExcelAiAddin.GatewayStub
             string phone = NormalizePhone((string)body["phone"]);
             if (!Regex.IsMatch(phone, @"^\+?\d{6,20}$"))
             {
-                throw new GatewayException(400, "invalid_phone", "手机号码无效。");
+                throw new ApiError(400, "invalid_phone", "手机号码无效。");
             }
 
             return phone;
@@ -863,17 +752,30 @@ namespace ExcelAiAddin.GatewayStub
             purpose = purpose.Length == 0 ? "login" : purpose.ToLowerInvariant();
             if (purpose != "login" && purpose != "register")
             {
-                throw new GatewayException(400, "verification_purpose_invalid", "验证用途无效。");
+                throw new ApiError(400, "verification_purpose_invalid", "验证用途无效。");
             }
 
             return purpose;
         }
 
-        private static void CheckLegal(JObject body)
+        /// <summary>
+        /// Login needs an existing account; register needs legal acceptance and a new identifier.
+        /// </summary>
+        private static void CheckPurpose(string kind, string purpose, User user, JObject body)
         {
-            if (body.Value<bool?>("legalAccepted") != true)
+            if (purpose == "login" && user == null)
             {
-                throw new GatewayException(400, "legal_acceptance_required", "请先同意服务条款和个人信息保护政策。");
+                throw new ApiError(404, "user_not_registered", "该账号尚未注册。");
+            }
+
+            if (purpose == "register" && body.Value<bool?>("legalAccepted") != true)
+            {
+                throw new ApiError(400, "legal_acceptance_required", "请先同意服务条款和个人信息保护政策。");
+            }
+
+            if (purpose == "register" && user != null)
+            {
+                throw new ApiError(409, kind + "_already_registered", "该账号已经注册。");
             }
         }
 
@@ -931,7 +833,7 @@ namespace ExcelAiAddin.GatewayStub
             JArray messages = body["messages"] as JArray;
             if (messages == null || messages.Count == 0)
             {
-                throw new GatewayException(400, "invalid_request", "messages is required.");
+                throw new ApiError(400, "invalid_request", "messages is required.");
             }
 
             JObject lastUser = messages.OfType<JObject>().LastOrDefault(m => (string)m["role"] == "user");
@@ -981,30 +883,32 @@ namespace ExcelAiAddin.GatewayStub
             response.SendChunked = true;
             using (StreamWriter writer = new StreamWriter(response.OutputStream, new UTF8Encoding(false)))
             {
+                // A few content chunks, then the finishing chunk with usage, then [DONE].
                 int size = Math.Max(1, (answer.Length + 2) / 3);
-                for (int start = 0; start < answer.Length; start += size)
+                for (int start = 0; ; start += size)
                 {
-                    string piece = answer.Substring(start, Math.Min(size, answer.Length - start));
-                    JObject delta = start == 0 ? new JObject { ["role"] = "assistant", ["content"] = piece } : new JObject { ["content"] = piece };
-                    WriteEvent(writer, new JObject
+                    bool last = start >= answer.Length;
+                    JObject delta = last ? new JObject() : new JObject { ["content"] = answer.Substring(start, Math.Min(size, answer.Length - start)) };
+                    JObject chunk = new JObject
                     {
                         ["id"] = id,
                         ["object"] = "chat.completion.chunk",
                         ["created"] = created,
                         ["model"] = model,
-                        ["choices"] = new JArray { new JObject { ["index"] = 0, ["delta"] = delta, ["finish_reason"] = null } }
-                    }.ToString(Formatting.None));
+                        ["choices"] = new JArray { new JObject { ["index"] = 0, ["delta"] = delta, ["finish_reason"] = last ? "stop" : null } }
+                    };
+                    if (last)
+                    {
+                        chunk["usage"] = usage;
+                    }
+
+                    WriteEvent(writer, chunk.ToString(Formatting.None));
+                    if (last)
+                    {
+                        break;
+                    }
                 }
 
-                WriteEvent(writer, new JObject
-                {
-                    ["id"] = id,
-                    ["object"] = "chat.completion.chunk",
-                    ["created"] = created,
-                    ["model"] = model,
-                    ["choices"] = new JArray { new JObject { ["index"] = 0, ["delta"] = new JObject(), ["finish_reason"] = "stop" } },
-                    ["usage"] = usage
-                }.ToString(Formatting.None));
                 WriteEvent(writer, "[DONE]");
             }
 

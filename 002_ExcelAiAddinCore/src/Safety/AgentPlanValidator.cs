@@ -1,4 +1,5 @@
 using ExcelAiAddin.Contracts;
+using ExcelAiAddin.Contracts.Planning;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

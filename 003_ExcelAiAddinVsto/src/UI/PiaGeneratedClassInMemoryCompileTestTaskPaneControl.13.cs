@@ -6,7 +6,7 @@ namespace ExcelAiAddin.Vsto.UI
     /// Side-panel control for the spreadsheet assistant. The member shown here supplies part of the
     /// panel's browser-side setup script.
     /// </summary>
-    public sealed class PiaGeneratedClassInMemoryCompileTestTaskPaneControl : UserControl
+    public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl : UserControl
     {
         /// <summary>
         /// Returns browser script text that looks up the sign-in, sign-up and account-menu elements

@@ -9,7 +9,7 @@ namespace ExcelAiAddin.Vsto.UI
     /// Supplies the stylesheet and page script for the card where the user confirms how a statistic
     /// is computed. The class names in the CSS and the script must match each other.
     /// </summary>
-    public sealed class PiaGeneratedClassInMemoryCompileTestTaskPaneControl : UserControl
+    public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl : UserControl
     {
         /// <summary>
         /// Class names here must match the markup built by the script. Renaming one side silently

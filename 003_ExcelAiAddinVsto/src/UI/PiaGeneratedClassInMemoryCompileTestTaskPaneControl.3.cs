@@ -14,6 +14,7 @@ using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ExcelAiAddin.Contracts;
+using ExcelAiAddin.Core.Speech;
 
 namespace ExcelAiAddin.Vsto.UI
 {

@@ -15,7 +15,7 @@ namespace ExcelAiAddin.Vsto.UI
     /// Sealed task pane control. The member shown here only builds page script text for the
     /// attachment and example-request features; it adds no Windows Forms behaviour of its own.
     /// </summary>
-    public sealed class PiaGeneratedClassInMemoryCompileTestTaskPaneControl : UserControl
+    public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl : UserControl
     {
         /// <summary>
         /// Returns a script fragment rather than a whole page. It uses promptBox, modelSelect,

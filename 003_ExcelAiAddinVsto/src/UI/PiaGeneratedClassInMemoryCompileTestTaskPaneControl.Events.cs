@@ -1,4 +1,5 @@
 using ExcelAiAddin.Contracts;
+using ExcelAiAddin.Contracts.Intent;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -253,11 +254,11 @@ namespace ExcelAiAddin.Vsto.UI
                 }
                 else if (string.Equals(type, "speechStopHold", StringComparison.OrdinalIgnoreCase))
                 {
-                    StopAliyunSpeechSessionAsync(submitRecognizedText: true);
+                    StopAliyunSpeechSessionAsync(commitResult: true);
                 }
                 else if (string.Equals(type, "speechCancelHold", StringComparison.OrdinalIgnoreCase))
                 {
-                    StopAliyunSpeechSessionAsync(submitRecognizedText: false);
+                    StopAliyunSpeechSessionAsync(commitResult: false);
                 }
                 else if (string.Equals(type, "openDataCleaningAssistant", StringComparison.OrdinalIgnoreCase))
                 {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using ExcelAiAddin.Contracts;
+using ExcelAiAddin.Contracts.Intent;
 
-namespace ExcelAiAddin.Core.Safety
+namespace ExcelAiAddin.Contracts.Planning
 {
     /// <summary>
     /// An action plan as the model returns it in JSON; AgentPlanValidator checks it before anything
@@ -13,17 +13,6 @@ namespace ExcelAiAddin.Core.Safety
         public AgentActionIntent Intent { get; set; }
         public List<string> ClarifyingQuestions { get; set; } = new List<string>();
         public List<AgentActionStep> Steps { get; set; } = new List<AgentActionStep>();
-    }
-
-    /// <summary>
-    /// What the model understood of the request, and what it still needs to know.
-    /// </summary>
-    public sealed class AgentActionIntent
-    {
-        public bool CrossWorkbook { get; set; }
-        public bool RequiresUnopenedWorkbook { get; set; }
-        public List<string> ClarifyingQuestions { get; set; } = new List<string>();
-        public List<string> MissingInformation { get; set; } = new List<string>();
     }
 
     /// <summary>
@@ -41,15 +30,5 @@ namespace ExcelAiAddin.Core.Safety
         public string TargetWorkbookPath { get; set; }
         public string TargetSheetName { get; set; }
         public string TargetRangeAddress { get; set; }
-    }
-
-    public sealed class PlanValidationResult
-    {
-        public bool IsValid { get; set; }
-        public OperationalRiskLevel RiskLevel { get; set; }
-        public bool RequiresConfirmation { get; set; }
-        public List<string> Reasons { get; set; } = new List<string>();
-        public List<string> MissingContext { get; set; } = new List<string>();
-        public List<string> BackupTargets { get; set; } = new List<string>();
     }
 }

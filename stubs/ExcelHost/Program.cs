@@ -1,0 +1,105 @@
+// Stand-in for Excel as the host program of the add-in: it makes the in-memory Excel application with a
+// workbook (a CSV path on the command line fills the first sheet), creates ThisAddIn and starts it as
+// Excel would, shows the task pane in a window, posts each line of standard input (a JSON web message)
+// to the pane as its page would, prints each script the pane runs on its page (the state it sends),
+// and at the end of input, once the pane is quiet, prints the workbook's used cells and exits.
+using System;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using ExcelAiAddIn.Vsto;
+using Microsoft.Web.WebView2.WinForms;
+using Excel = Microsoft.Office.Interop.Excel;
+
+internal static class Program
+{
+    private static WebView2 _webView;
+    private static int _printed;
+    private static DateTime _lastScriptAt = DateTime.Now;
+
+    [STAThread]
+    private static int Main(string[] args)
+    {
+        Application.EnableVisualStyles();
+        var excel = new Excel.Application();
+        if (args.Length > 0)
+        {
+            excel.Workbooks.Open(args[0]);
+        }
+        else
+        {
+            excel.Workbooks.Add();
+        }
+
+        WebView2.InstanceCreated += (sender, e) => _webView = _webView ?? (WebView2)sender;
+        var addIn = new ThisAddIn(excel);
+        addIn.InitializeAndStart();
+        var form = new Form { Text = "Excel", Width = 520, Height = 800 };
+        form.Controls.Add(addIn.CustomTaskPanes[0].Control);
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (sender, e) => PrintNewScripts();
+        timer.Start();
+        form.Shown += (sender, e) => new Thread(() => FeedInput(form, excel)) { IsBackground = true }.Start();
+        Application.Run(form);
+        addIn.Stop();
+        return 0;
+    }
+
+    private static void PrintNewScripts()
+    {
+        var scripts = _webView?.ExecutedScripts;
+        if (scripts == null)
+        {
+            return;
+        }
+
+        for (; _printed < scripts.Count; _printed++)
+        {
+            Console.WriteLine("script: " + scripts[_printed]);
+            _lastScriptAt = DateTime.Now;
+        }
+    }
+
+    private static void FeedInput(Form form, Excel.Application excel)
+    {
+        while (form.IsHandleCreated && (bool)form.Invoke(new Func<bool>(() => _webView?.DocumentHtml == null)))
+        {
+            Thread.Sleep(50);
+        }
+
+        string line;
+        while ((line = Console.In.ReadLine()) != null)
+        {
+            if (line.Trim().Length == 0)
+            {
+                continue;
+            }
+
+            string message = line;
+            form.Invoke(new Action(() => _webView.PostWebMessageFromPage(message)));
+            Thread.Sleep(200);
+        }
+
+        // The pane's handlers run on; the host waits until no script has come for two seconds.
+        DateTime deadline = DateTime.Now.AddMinutes(5);
+        while (DateTime.Now < deadline && DateTime.Now - _lastScriptAt < TimeSpan.FromSeconds(2))
+        {
+            Thread.Sleep(100);
+        }
+
+        form.Invoke(new Action(() =>
+        {
+            PrintNewScripts();
+            foreach (Excel.Worksheet sheet in excel.ActiveWorkbook.Worksheets)
+            {
+                Console.WriteLine("sheet: " + sheet.Name);
+                foreach (Excel.Range cell in sheet.UsedRange.Cells.Cast<Excel.Range>().Where(x => x.Value2 != null))
+                {
+                    Console.WriteLine("  " + cell.get_Address(false, false) + " = " + cell.Text);
+                }
+            }
+
+            form.Close();
+        }));
+    }
+}

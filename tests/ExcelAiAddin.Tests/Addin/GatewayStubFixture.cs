@@ -1,0 +1,89 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using Newtonsoft.Json;
+
+namespace ExcelAiAddin.Tests.Addin
+{
+    /// <summary>
+    /// Runs the gateway stand-in (stubs/Gateway) on a free 127.0.0.2 port for the life of a test.
+    /// </summary>
+    public sealed class GatewayStubFixture : IDisposable
+    {
+        private readonly Process _process;
+        private readonly string _prefix;
+
+        public GatewayStubFixture()
+        {
+            string exe = Path.Combine(FindRepositoryRoot(), "stubs", "Gateway", "bin", "Debug", "net48", "ExcelAiAddin.GatewayStub.exe");
+            TcpListener probe = new TcpListener(IPAddress.Parse("127.0.0.2"), 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            _prefix = "http://127.0.0.2:" + port + "/";
+            _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + _prefix + " --exit-on-stdin-close")
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            });
+            string line;
+            while ((line = _process.StandardOutput.ReadLine()) != null && !line.StartsWith("listening", StringComparison.Ordinal))
+            {
+            }
+
+            if (line == null)
+            {
+                throw new InvalidOperationException("The gateway stand-in did not start: " + exe);
+            }
+
+            BaseUrl = _prefix + "v1";
+        }
+
+        /// <summary>The value for the GatewayBaseUrl setting, e.g. http://127.0.0.2:40123/v1.</summary>
+        public string BaseUrl { get; }
+
+        /// <summary>Adds credits to a registered account through the stand-in's test-only endpoint.</summary>
+        public void GrantCredits(string email, int credits)
+        {
+            using (HttpClient client = new HttpClient())
+            {
+                string json = JsonConvert.SerializeObject(new { email, credits });
+                HttpResponseMessage response = client.PostAsync(_prefix + "__stub/grant-credits", new StringContent(json, Encoding.UTF8, "application/json")).Result;
+                response.EnsureSuccessStatusCode();
+            }
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                _process.StandardInput.Close();
+                if (!_process.WaitForExit(3000))
+                {
+                    _process.Kill();
+                }
+            }
+            catch (InvalidOperationException)
+            {
+            }
+
+            _process.Dispose();
+        }
+
+        private static string FindRepositoryRoot()
+        {
+            DirectoryInfo directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (directory != null && !Directory.Exists(Path.Combine(directory.FullName, "stubs", "Gateway")))
+            {
+                directory = directory.Parent;
+            }
+
+            return directory?.FullName ?? throw new DirectoryNotFoundException("stubs/Gateway not found above the test folder.");
+        }
+    }
+}

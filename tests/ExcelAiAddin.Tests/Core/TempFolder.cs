@@ -1,0 +1,31 @@
+using System;
+using System.IO;
+
+namespace ExcelAiAddin.Tests.Core
+{
+    /// <summary>
+    /// A fresh folder under the system temp path, removed on dispose, so no test touches the
+    /// user's own data folder.
+    /// </summary>
+    internal sealed class TempFolder : IDisposable
+    {
+        public TempFolder()
+        {
+            Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "excelai-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path);
+        }
+
+        public string Path { get; }
+
+        public void Dispose()
+        {
+            try
+            {
+                Directory.Delete(Path, true);
+            }
+            catch
+            {
+            }
+        }
+    }
+}
