@@ -3,6 +3,7 @@
 //   GET|POST /token                 -> {"Token":{"Id":"<random>","ExpireTime":<unix seconds>}}
 //   GET /ws/v1?token=...            -> WebSocket (RFC 6455; Mono's HttpListener cannot accept WebSockets)
 //   POST /__stub/expire-tokens      -> test only: every token issued so far expires now
+//   GET /__stub/stats               -> test only: {"tokensIssued":n,"connections":n}
 // WebSocket protocol (JSON text frames, audio as binary frames): StartTranscription -> TranscriptionStarted;
 // each audio frame -> TranscriptionResultChanged; StopTranscription -> SentenceEnd, TranscriptionCompleted.
 // A token it did not issue, or one that expired, gets TaskFailed. No recogniser can be had here: the text
@@ -28,6 +29,7 @@ namespace ExcelAiAddin.SpeechStub
         private static readonly object Sync = new object();
         private static readonly Dictionary<string, DateTimeOffset> Tokens = new Dictionary<string, DateTimeOffset>();
         private static int _tokenTtlSeconds = 3600;
+        private static int _connections;
 
         private static int Main(string[] args)
         {
@@ -87,6 +89,7 @@ namespace ExcelAiAddin.SpeechStub
                     string key;
                     if (headers.TryGetValue("Sec-WebSocket-Key", out key) && path == "/ws/v1")
                     {
+                        Interlocked.Increment(ref _connections);
                         string accept = Convert.ToBase64String(SHA1.Create().ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
                         WriteAscii(stream, "HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
                         string token = url.Query.TrimStart('?').Split('&')
@@ -117,6 +120,13 @@ namespace ExcelAiAddin.SpeechStub
                             }
 
                             WriteJson(stream, 200, new JObject { ["expired"] = Tokens.Count });
+                        }
+                    }
+                    else if (path == "/__stub/stats")
+                    {
+                        lock (Sync)
+                        {
+                            WriteJson(stream, 200, new JObject { ["tokensIssued"] = Tokens.Count, ["connections"] = _connections });
                         }
                     }
                     else

@@ -413,9 +413,9 @@ namespace ExcelAiAddin.Vsto.UI
                 ["aliyunTokenEndpoint"] = aliyun.TokenEndpoint ?? string.Empty,
                 ["aliyunWebSocketUrl"] = aliyun.WebSocketUrl ?? string.Empty
             };
-            foreach (KeyValuePair<string, object> item in Newtonsoft.Json.Linq.JObject.FromObject(BuildPiaGatewayState(), JsonSerializer.Create(JsonSettings)))
+            foreach (Newtonsoft.Json.Linq.JProperty item in Newtonsoft.Json.Linq.JObject.FromObject(BuildPiaGatewayState(), JsonSerializer.Create(JsonSettings)).Properties())
             {
-                state[item.Key] = item.Value;
+                state[item.Name] = item.Value;
             }
 
             return state;

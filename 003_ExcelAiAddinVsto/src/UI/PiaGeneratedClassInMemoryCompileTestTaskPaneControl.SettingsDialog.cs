@@ -255,7 +255,7 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
     /// </summary>
     private async Task TestPiaGatewayFromSettingsDialogAsync(string? baseUrl, string? apiKey)
     {
-        ProviderDefinition configured = _settings.Providers.FirstOrDefault(ModelAccessModeResolver.IsGatewayProvider) ?? new ProviderDefinition();
+        ProviderDefinition configured = ResolveGatewayProviderForPiaAuth();
         var gateway = new ProviderDefinition
         {
             ProviderName = configured.ProviderName,

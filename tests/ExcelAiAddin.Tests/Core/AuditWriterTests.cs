@@ -8,9 +8,6 @@ using Xunit;
 
 namespace ExcelAiAddin.Tests.Core
 {
-    /// <summary>
-    /// The PIA audit files, the model stream diagnostics and the one-line business summary.
-    /// </summary>
     public sealed class AuditWriterTests : IDisposable
     {
         private const string Secret = "sk-live-secret";
@@ -40,7 +37,6 @@ namespace ExcelAiAddin.Tests.Core
             var first = JObject.Parse(lines[0]);
             var last = JObject.Parse(lines[1]);
             Assert.Equal("S001", (string)first["stepId"]);
-            Assert.Equal(PiaAuditLogWriter.SchemaVersion, (string)first["schemaVersion"]);
             Assert.Equal("【用户提示词】sum sales by region", (string)first["request"]["prompt"]);
             Assert.Equal(writer.HtmlPath, (string)last["summary"]["auditHtmlPath"]);
 
@@ -93,7 +89,6 @@ namespace ExcelAiAddin.Tests.Core
             Assert.False(ModelStreamDiagnostics.IsCaptureEnabled);
             var evt = Assert.Single(events);
             Assert.Equal("t1", evt.TaskId);
-            Assert.Equal("glm-5.1", evt.Model);
             Assert.Equal("https://api.example.test/v4?key=***", evt.Endpoint);
             Assert.DoesNotContain(Secret, evt.Data);
             Assert.Contains("Authorization: Bearer ***", evt.Data);

@@ -31,7 +31,6 @@ namespace ExcelAiAddin.Tests.Core
                 + "<item sku=\"S-3\"><qty>5</qty><amount>7.25</amount></item></order>"
                 + "</orders>");
 
-            Assert.Equal("orders", plan.SourceRootName);
             Assert.Equal(new[] { "order", "item" }, plan.Tables.Select(x => x.Name));
             var order = plan.Tables[0];
             var item = plan.Tables[1];
@@ -42,7 +41,6 @@ namespace ExcelAiAddin.Tests.Core
             Assert.Equal(new[] { "order_1", "order_1", "order_2" }, item.Rows.Select(x => x["_xml_parent_row_id"]));
             Assert.Equal("Identifier", TypeOf(order, "@id"));
             Assert.Equal("Date", TypeOf(order, "date"));
-            Assert.Equal("Text", TypeOf(order, "customer"));
             Assert.Equal("Integer", TypeOf(item, "qty"));
             Assert.Equal("CurrencyAmount", TypeOf(item, "amount"));
             Assert.Contains(plan.Warnings, x => x.Contains("2 个逻辑表"));

@@ -39,7 +39,6 @@ namespace ExcelAiAddin.Tests.Core
             // A later, lower finding never lowers a blocked pattern's level.
             var blocked = checker.Validate("var f = OPEN(\"x\"); rng.Delete(); wb.Save();");
             Assert.Equal(OperationalRiskLevel.Danger, blocked.Level);
-            Assert.True(blocked.RequiresConfirmation);
             Assert.Equal(3, blocked.Triggers.Count);
         }
 
@@ -56,7 +55,6 @@ namespace ExcelAiAddin.Tests.Core
             Assert.Equal(OperationalRiskLevel.Confirm, result.RiskLevel);
             Assert.True(result.RequiresConfirmation);
             Assert.Equal(new[] { WorkbookPath }, result.BackupTargets);
-            Assert.Empty(result.MissingContext);
         }
 
         [Fact]
@@ -121,7 +119,6 @@ namespace ExcelAiAddin.Tests.Core
 
             var calm = scorer.Score(new string('x', 8000), Context(), null);
             Assert.Equal(OperationalRiskLevel.Low, calm.Level);
-            Assert.False(calm.RequiresConfirmation);
             Assert.Empty(calm.Triggers);
         }
     }

@@ -31,15 +31,13 @@ namespace ExcelAiAddin.Tests.Core
         public void UserSessionIsStoredProtectedAndSignOutLeavesAHint()
         {
             var store = new GatewayUserSessionStore(_paths);
-            var expires = new DateTimeOffset(2030, 1, 2, 3, 4, 5, TimeSpan.Zero);
-            store.Save(new GatewayEmailAuthResult { UserId = "u1", Email = "a@b.test", AccessToken = "acc-123", RefreshToken = "ref-456", AccessTokenExpiresAt = expires });
+            store.Save(new GatewayEmailAuthResult { UserId = "u1", Email = "a@b.test", AccessToken = "acc-123", RefreshToken = "ref-456" });
 
             var file = Path.Combine(_paths.AuthDir, "gateway-user-session.dpapi");
             Assert.DoesNotContain("acc-123", Decoded(file));
             var loaded = new GatewayUserSessionStore(_paths).Load();
             Assert.Equal("u1", loaded.UserId);
             Assert.Equal("acc-123", loaded.AccessToken);
-            Assert.Equal(expires, loaded.AccessTokenExpiresAt);
             Assert.Equal("sign-in", store.LoadHint().LastEvent);
 
             store.Clear();

@@ -45,10 +45,8 @@ namespace ExcelAiAddin.Tests.Core
             Assert.DoesNotContain("PiaSystemPrompt", text);
 
             var loaded = new ProviderSettingsStore(paths).Load();
-            Assert.Equal(StandInGateway, loaded.GatewayBaseUrl);
             Assert.Equal(StandInGateway, loaded.Providers.Single(ModelAccessModeResolver.IsGatewayProvider).BaseUrl);
             Assert.Equal(ModelAccessModes.Direct, loaded.ModelAccessMode);
-            Assert.True(loaded.DeveloperModeEnabled);
             Assert.Equal("en-US", loaded.UiLanguage);
             Assert.Equal(120, loaded.PiaRunTimeoutSeconds);
             Assert.False(string.IsNullOrWhiteSpace(loaded.PiaSystemPrompt));

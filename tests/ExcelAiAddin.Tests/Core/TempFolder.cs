@@ -3,10 +3,7 @@ using System.IO;
 
 namespace ExcelAiAddin.Tests.Core
 {
-    /// <summary>
-    /// A fresh folder under the system temp path, removed on dispose, so no test touches the
-    /// user's own data folder.
-    /// </summary>
+    // A fresh folder under the temp path, so no test touches the user's own data folder.
     internal sealed class TempFolder : IDisposable
     {
         public TempFolder()

@@ -1,0 +1,160 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace ExcelAiAddin.Tests.Addin
+{
+    /// <summary>
+    /// The pane's gateway account, credits, support and feedback against the gateway stand-in.
+    /// </summary>
+    public sealed class GatewayTests : IDisposable
+    {
+        private const string Password = "secret-pass-1";
+        private readonly GatewayStubFixture _stub = new GatewayStubFixture();
+
+        public void Dispose()
+        {
+            _stub.Dispose();
+        }
+
+        [Fact]
+        public void EmailCodeLoginShowsUnpaidUserSurvivesRestartAndSignOutClearsIt()
+        {
+            string email = "code.user@example.com";
+            string savedAuth = Path.Combine(Path.GetTempPath(), "gateway-auth-" + Guid.NewGuid().ToString("N"));
+            using (AddinHarness h = Start(null))
+            {
+                Register(h, email);
+                SignOut(h);
+                h.Post(new { type = "startPiaEmailLogin", email, purpose = "login" });
+                h.Post(new { type = "verifyPiaEmailLogin", email, code = DebugCode(h) });
+                JObject state = h.WaitForState(s => (bool?)s.SelectToken("gatewayEntitlement.isLoaded") == true);
+                Assert.Equal(email, (string)state.SelectToken("gatewayUser.email"));
+                Assert.Equal(0, (int)state.SelectToken("gatewayEntitlement.effectiveCredits"));
+                Assert.Equal("free", (string)state.SelectToken("gatewayEntitlement.planKey"));
+                CopyDirectory(Path.Combine(h.Root, "auth"), savedAuth);
+            }
+
+            using (AddinHarness h = Start(root => CopyDirectory(savedAuth, Path.Combine(root, "auth"))))
+            {
+                h.Post(new { type = "pageReady" });
+                h.WaitForState(s => (bool?)s.SelectToken("gatewayUser.isLoggedIn") == true
+                    && (string)s.SelectToken("gatewayUser.email") == email
+                    && (bool?)s.SelectToken("gatewayEntitlement.isLoaded") == true);
+                SignOut(h);
+                Assert.False(File.Exists(Path.Combine(h.Root, "auth", "gateway-user-session.dpapi")));
+            }
+        }
+
+        [Fact]
+        public void RegisterThenPasswordLoginAndWrongSecretsShowGatewayMessages()
+        {
+            string email = "password.user@example.com";
+            using (AddinHarness h = Start(null))
+            {
+                Register(h, email);
+                SignOut(h);
+                h.Post(new { type = "passwordPiaEmailLogin", email, password = "wrong-password" });
+                h.WaitForState(s => (string)s["gatewayAuthStatus"] == "登录失败: 邮箱或密码不正确。");
+                h.Post(new { type = "passwordPiaEmailLogin", email, password = Password });
+                h.WaitForState(s => (bool?)s.SelectToken("gatewayUser.isLoggedIn") == true);
+                SignOut(h);
+                h.Post(new { type = "startPiaEmailLogin", email, purpose = "login" });
+                string wrongCode = DebugCode(h) == "000000" ? "111111" : "000000";
+                h.Post(new { type = "verifyPiaEmailLogin", email, code = wrongCode });
+                h.WaitForState(s => (string)s["gatewayAuthStatus"] == "登录失败: 验证码不正确。");
+            }
+        }
+
+        [Fact]
+        public void PhoneRegisterAndLogin()
+        {
+            string phone = "13800138000";
+            using (AddinHarness h = Start(null))
+            {
+                h.Post(new { type = "startPiaPhoneLogin", phone, purpose = "register", legalAccepted = true });
+                h.Post(new { type = "verifyPiaPhoneLogin", phone, code = DebugCode(h), purpose = "register", legalAccepted = true, password = Password });
+                h.WaitForState(s => (bool?)s.SelectToken("gatewayUser.isLoggedIn") == true);
+                SignOut(h);
+                h.Post(new { type = "startPiaPhoneLogin", phone, purpose = "login" });
+                h.Post(new { type = "verifyPiaPhoneLogin", phone, code = DebugCode(h), purpose = "login" });
+                h.WaitForState(s => (bool?)s.SelectToken("gatewayUser.isLoggedIn") == true
+                    && (string)s.SelectToken("gatewayUser.phoneNumber") == phone);
+            }
+        }
+
+        [Fact]
+        public void AnonymousSessionHasNoTrialUsesAndGenerateAsksForLogin()
+        {
+            using (AddinHarness h = Start(null))
+            {
+                h.Post(new { type = "pageReady" });
+                h.WaitForState(s => (string)s.SelectToken("gatewayUser.identityType") == "anonymous"
+                    && (int?)s.SelectToken("gatewayUser.trial.remainingUses") == 0
+                    && (bool?)s.SelectToken("gatewayUser.isLoggedIn") == false);
+                h.Post(new { type = "generate", prompt = "在 A1 写入 1" });
+                h.WaitForState(s => (string)s["statusText"] == "请先完成登录或注册。");
+            }
+        }
+
+        [Fact]
+        public void SupportTicketAndResultFeedbackAreSent()
+        {
+            using (AddinHarness h = Start(null))
+            {
+                Register(h, "support.user@example.com");
+                h.Post(new { type = "supportCreate", category = "bug", body = "导入后列宽不对", attachments = new[] { new { fileName = "a.png", mimeType = "image/png", sizeBytes = 3, base64Data = "AAAA" } } });
+                JObject state = h.WaitForState(s => ((string)s.SelectToken("support.status") ?? string.Empty).StartsWith("反馈已提交", StringComparison.Ordinal));
+                Assert.Equal("导入后列宽不对", (string)state.SelectToken("support.tickets[0].subject"));
+                Assert.Equal("a.png", (string)state.SelectToken("support.selectedTicket.messages[0].attachments[0].fileName"));
+                h.Post(new { type = "submitResultFeedback", rating = "like", logIndex = 0, logKey = "", message = "执行成功。", detail = "A1=1" });
+                h.WaitForState(s => (string)s["statusText"] == "感谢反馈，已记录为有用。");
+            }
+        }
+
+        private AddinHarness Start(Action<string> configure)
+        {
+            return AddinHarness.Start(csvPath: null, configure: root =>
+            {
+                Directory.CreateDirectory(root);
+                File.WriteAllText(Path.Combine(root, "providers.json"), JsonConvert.SerializeObject(new { GatewayBaseUrl = _stub.BaseUrl }));
+                configure?.Invoke(root);
+            });
+        }
+
+        private static void Register(AddinHarness h, string email)
+        {
+            h.Post(new { type = "startPiaEmailLogin", email, purpose = "register", legalAccepted = true });
+            h.Post(new { type = "registerPiaEmail", email, password = Password, code = DebugCode(h), legalAccepted = true });
+            h.WaitForState(s => (bool?)s.SelectToken("gatewayUser.isLoggedIn") == true && (string)s["gatewayAuthStatus"] == "注册成功，已登录。");
+        }
+
+        private static void SignOut(AddinHarness h)
+        {
+            h.Post(new { type = "signOutPiaGateway" });
+            h.WaitForState(s => (bool?)s.SelectToken("gatewayUser.isLoggedIn") == false && (string)s["gatewayAuthStatus"] == "已退出登录。");
+        }
+
+        /// <summary>
+        /// The stand-in has no mail or SMS delivery, so the code comes back in the status text.
+        /// </summary>
+        private static string DebugCode(AddinHarness h)
+        {
+            JObject state = h.WaitForState(s => Regex.IsMatch((string)s["gatewayAuthStatus"] ?? string.Empty, @"调试验证码：\d{6}$"));
+            return Regex.Match((string)state["gatewayAuthStatus"], @"(\d{6})$").Groups[1].Value;
+        }
+
+        private static void CopyDirectory(string source, string target)
+        {
+            Directory.CreateDirectory(target);
+            foreach (string file in Directory.GetFiles(source))
+            {
+                File.Copy(file, Path.Combine(target, Path.GetFileName(file)), true);
+            }
+        }
+    }
+}

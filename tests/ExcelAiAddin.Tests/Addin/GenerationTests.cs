@@ -1,0 +1,192 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace ExcelAiAddin.Tests.Addin
+{
+    /// <summary>
+    /// Runs the model stand-in (stubs/Gateway) where Direct mode's catalog provider LocalCodex
+    /// points: http://127.0.0.1:8787/v1. Another test run may hold the port for a while, so
+    /// starting is retried.
+    /// </summary>
+    public sealed class LocalModelStandIn : IDisposable
+    {
+        private readonly Process _process;
+
+        public LocalModelStandIn()
+        {
+            DirectoryInfo directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (directory != null && !Directory.Exists(Path.Combine(directory.FullName, "stubs", "Gateway")))
+            {
+                directory = directory.Parent;
+            }
+
+            string exe = Path.Combine(directory.FullName, "stubs", "Gateway", "bin", "Debug", "net48", "ExcelAiAddin.GatewayStub.exe");
+            DateTime deadline = DateTime.Now.AddSeconds(90);
+            while (true)
+            {
+                _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" http://127.0.0.1:8787/ --exit-on-stdin-close")
+                {
+                    UseShellExecute = false,
+                    RedirectStandardInput = true,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true
+                });
+                string line = _process.StandardOutput.ReadLine();
+                if (line != null && line.StartsWith("listening", StringComparison.Ordinal))
+                {
+                    return;
+                }
+
+                _process.WaitForExit(3000);
+                if (DateTime.Now > deadline)
+                {
+                    throw new InvalidOperationException("The model stand-in did not start on 127.0.0.1:8787.");
+                }
+
+                Thread.Sleep(1000);
+            }
+        }
+
+        public void Dispose()
+        {
+            _process.StandardInput.Close();
+            if (!_process.WaitForExit(3000))
+            {
+                _process.Kill();
+            }
+        }
+    }
+
+    public sealed class GenerationTests : IClassFixture<LocalModelStandIn>
+    {
+        private const string WriteClass =
+            "```csharp\n" +
+            "using Excel = Microsoft.Office.Interop.Excel;\n" +
+            "public class PiaGeneratedOperation\n" +
+            "{\n" +
+            "    public void Run(Excel.Application app)\n" +
+            "    {\n" +
+            "        Excel.Worksheet sheet = (Excel.Worksheet)app.ActiveSheet;\n" +
+            "        ((Excel.Range)sheet.Cells[2, 3]).Value2 = \"done\";\n" +
+            "    }\n" +
+            "}\n" +
+            "```";
+
+        private const string BrokenClass = "public class PiaGeneratedOperation { public void Run() { int x = \"a\"; } }";
+
+        private static AddinHarness StartDirect()
+        {
+            return AddinHarness.Start(configure: root =>
+            {
+                File.WriteAllText(Path.Combine(root, "developer.mode"), string.Empty);
+                File.WriteAllText(Path.Combine(root, "providers.json"), JsonConvert.SerializeObject(new
+                {
+                    DeveloperModeEnabled = true,
+                    ModelAccessMode = "Direct",
+                    PiaSelectedModelKey = "LocalCodex|gpt-5.4",
+                    PiaAutoCompileMaxAttempts = 1,
+                    PiaAutoRunRepairMaxAttempts = 1
+                }));
+            });
+        }
+
+        private static object Cell(AddinHarness h, int row, int column)
+        {
+            return h.Invoke(() => ((Excel.Range)((Excel.Worksheet)h.Excel.ActiveSheet).Cells[row, column]).Value2);
+        }
+
+        private static bool HasLog(JObject state, string message, string detailPart = "")
+        {
+            return state["logs"].Any(x => (string)x["message"] == message && ((string)x["detail"] ?? string.Empty).Contains(detailPart));
+        }
+
+        [Fact]
+        public void GenerateWithAutoRunChangesTheWorkbook()
+        {
+            using (var h = StartDirect())
+            {
+                h.Post(new { type = "generate", prompt = "在 C2 写入 done\n" + WriteClass, autoRunEnabled = true });
+                JObject state = h.WaitForState(s => (string)s["statusText"] == "执行完成。", 90000);
+                Assert.True(HasLog(state, "编译通过。") && HasLog(state, "运行完成。"));
+                Assert.True(HasLog(state, "已备份工作簿。"));
+                Assert.Equal("done", Cell(h, 2, 3));
+                Assert.False((bool)state["isBusy"]);
+            }
+        }
+
+        [Fact]
+        public void GenerateWithoutAutoRunThenExecute()
+        {
+            using (var h = StartDirect())
+            {
+                h.Post(new { type = "generate", prompt = "在 C2 写入 done\n" + WriteClass, autoRunEnabled = false });
+                JObject state = h.WaitForState(s => (string)s["statusText"] == "代码已生成并编译通过，可点击运行。", 90000);
+                Assert.Null(Cell(h, 2, 3));
+                Assert.Contains("\"done\"", (string)state["generatedSource"]);
+
+                h.Post(new { type = "execute", source = (string)state["generatedSource"] });
+                h.WaitForState(s => (string)s["statusText"] == "执行完成。", 90000);
+                Assert.Equal("done", Cell(h, 2, 3));
+            }
+        }
+
+        [Fact]
+        public void CheckCodeReportsTheCompilerMessage()
+        {
+            using (var h = StartDirect())
+            {
+                h.Post(new { type = "checkCode", source = BrokenClass });
+                JObject state = h.WaitForState(s => (string)s["statusText"] == "代码检查未通过，请查看日志。", 90000);
+                Assert.True(HasLog(state, "编译失败。", "CS0029"));
+            }
+        }
+
+        [Fact]
+        public void RepairGenerateAsksTheModelAgainWithTheError()
+        {
+            using (var h = StartDirect())
+            {
+                h.Post(new { type = "repairGenerate", source = BrokenClass });
+                // The stand-in answers with the broken class it was sent, so the repair fails too.
+                JObject state = h.WaitForState(s => ((string)s["statusText"]).StartsWith("自动编译 1 次仍未通过", StringComparison.Ordinal), 90000);
+                Assert.True(HasLog(state, "AI 提交内容。", "CS0029"));
+                Assert.True(HasLog(state, "AI 返回内容。", "int x = \"a\""));
+            }
+        }
+
+        [Fact]
+        public void TestModelReportsTheAnswerAndModelChangedSelectsAnotherOption()
+        {
+            using (var h = StartDirect())
+            {
+                h.Post(new { type = "testModel", modelKey = "LocalCodex|gpt-5.4", prompt = "ping 42" });
+                JObject state = h.WaitForState(s => ((string)s["modelTestStatus"]).StartsWith("测试成功", StringComparison.Ordinal), 60000);
+                Assert.Equal("收到：ping 42", (string)state["modelTestOutput"]);
+
+                h.Post(new { type = "modelChanged", modelKey = "LocalCodex|gpt-5.4-mini" });
+                h.WaitForState(s => (string)s["selectedModelKey"] == "LocalCodex|gpt-5.4-mini");
+            }
+        }
+
+        [Fact]
+        public void AnEmptyRequestSendsNothing()
+        {
+            using (var h = StartDirect())
+            {
+                h.Post(new { type = "resetTemplate" });
+                h.WaitForState(s => (string)s["statusText"] == "已重置为默认模板。");
+                h.Post(new { type = "generate", prompt = "   ", autoRunEnabled = true });
+                JObject state = h.WaitForState(s => (string)s["statusText"] == string.Empty);
+                Assert.False(HasLog(state, "AI 提交内容。"));
+                Assert.Empty(state["promptHistory"]);
+            }
+        }
+    }
+}
