@@ -208,16 +208,19 @@ namespace ExcelAiAddin.Vsto.UI
         {
             try
             {
-                _settings.PiaRunTimeoutSeconds = runTimeoutSeconds ?? _settings.PiaRunTimeoutSeconds;
-                _settings.PiaAiApiTimeoutSeconds = aiApiTimeoutSeconds ?? _settings.PiaAiApiTimeoutSeconds;
-                _settings.PiaTemperature = temperature ?? _settings.PiaTemperature;
+                // The store lets the Operation values win when it normalises, so each setting is
+                // written to both of its fields.
+                _settings.PiaRunTimeoutSeconds = _settings.OperationRunTimeoutSeconds = runTimeoutSeconds ?? _settings.PiaRunTimeoutSeconds;
+                _settings.PiaAiApiTimeoutSeconds = _settings.OperationAiApiTimeoutSeconds = aiApiTimeoutSeconds ?? _settings.PiaAiApiTimeoutSeconds;
+                _settings.PiaTemperature = _settings.OperationTemperature = temperature ?? _settings.PiaTemperature;
                 if (!string.IsNullOrWhiteSpace(thinkingMode))
                 {
-                    _settings.PiaThinkingMode = thinkingMode.Trim();
-                    _settings.PiaThinkingEnabled = !string.Equals(_settings.PiaThinkingMode, "speed", StringComparison.OrdinalIgnoreCase);
+                    _settings.PiaThinkingMode = _settings.OperationThinkingMode = thinkingMode.Trim();
+                    _settings.PiaThinkingEnabled = _settings.OperationThinkingEnabled =
+                        !string.Equals(_settings.PiaThinkingMode, "speed", StringComparison.OrdinalIgnoreCase);
                 }
 
-                _settings.PiaAutoBackupEnabled = autoBackupEnabled ?? _settings.PiaAutoBackupEnabled;
+                _settings.PiaAutoBackupEnabled = _settings.OperationAutoBackupEnabled = autoBackupEnabled ?? _settings.PiaAutoBackupEnabled;
                 _settings.PiaPageTheme = string.IsNullOrWhiteSpace(pageTheme) ? _settings.PiaPageTheme : pageTheme.Trim();
                 _settings.PiaShowPaneOnStartup = showPaneOnStartup ?? _settings.PiaShowPaneOnStartup;
                 _settings.UiLanguage = string.IsNullOrWhiteSpace(uiLanguage) ? _settings.UiLanguage : uiLanguage.Trim();
@@ -271,7 +274,7 @@ namespace ExcelAiAddin.Vsto.UI
 
         private void SetPiaAutoRunEnabled(bool enabled, bool persist, bool writeLog)
         {
-            _settings.PiaAutoRunEnabled = enabled;
+            _settings.PiaAutoRunEnabled = _settings.OperationAutoRunEnabled = enabled;
             if (persist)
             {
                 try
@@ -336,7 +339,7 @@ namespace ExcelAiAddin.Vsto.UI
             }
 
             _selectedModelKey = option.Key;
-            _settings.PiaSelectedModelKey = option.Key;
+            _settings.PiaSelectedModelKey = _settings.OperationSelectedModelKey = option.Key;
             if (persist)
             {
                 try

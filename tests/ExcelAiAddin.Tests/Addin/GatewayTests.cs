@@ -25,8 +25,8 @@ namespace ExcelAiAddin.Tests.Addin
         public void EmailCodeLoginShowsUnpaidUserSurvivesRestartAndSignOutClearsIt()
         {
             string email = "code.user@example.com";
-            string savedAuth = Path.Combine(Path.GetTempPath(), "gateway-auth-" + Guid.NewGuid().ToString("N"));
-            using (AddinHarness h = Start(null))
+            string configHome;
+            using (AddinHarness h = Start())
             {
                 Register(h, email);
                 SignOut(h);
@@ -36,12 +36,12 @@ namespace ExcelAiAddin.Tests.Addin
                 Assert.Equal(email, (string)state.SelectToken("gatewayUser.email"));
                 Assert.Equal(0, (int)state.SelectToken("gatewayEntitlement.effectiveCredits"));
                 Assert.Equal("free", (string)state.SelectToken("gatewayEntitlement.planKey"));
-                CopyDirectory(Path.Combine(h.Root, "auth"), savedAuth);
+                configHome = h.ConfigHome;
             }
 
-            using (AddinHarness h = Start(root => CopyDirectory(savedAuth, Path.Combine(root, "auth"))))
+            // A restart on the same data folder: the stored session signs the user in again.
+            using (AddinHarness h = Start(configHome))
             {
-                h.Post(new { type = "pageReady" });
                 h.WaitForState(s => (bool?)s.SelectToken("gatewayUser.isLoggedIn") == true
                     && (string)s.SelectToken("gatewayUser.email") == email
                     && (bool?)s.SelectToken("gatewayEntitlement.isLoaded") == true);
@@ -54,7 +54,7 @@ namespace ExcelAiAddin.Tests.Addin
         public void RegisterThenPasswordLoginAndWrongSecretsShowGatewayMessages()
         {
             string email = "password.user@example.com";
-            using (AddinHarness h = Start(null))
+            using (AddinHarness h = Start())
             {
                 Register(h, email);
                 SignOut(h);
@@ -74,7 +74,7 @@ namespace ExcelAiAddin.Tests.Addin
         public void PhoneRegisterAndLogin()
         {
             string phone = "13800138000";
-            using (AddinHarness h = Start(null))
+            using (AddinHarness h = Start())
             {
                 h.Post(new { type = "startPiaPhoneLogin", phone, purpose = "register", legalAccepted = true });
                 h.Post(new { type = "verifyPiaPhoneLogin", phone, code = DebugCode(h), purpose = "register", legalAccepted = true, password = Password });
@@ -90,9 +90,8 @@ namespace ExcelAiAddin.Tests.Addin
         [Fact]
         public void AnonymousSessionHasNoTrialUsesAndGenerateAsksForLogin()
         {
-            using (AddinHarness h = Start(null))
+            using (AddinHarness h = Start())
             {
-                h.Post(new { type = "pageReady" });
                 h.WaitForState(s => (string)s.SelectToken("gatewayUser.identityType") == "anonymous"
                     && (int?)s.SelectToken("gatewayUser.trial.remainingUses") == 0
                     && (bool?)s.SelectToken("gatewayUser.isLoggedIn") == false);
@@ -104,7 +103,7 @@ namespace ExcelAiAddin.Tests.Addin
         [Fact]
         public void SupportTicketAndResultFeedbackAreSent()
         {
-            using (AddinHarness h = Start(null))
+            using (AddinHarness h = Start())
             {
                 Register(h, "support.user@example.com");
                 h.Post(new { type = "supportCreate", category = "bug", body = "导入后列宽不对", attachments = new[] { new { fileName = "a.png", mimeType = "image/png", sizeBytes = 3, base64Data = "AAAA" } } });
@@ -116,14 +115,11 @@ namespace ExcelAiAddin.Tests.Addin
             }
         }
 
-        private AddinHarness Start(Action<string> configure)
+        private AddinHarness Start(string configHome = null)
         {
-            return AddinHarness.Start(csvPath: null, configure: root =>
-            {
-                Directory.CreateDirectory(root);
-                File.WriteAllText(Path.Combine(root, "providers.json"), JsonConvert.SerializeObject(new { GatewayBaseUrl = _stub.BaseUrl }));
-                configure?.Invoke(root);
-            });
+            return AddinHarness.Start(
+                configure: root => File.WriteAllText(Path.Combine(root, "providers.json"), JsonConvert.SerializeObject(new { GatewayBaseUrl = _stub.BaseUrl })),
+                configHome: configHome);
         }
 
         private static void Register(AddinHarness h, string email)
@@ -146,15 +142,6 @@ namespace ExcelAiAddin.Tests.Addin
         {
             JObject state = h.WaitForState(s => Regex.IsMatch((string)s["gatewayAuthStatus"] ?? string.Empty, @"调试验证码：\d{6}$"));
             return Regex.Match((string)state["gatewayAuthStatus"], @"(\d{6})$").Groups[1].Value;
-        }
-
-        private static void CopyDirectory(string source, string target)
-        {
-            Directory.CreateDirectory(target);
-            foreach (string file in Directory.GetFiles(source))
-            {
-                File.Copy(file, Path.Combine(target, Path.GetFileName(file)), true);
-            }
         }
     }
 }
