@@ -28,6 +28,8 @@ namespace ExcelAiAddin.Tests.Addin
         private ThisAddIn _addIn;
         private WebView2 _webView;
         private Exception _startError;
+        private static readonly object UiThreadSync = new object();
+        private static Control _uiThread;
 
         private AddinHarness(string configHome)
         {
@@ -64,9 +66,7 @@ namespace ExcelAiAddin.Tests.Addin
             Directory.CreateDirectory(harness.Root);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", harness.ConfigHome);
             configure?.Invoke(harness.Root);
-            var thread = new Thread(() => harness.Run(csvPath)) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
+            UiThread.Invoke(new Action(() => harness.Run(csvPath)));
             harness._ready.Wait(TimeSpan.FromSeconds(60));
             if (harness._startError != null)
             {
@@ -76,6 +76,37 @@ namespace ExcelAiAddin.Tests.Addin
             harness.Post(new { type = "pageReady" });
             harness.WaitForState(state => true);
             return harness;
+        }
+
+        /// <summary>
+        /// One UI thread for the whole test run: under Mono, async continuations go back to the
+        /// first WinForms thread, so every harness builds its add-in on that same thread.
+        /// </summary>
+        private static Control UiThread
+        {
+            get
+            {
+                lock (UiThreadSync)
+                {
+                    if (_uiThread == null)
+                    {
+                        var created = new ManualResetEventSlim();
+                        var thread = new Thread(() =>
+                        {
+                            _uiThread = new Control();
+                            _uiThread.CreateControl();
+                            IntPtr handle = _uiThread.Handle;
+                            created.Set();
+                            Application.Run();
+                        }) { IsBackground = true };
+                        thread.SetApartmentState(ApartmentState.STA);
+                        thread.Start();
+                        created.Wait();
+                    }
+
+                    return _uiThread;
+                }
+            }
         }
 
         private void Run(string csvPath)
@@ -101,7 +132,7 @@ namespace ExcelAiAddin.Tests.Addin
                 _form = new Form { Width = 520, Height = 800 };
                 _form.Controls.Add(Pane);
                 _form.Shown += (sender, e) => WaitForPageThenSignal();
-                Application.Run(_form);
+                _form.Show();
             }
             catch (Exception ex)
             {

@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace ExcelAiAddin.Tests.Addin
 {
@@ -97,6 +98,26 @@ namespace ExcelAiAddin.Tests.Addin
                     && (bool?)s.SelectToken("gatewayUser.isLoggedIn") == false);
                 h.Post(new { type = "generate", prompt = "在 A1 写入 1" });
                 h.WaitForState(s => (string)s["statusText"] == "请先完成登录或注册。");
+            }
+        }
+
+        [Fact]
+        public void GenerateIsRefusedWhileUnpaidAndRunsWithGrantedCredits()
+        {
+            string email = "paying.user@example.com";
+            string prompt = "在 C2 写入 done\n```csharp\nusing Excel = Microsoft.Office.Interop.Excel;\npublic class PiaGeneratedOperation\n{\n    public void Run(Excel.Application app)\n    {\n        ((Excel.Range)((Excel.Worksheet)app.ActiveSheet).Cells[2, 3]).Value2 = \"done\";\n    }\n}\n```";
+            using (AddinHarness h = Start())
+            {
+                Register(h, email);
+                h.Post(new { type = "generate", prompt, autoRunEnabled = true });
+                JObject state = h.WaitForState(s => ((string)s["statusText"]).StartsWith("生成失败", StringComparison.Ordinal), 60000);
+                Assert.Contains(state["logs"], x => (string)x["message"] == "生成失败。" && ((string)x["detail"]).Contains("HTTP 402"));
+
+                _stub.GrantCredits(email, 2);
+                h.Post(new { type = "generate", prompt, autoRunEnabled = true });
+                h.WaitForState(s => (string)s["statusText"] == "执行完成。", 90000);
+                Assert.Equal("done", h.Invoke(() => ((Excel.Range)((Excel.Worksheet)h.Excel.ActiveSheet).Cells[2, 3]).Value2));
+                h.WaitForState(s => (int?)s.SelectToken("gatewayEntitlement.effectiveCredits") == 1);
             }
         }
 

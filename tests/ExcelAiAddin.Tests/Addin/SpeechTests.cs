@@ -21,9 +21,9 @@ namespace ExcelAiAddin.Tests.Addin
                 SaveSpeechSettingsInTheSettingsPage(h, true, "stub-app-key", stub);
                 HoldAndSpeak(h, 3200, 6400);
                 h.Post(new { type = "speechStopHold" });
-                var state = h.WaitForState(s => (string)s["speechStatusText"] == "语音识别完成。");
+                var state = h.WaitForState(s => (int)s["speechCommitVersion"] == 1);
                 Assert.Equal("收到语音 300 毫秒，共 2 段。", (string)state["speechCommittedText"]);
-                Assert.Equal(1, (int)state["speechCommitVersion"]);
+                Assert.False((bool)state["speechRecording"]);
 
                 HoldAndSpeak(h, 3200);
                 h.Post(new { type = "speechCancelHold" });
@@ -61,7 +61,7 @@ namespace ExcelAiAddin.Tests.Addin
                 SaveSpeechSettingsInTheSettingsPage(h, true, "stub-app-key", stub);
                 HoldAndSpeak(h, 1600);
                 h.Post(new { type = "speechStopHold" });
-                h.WaitForState(s => (string)s["speechStatusText"] == "语音识别完成。");
+                h.WaitForState(s => (int)s["speechCommitVersion"] == 1);
 
                 // The cached token is still fresh by its expiry time, but the service now refuses it.
                 stub.ExpireTokens();
