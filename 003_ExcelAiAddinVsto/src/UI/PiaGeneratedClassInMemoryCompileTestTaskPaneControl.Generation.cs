@@ -1,18 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using ExcelAiAddin.Contracts;
 using ExcelAiAddin.Contracts.Intent;
-using ExcelAiAddin.Contracts.Models;
-using ExcelAiAddin.Core.Configuration;
 using ExcelAiAddin.Core.Providers;
 using ExcelAiAddin.Core.Services;
 using Excel = Microsoft.Office.Interop.Excel;

@@ -72,6 +72,7 @@ namespace ExcelAiAddin.Tests.Addin
                 h.WaitForState(s => s["logs"].Any(x => (string)x["message"] == "已打开审计 HTML。"));
                 Assert.Equal("explorer.exe\t" + html, Opened.Last());
 
+                Assert.True(state["logs"].Any(x => !string.IsNullOrEmpty((string)x["actionPath"])), state["logs"].ToString());
                 string backup = (string)state["logs"].First(x => !string.IsNullOrEmpty((string)x["actionPath"]))["actionPath"];
                 h.Post(new { type = "openPathInExplorer", path = backup });
                 h.WaitForState(s => Opened.Length == 2);
