@@ -60,9 +60,11 @@ namespace ExcelAiAddin.Vsto.UI
             // Paused until the page posts generate with scopeConfirmed, or cancelScopeConfirmation.
             _pendingBusinessScopeConfirmation = new ExcelAiAddin.Contracts.Selection.PiaBusinessScopeConfirmation
             {
-                Id = "scope_" + Guid.NewGuid().ToString("N").Substring(0, 12),
+                ConfirmationId = "scope_" + Guid.NewGuid().ToString("N").Substring(0, 12),
                 RequiresConfirmation = true,
-                Prompt = prompt,
+                OriginalPrompt = prompt,
+                TaskType = "统计",
+                SourceTables = decision.SourceTables.ToList(),
                 FilterOptions = new[] { "全部记录，不额外过滤" }
                     .Concat(decision.SourceTables.Select(x => "仅统计工作表「" + x + "」"))
                     .ToList()
@@ -134,7 +136,7 @@ namespace ExcelAiAddin.Vsto.UI
         /// </summary>
         private string BuildPromptWithConfirmedBusinessScope(string prompt, string confirmedScopeText, string confirmationId)
         {
-            string basePrompt = string.IsNullOrWhiteSpace(prompt) ? _pendingBusinessScopeConfirmation?.Prompt ?? string.Empty : prompt.Trim();
+            string basePrompt = string.IsNullOrWhiteSpace(prompt) ? _pendingBusinessScopeConfirmation?.OriginalPrompt ?? string.Empty : prompt.Trim();
             return basePrompt + Environment.NewLine + Environment.NewLine + PiaConfirmedScopeMarker + Environment.NewLine + (confirmedScopeText ?? string.Empty).Trim();
         }
 
