@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs the tools the setup program calls on a machine without Windows:
 # the real PowerShell (NuGet tool package) under the Windows name powershell.exe,
-# and puts the reg.exe stand-in (stubs/reg) beside it.
+# and puts the reg.exe and explorer.exe stand-ins (stubs/reg, stubs/opener) beside it.
 # Prints the folders to add to PATH, e.g.: export PATH="$(bash 004_part/setup-tools.sh):$PATH"
 set -euo pipefail
 toolDir="${EXCELAI_TOOLS_DIR:-$HOME/.dotnet-tools-excelai}"
@@ -10,5 +10,6 @@ if [ ! -x "$toolDir/pwsh" ]; then
     dotnet tool install PowerShell --version 7.6.10 --tool-path "$toolDir" >&2
 fi
 ln -sf "$toolDir/pwsh" "$toolDir/powershell.exe"
-chmod +x "$stubDir/reg.exe"
-echo "$toolDir:$stubDir"
+openerDir="$(cd "$(dirname "$0")/../stubs/opener" && pwd)"
+chmod +x "$stubDir/reg.exe" "$openerDir/explorer.exe"
+echo "$toolDir:$stubDir:$openerDir"

@@ -654,16 +654,7 @@ namespace ExcelAiAddin.Vsto.UI
 
         private void OpenPiaUrlInBrowser(string url)
         {
-            try
-            {
-                using (Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }))
-                {
-                }
-            }
-            catch (Exception exception)
-            {
-                AddLog("warning", "打开链接失败。", url + Environment.NewLine + exception.Message);
-            }
+            StartPiaExplorer(url, false);
         }
 
         /// <summary>

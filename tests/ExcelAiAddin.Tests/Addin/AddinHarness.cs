@@ -66,6 +66,16 @@ namespace ExcelAiAddin.Tests.Addin
             Directory.CreateDirectory(harness.Root);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", harness.ConfigHome);
             configure?.Invoke(harness.Root);
+            // Unless a test names its gateway, the add-in's calls go to a closed loopback port,
+            // never to the production host.
+            string settingsPath = Path.Combine(harness.Root, "providers.json");
+            JObject settings = File.Exists(settingsPath) ? JObject.Parse(File.ReadAllText(settingsPath)) : new JObject();
+            if (settings["GatewayBaseUrl"] == null)
+            {
+                settings["GatewayBaseUrl"] = "http://127.0.0.2:9/v1";
+                File.WriteAllText(settingsPath, settings.ToString());
+            }
+
             UiThread.Invoke(new Action(() => harness.Run(csvPath)));
             harness._ready.Wait(TimeSpan.FromSeconds(60));
             if (harness._startError != null)
@@ -76,6 +86,25 @@ namespace ExcelAiAddin.Tests.Addin
             harness.Post(new { type = "pageReady" });
             harness.WaitForState(state => true);
             return harness;
+        }
+
+        /// <summary>
+        /// Starts the add-in in developer mode (Direct access) and points the LocalCodex provider
+        /// at the model stand-in through the settings page's provider edit, as a user would.
+        /// </summary>
+        public static AddinHarness StartDirect(string modelBaseUrl, object settings = null)
+        {
+            AddinHarness h = Start(configure: root =>
+            {
+                File.WriteAllText(Path.Combine(root, "developer.mode"), string.Empty);
+                JObject json = JObject.FromObject(new { DeveloperModeEnabled = true, ModelAccessMode = "Direct", PiaSelectedModelKey = "LocalCodex|gpt-5.4" });
+                json.Merge(settings == null ? new JObject() : JObject.FromObject(settings));
+                File.WriteAllText(Path.Combine(root, "providers.json"), json.ToString());
+            });
+            WebView2 dialog = WebDialog.Open(h, new { type = "openPiaSettingsDialog" });
+            WebDialog.Send(dialog, new { type = "savePiaSettingsDialog", saveProvider = true, providerName = "LocalCodex", providerBaseUrl = modelBaseUrl }, "receivePiaSettingsState");
+            h.Invoke(() => dialog.FindForm()?.Close());
+            return h;
         }
 
         /// <summary>

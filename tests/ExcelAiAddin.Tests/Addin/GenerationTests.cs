@@ -15,56 +15,7 @@ namespace ExcelAiAddin.Tests.Addin
     /// points: http://127.0.0.1:8787/v1. Another test run may hold the port for a while, so
     /// starting is retried.
     /// </summary>
-    public sealed class LocalModelStandIn : IDisposable
-    {
-        private readonly Process _process;
-
-        public LocalModelStandIn()
-        {
-            DirectoryInfo directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (directory != null && !Directory.Exists(Path.Combine(directory.FullName, "stubs", "Gateway")))
-            {
-                directory = directory.Parent;
-            }
-
-            string exe = Path.Combine(directory.FullName, "stubs", "Gateway", "bin", "Debug", "net48", "ExcelAiAddin.GatewayStub.exe");
-            DateTime deadline = DateTime.Now.AddSeconds(90);
-            while (true)
-            {
-                _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" http://127.0.0.1:8787/ --exit-on-stdin-close")
-                {
-                    UseShellExecute = false,
-                    RedirectStandardInput = true,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true
-                });
-                string line = _process.StandardOutput.ReadLine();
-                if (line != null && line.StartsWith("listening", StringComparison.Ordinal))
-                {
-                    return;
-                }
-
-                _process.WaitForExit(3000);
-                if (DateTime.Now > deadline)
-                {
-                    throw new InvalidOperationException("The model stand-in did not start on 127.0.0.1:8787.");
-                }
-
-                Thread.Sleep(1000);
-            }
-        }
-
-        public void Dispose()
-        {
-            _process.StandardInput.Close();
-            if (!_process.WaitForExit(3000))
-            {
-                _process.Kill();
-            }
-        }
-    }
-
-    public sealed class GenerationTests : IClassFixture<LocalModelStandIn>
+    public sealed class GenerationTests : IClassFixture<GatewayStubFixture>
     {
         private const string WriteClass =
             "```csharp\n" +
@@ -81,20 +32,16 @@ namespace ExcelAiAddin.Tests.Addin
 
         private const string BrokenClass = "public class PiaGeneratedOperation { public void Run() { int x = \"a\"; } }";
 
-        private static AddinHarness StartDirect()
+        private readonly GatewayStubFixture _model;
+
+        public GenerationTests(GatewayStubFixture model)
         {
-            return AddinHarness.Start(configure: root =>
-            {
-                File.WriteAllText(Path.Combine(root, "developer.mode"), string.Empty);
-                File.WriteAllText(Path.Combine(root, "providers.json"), JsonConvert.SerializeObject(new
-                {
-                    DeveloperModeEnabled = true,
-                    ModelAccessMode = "Direct",
-                    PiaSelectedModelKey = "LocalCodex|gpt-5.4",
-                    PiaAutoCompileMaxAttempts = 1,
-                    PiaAutoRunRepairMaxAttempts = 1
-                }));
-            });
+            _model = model;
+        }
+
+        private AddinHarness StartDirect()
+        {
+            return AddinHarness.StartDirect(_model.BaseUrl, new { PiaAutoCompileMaxAttempts = 1, PiaAutoRunRepairMaxAttempts = 1 });
         }
 
         private static object Cell(AddinHarness h, int row, int column)

@@ -36,16 +36,8 @@ namespace ExcelAiAddin.Tests.Addin
         public void SubmittedRequestsAppearOneIsDeletedOneIsAppliedBack()
         {
             using (var model = new GatewayStubFixture())
-            using (var h = AddinHarness.Start(configure: root =>
+            using (var h = AddinHarness.StartDirect(model.BaseUrl))
             {
-                File.WriteAllText(Path.Combine(root, "developer.mode"), string.Empty);
-                File.WriteAllText(Path.Combine(root, "providers.json"), JsonConvert.SerializeObject(new { DeveloperModeEnabled = true, ModelAccessMode = "Direct", PiaSelectedModelKey = "LocalCodex|gpt-5.4" }));
-            }))
-            {
-                // The settings page's provider edit points the Direct provider at the model stand-in.
-                WebView2 settings = WebDialog.Open(h, new { type = "openPiaSettingsDialog" });
-                JObject saved = WebDialog.Send(settings, new { type = "savePiaSettingsDialog", saveProvider = true, providerName = "LocalCodex", providerBaseUrl = model.BaseUrl }, "receivePiaSettingsState");
-                Assert.Equal(model.BaseUrl, (string)saved["providers"].Single(x => (string)x["providerName"] == "LocalCodex")["baseUrl"]);
                 h.Post(new { type = "generate", prompt = Request("第一个请求"), autoRunEnabled = false });
                 h.WaitForState(s => s["promptHistory"].Count() == 1 && !(bool)s["isBusy"], 90000);
                 h.Post(new { type = "generate", prompt = Request("第二个请求"), autoRunEnabled = false });

@@ -36,21 +36,6 @@ namespace ExcelAiAddin.Tests.Addin
 
         private string[] Opened => File.Exists(_openerFile) ? File.ReadAllLines(_openerFile) : new string[0];
 
-        private static AddinHarness StartDirect()
-        {
-            return AddinHarness.Start(configure: root =>
-            {
-                File.WriteAllText(Path.Combine(root, "developer.mode"), string.Empty);
-                File.WriteAllText(Path.Combine(root, "providers.json"), JsonConvert.SerializeObject(new
-                {
-                    GatewayBaseUrl = "http://127.0.0.2:9/v1",
-                    DeveloperModeEnabled = true,
-                    ModelAccessMode = "Direct",
-                    PiaSelectedModelKey = "LocalCodex|gpt-5.4"
-                }));
-            });
-        }
-
         private static JObject Generate(AddinHarness h, string value)
         {
             string request = "在 A1 写入 " + value + "\n```csharp\nusing Excel = Microsoft.Office.Interop.Excel;\npublic class PiaGeneratedOperation\n{\n    public void Run(Excel.Application app)\n    {\n        ((Excel.Range)((Excel.Worksheet)app.ActiveSheet).Cells[1, 1]).Value2 = \"" + value + "\";\n    }\n}\n```";
@@ -61,18 +46,17 @@ namespace ExcelAiAddin.Tests.Addin
         [Fact]
         public void AfterAGenerateTheAuditHtmlAndALoggedPathOpenAndAMissingPathIsReported()
         {
-            using (new LocalModelStandIn())
-            using (var h = StartDirect())
+            using (var model = new GatewayStubFixture())
+            using (var h = AddinHarness.StartDirect(model.BaseUrl))
             {
                 string value = "checked-" + Guid.NewGuid().ToString("N");
                 JObject state = Generate(h, value);
                 string html = (string)state["latestPiaAuditHtmlPath"];
                 Assert.Contains(value, File.ReadAllText(html));
                 h.Post(new { type = "openLatestAuditHtml" });
-                h.WaitForState(s => s["logs"].Any(x => (string)x["message"] == "已打开审计 HTML。"));
+                h.WaitForState(s => s["logs"].Any(x => (string)x["message"] == "已打开审计 HTML。") && Opened.Length == 1);
                 Assert.Equal("explorer.exe\t" + html, Opened.Last());
 
-                Assert.True(state["logs"].Any(x => !string.IsNullOrEmpty((string)x["actionPath"])), state["logs"].ToString());
                 string backup = (string)state["logs"].First(x => !string.IsNullOrEmpty((string)x["actionPath"]))["actionPath"];
                 h.Post(new { type = "openPathInExplorer", path = backup });
                 h.WaitForState(s => Opened.Length == 2);
@@ -88,10 +72,10 @@ namespace ExcelAiAddin.Tests.Addin
         [Fact]
         public void OpenExternalUrlOpensAnAllowedLegalUrlAndRefusesAnother()
         {
-            using (var h = StartDirect())
+            using (var h = AddinHarness.Start())
             {
                 h.Post(new { type = "openExternalUrl", url = "https://addin-legal.example/terms.html" });
-                h.WaitForState(s => Opened.Length == 1 || s["logs"].Any(x => (string)x["message"] == "打开链接失败。"));
+                h.WaitForState(s => Opened.Length == 1 || s["logs"].Any(x => (string)x["message"] == "打开链接失败。"), 5000);
                 Assert.Equal(new[] { "explorer.exe\thttps://addin-legal.example/terms.html" }, Opened);
 
                 h.Post(new { type = "openExternalUrl", url = "https://elsewhere.example/terms.html" });
@@ -103,8 +87,8 @@ namespace ExcelAiAddin.Tests.Addin
         [Fact]
         public void OpenModelStreamDiagnosticsShowsTheEventsOfTheLastModelCall()
         {
-            using (new LocalModelStandIn())
-            using (var h = StartDirect())
+            using (var model = new GatewayStubFixture())
+            using (var h = AddinHarness.StartDirect(model.BaseUrl))
             {
                 Generate(h, "checked");
                 h.Post(new { type = "openModelStreamDiagnostics" });
@@ -119,7 +103,7 @@ namespace ExcelAiAddin.Tests.Addin
         [Fact]
         public void OpenDataCleaningAssistantOpensTheDataCleaningExamples()
         {
-            using (var h = StartDirect())
+            using (var h = AddinHarness.Start())
             {
                 h.Post(new { type = "openDataCleaningAssistant" });
                 h.WaitForState(s => h.Scripts.Contains("openPiaPromptExampleGroup('clean');"));

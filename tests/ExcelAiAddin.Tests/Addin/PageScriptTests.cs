@@ -160,8 +160,13 @@ window.alert = () => {}; window.confirm = () => false; window.prompt = () => nul
                 {
                     process.ErrorDataReceived += (sender, e) => { };
                     process.BeginErrorReadLine();
-                    dom = process.StandardOutput.ReadToEnd();
-                    process.WaitForExit(60000);
+                    var read = process.StandardOutput.ReadToEndAsync();
+                    if (!process.WaitForExit(60000))
+                    {
+                        process.Kill();
+                    }
+
+                    dom = read.Result;
                 }
 
                 Match result = Regex.Match(dom, "@@PAGECHECK@@(.*?)@@END@@");
