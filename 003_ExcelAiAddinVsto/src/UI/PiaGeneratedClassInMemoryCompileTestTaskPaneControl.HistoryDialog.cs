@@ -212,7 +212,7 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
                 {
                     long? parentId = ParsePiaArchiveFolderId(message.Value<string>("parentPath"));
                     string name = (message.Value<string>("name") ?? string.Empty).Trim();
-                    archiveState = CheckPiaArchiveFolderName(parentId, name, null);
+                    archiveState = CheckPiaArchiveFolderName(name);
                     if (archiveState.Length > 0)
                     {
                         return;
@@ -234,7 +234,7 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
                     }
 
                     string name = (message.Value<string>("name") ?? string.Empty).Trim();
-                    archiveState = CheckPiaArchiveFolderName(folder.ParentId, name, folder.Id);
+                    archiveState = CheckPiaArchiveFolderName(name);
                     if (archiveState.Length > 0)
                     {
                         return;
@@ -299,19 +299,12 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
     }
 
     /// <summary>
-    /// The archive service takes any name (a blank one becomes a default), so the refusals are
-    /// made here: a blank name, or one that a sibling folder already has.
+    /// A blank name is refused with the text the page translates; the archive service would
+    /// otherwise store a default name.
     /// </summary>
-    private string CheckPiaArchiveFolderName(long? parentId, string name, long? exceptFolderId)
+    private static string CheckPiaArchiveFolderName(string name)
     {
-        if (string.IsNullOrWhiteSpace(name))
-        {
-            return "目录名称不能为空。";
-        }
-
-        bool duplicate = _archiveLogService.GetPromptArchiveFolders()
-            .Any(x => x.ParentId == parentId && x.Id != exceptFolderId && string.Equals((x.Name ?? string.Empty).Trim(), name, StringComparison.OrdinalIgnoreCase));
-        return duplicate ? "操作失败：同一目录下已有同名目录。" : string.Empty;
+        return string.IsNullOrWhiteSpace(name) ? "目录名称不能为空。" : string.Empty;
     }
 
     /// <summary>

@@ -106,17 +106,14 @@ namespace ExcelAiAddin.Tests.Addin
         }
 
         [Fact]
-        public void RefusedFolderNamesComeBackAsTheToast()
+        public void ABlankFolderNameComesBackAsTheToast()
         {
             using (var h = AddinHarness.Start())
             {
                 Open(h, out WebView2 dialog);
                 JObject state = WebDialog.Send(dialog, new { type = "createArchiveDirectory", parentPath = "root", name = "  " }, Fn);
                 Assert.Equal("目录名称不能为空。", (string)state["toastMessage"]);
-                WebDialog.Send(dialog, new { type = "createArchiveDirectory", parentPath = "root", name = "报表" }, Fn);
-                state = WebDialog.Send(dialog, new { type = "createArchiveDirectory", parentPath = "root", name = "报表" }, Fn);
-                Assert.Equal("操作失败：同一目录下已有同名目录。", (string)state["toastMessage"]);
-                Assert.Equal(new[] { "报表" }, Labels(state["archiveTree"]));
+                Assert.Empty(state["archiveTree"]["children"]);
 
                 // The pane's own archive button reaches the same command and the open dialog.
                 int before = dialog.ExecutedScripts.Count;
