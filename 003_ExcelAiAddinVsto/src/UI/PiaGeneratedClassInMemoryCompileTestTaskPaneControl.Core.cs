@@ -321,9 +321,8 @@ namespace ExcelAiAddin.Vsto.UI
         /// <summary>
         /// The selected option, or the first selectable one when the stored key names no option.
         /// </summary>
-        private PiaModelOption ResolveSelectedPiaModelOption()
+        private PiaModelOption ResolveSelectedPiaModelOption(List<PiaModelOption> options)
         {
-            List<PiaModelOption> options = BuildPiaModelOptions();
             return options.FirstOrDefault(x => x.IsSelectable && string.Equals(x.Key, _selectedModelKey, StringComparison.Ordinal))
                 ?? options.FirstOrDefault(x => x.IsSelectable);
         }
@@ -361,7 +360,8 @@ namespace ExcelAiAddin.Vsto.UI
         /// </summary>
         private object BuildState()
         {
-            PiaModelOption selected = ResolveSelectedPiaModelOption();
+            List<PiaModelOption> modelOptions = BuildPiaModelOptions();
+            PiaModelOption selected = ResolveSelectedPiaModelOption(modelOptions);
             bool developerModeAvailable = ModelAccessModeResolver.IsDeveloperModeAvailable(_paths);
             AliyunSpeechProviderSettings aliyun = _settings.Speech?.Aliyun ?? new AliyunSpeechProviderSettings();
             var state = new Dictionary<string, object>
@@ -386,7 +386,7 @@ namespace ExcelAiAddin.Vsto.UI
                 ["piaPageTheme"] = _settings.PiaPageTheme,
                 ["piaShowPaneOnStartup"] = _settings.PiaShowPaneOnStartup,
                 ["piaFileAttachmentMaxBytes"] = _settings.PiaFileAttachmentMaxBytes,
-                ["modelOptions"] = BuildPiaModelOptions(),
+                ["modelOptions"] = modelOptions,
                 ["selectedModelKey"] = selected?.Key ?? string.Empty,
                 ["selectedProviderName"] = selected?.ProviderName ?? string.Empty,
                 ["selectedModelDisplayName"] = selected?.DisplayName ?? string.Empty,

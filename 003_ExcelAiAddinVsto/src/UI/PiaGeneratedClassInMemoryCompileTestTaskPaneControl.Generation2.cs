@@ -70,7 +70,7 @@ namespace ExcelAiAddin.Vsto.UI
         private AIModelConfig ResolvePiaModelConfig(string modelKey, out string modelDisplayName)
         {
             PiaModelOption option = string.IsNullOrWhiteSpace(modelKey)
-                ? ResolveSelectedPiaModelOption()
+                ? ResolveSelectedPiaModelOption(BuildPiaModelOptions())
                 : BuildPiaModelOptions().FirstOrDefault(x => x.IsSelectable && string.Equals(x.Key, modelKey.Trim(), StringComparison.Ordinal));
             ProviderDefinition provider = option == null
                 ? null
