@@ -5,11 +5,12 @@
 //   POST /__stub/expire-tokens      -> test only: every token issued so far expires now
 //   GET /__stub/stats               -> test only: {"tokensIssued":n,"connections":n}
 // WebSocket protocol (JSON text frames, audio as binary frames): StartTranscription -> TranscriptionStarted;
-// each audio frame -> TranscriptionResultChanged; StopTranscription -> SentenceEnd, TranscriptionCompleted.
+// each audio frame with speech -> TranscriptionResultChanged; StopTranscription -> SentenceEnd, TranscriptionCompleted.
 // A token it did not issue, or one that expired, gets TaskFailed. No recogniser can be had here: the text
-// is computed from the audio received (its length at the announced sample rate, 16-bit mono, and the
-// number of frames). Usage: [http://127.0.0.x:port/ (port 0 = any free)] [--token-ttl seconds]
-// [--exit-on-stdin-close]; prints "listening <prefix>" once ready.
+// is computed from the audio received: the length of its samples above a plain level (silence holds no
+// words) at the announced sample rate, 16-bit mono, and the number of frames holding such samples.
+// Usage: [http://127.0.0.x:port/ (port 0 = any free)] [--token-ttl seconds] [--exit-on-stdin-close];
+// prints "listening <prefix>" once ready.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -235,6 +236,7 @@ namespace ExcelAiAddin.SpeechStub
         private int _sampleRate = 16000;
         private long _audioBytes;
         private int _audioFrames;
+        private const int SpeechLevel = 500;
 
         public TranscriberSession(Stream stream, string token)
         {
@@ -368,9 +370,15 @@ namespace ExcelAiAddin.SpeechStub
                 return Fail("audio before StartTranscription");
             }
 
-            _audioBytes += pcm.Length;
-            _audioFrames++;
-            if (_intermediate)
+            long heard = 0;
+            for (int i = 0; i + 1 < pcm.Length; i += 2)
+            {
+                heard += Math.Abs((int)BitConverter.ToInt16(pcm, i)) > SpeechLevel ? 2 : 0;
+            }
+
+            _audioBytes += heard;
+            _audioFrames += heard > 0 ? 1 : 0;
+            if (_intermediate && heard > 0)
             {
                 Send("TranscriptionResultChanged", 200, "OK", new JObject { ["index"] = 1, ["result"] = Describe(false) });
             }

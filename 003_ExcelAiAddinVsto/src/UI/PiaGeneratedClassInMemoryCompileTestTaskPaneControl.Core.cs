@@ -187,12 +187,19 @@ namespace ExcelAiAddin.Vsto.UI
         }
 
         /// <summary>
-        /// Saves the settings and reloads them, so the pane holds what the store normalised.
+        /// Saves the settings and reloads them, so the pane holds what the store normalised. The
+        /// store puts the catalog's speech settings and providers back, so what the settings page
+        /// applied to them for this session is carried over (the gateway entry comes from the store).
         /// </summary>
         private void SaveAndApplySettings()
         {
+            SpeechSettings speech = _settings.Speech;
+            List<ProviderDefinition> providers = _settings.Providers ?? new List<ProviderDefinition>();
             _settingsStore.Save(_settings);
-            ApplySettings(_settingsStore.Load());
+            ProviderSettings loaded = _settingsStore.Load();
+            loaded.Speech = speech ?? loaded.Speech;
+            loaded.Providers = loaded.Providers.Select(x => ModelAccessModeResolver.IsGatewayProvider(x) ? x : providers.FirstOrDefault(p => p?.ProviderName == x.ProviderName) ?? x).ToList();
+            ApplySettings(loaded);
         }
 
         private void SavePiaSettings(

@@ -19,6 +19,7 @@ namespace ExcelAiAddin.Tests.Addin
             using (var h = AddinHarness.Start())
             {
                 SaveSpeechSettingsInTheSettingsPage(h, true, "stub-app-key", stub);
+                h.Post(new { type = "setThinkingMode", thinkingMode = "reasoning" });
                 HoldAndSpeak(h, 3200, 6400);
                 h.Post(new { type = "speechStopHold" });
                 var state = h.WaitForState(s => (int)s["speechCommitVersion"] == 1);
@@ -111,7 +112,7 @@ namespace ExcelAiAddin.Tests.Addin
             h.WaitForState(s => (string)s["speechStatusText"] == Listening);
             foreach (int bytes in chunkBytes)
             {
-                h.Post(new { type = "speechAudioChunk", audioBase64 = Convert.ToBase64String(new byte[bytes]) });
+                h.Post(new { type = "speechAudioChunk", audioBase64 = Convert.ToBase64String(Enumerable.Repeat((byte)0x40, bytes).ToArray()) });
             }
         }
     }
