@@ -223,8 +223,9 @@ namespace ExcelAiAddin.Vsto.UI
                 if (!string.IsNullOrWhiteSpace(thinkingMode))
                 {
                     _settings.PiaThinkingMode = _settings.OperationThinkingMode = thinkingMode.Trim();
+                    // The store turns an unknown mode into "speed".
                     _settings.PiaThinkingEnabled = _settings.OperationThinkingEnabled =
-                        !string.Equals(_settings.PiaThinkingMode, "speed", StringComparison.OrdinalIgnoreCase);
+                        string.Equals(_settings.PiaThinkingMode, "reasoning", StringComparison.OrdinalIgnoreCase) || string.Equals(_settings.PiaThinkingMode, "hybrid", StringComparison.OrdinalIgnoreCase);
                 }
 
                 _settings.PiaAutoBackupEnabled = _settings.OperationAutoBackupEnabled = autoBackupEnabled ?? _settings.PiaAutoBackupEnabled;
