@@ -167,8 +167,7 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
 
     /// <summary>
     /// Runs one history or archive command against the SQLite archive. archiveState is the toast
-    /// the page shows: the outcome, or the reason a folder name was refused (blank, or already
-    /// used by a sibling folder).
+    /// the page shows: the outcome, or the reason a folder name was refused (blank).
     /// </summary>
     private void HandlePiaPromptArchiveCommand(JObject message, out string archiveState)
     {
