@@ -113,11 +113,18 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>
         /// Opens a CSV file as a workbook with one sheet named after the file, as the real
         /// application does; numeric fields become numbers. The host uses this to load data.
+        /// An .xls file gets its own sheets (see Xls.cs).
         /// </summary>
         public Workbook Open(string Filename)
         {
             string fullPath = System.IO.Path.GetFullPath(Filename);
             Workbook workbook = new Workbook(_application, System.IO.Path.GetFileName(fullPath), System.IO.Path.GetDirectoryName(fullPath));
+            if (string.Equals(System.IO.Path.GetExtension(fullPath), ".xls", StringComparison.OrdinalIgnoreCase))
+            {
+                Xls.Read(workbook, fullPath);
+                return Register(workbook);
+            }
+
             string sheetName = System.IO.Path.GetFileNameWithoutExtension(fullPath);
             Worksheet sheet = workbook.Worksheets.AddSheet(sheetName.Length > 31 ? sheetName.Substring(0, 31) : sheetName, 0);
             List<List<string>> rows = Csv.Parse(System.IO.File.ReadAllText(fullPath));

@@ -269,23 +269,89 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
                 lines.Add(line(sheet, await WritePiaLocalRowsToWorksheetAsync(sheet, sections[i].Rows, fileIndex, fileCount, fileName, "Word " + sections[i].Name, i + 1, sections.Count, cancellationToken).ConfigureAwait(true)));
             }
         }
-        else if (kind == "xlsx")
+        else if (kind == "xlsx" || kind == "xls")
         {
-            List<PiaLocalImportValueBlock> blocks = PiaLocalFileImportReader.ReadWorkbookSheets(bytes);
+            List<PiaLocalImportValueBlock> blocks = kind == "xls" ? ReadPiaWorkbookSheetsThroughExcel(bytes) : PiaLocalFileImportReader.ReadWorkbookSheets(bytes);
             for (int i = 0; i < blocks.Count; i++)
             {
                 Excel.Worksheet sheet = AddPiaLocalImportWorksheet(workbook, blocks[i].Name);
+                ApplyPiaLocalDateFormats(sheet, blocks[i].Values);
                 lines.Add(line(sheet, await WritePiaLocalValuesToWorksheetAsync(sheet, blocks[i].Values, blocks[i].RowCount, blocks[i].ColumnCount, fileIndex, fileCount, fileName, i + 1, blocks.Count, cancellationToken).ConfigureAwait(true)));
             }
         }
         else
         {
-            // The binary .xls and .doc formats need Office or a reader library, neither of which
-            // the add-in carries.
+            // The binary .doc format needs Word, which an Excel add-in has not.
             throw new NotSupportedException("暂不支持直接导入旧版 ." + kind + " 文件，请在 Office 中另存为 ." + kind + "x 后再导入。");
         }
 
         return lines;
+    }
+
+    /// <summary>
+    /// Opens an .xls through the host Excel from a temporary copy and reads each sheet from A1 to
+    /// the end of its used range; Value gives the cells in a date format as DateTime.
+    /// </summary>
+    private List<PiaLocalImportValueBlock> ReadPiaWorkbookSheetsThroughExcel(byte[] bytes)
+    {
+        string path = Path.Combine(Path.GetTempPath(), "pia-import-" + Guid.NewGuid().ToString("N") + ".xls");
+        File.WriteAllBytes(path, bytes);
+        Excel.Workbook? source = null;
+        try
+        {
+            source = _excelApplication.Workbooks.Open(path);
+            var blocks = new List<PiaLocalImportValueBlock>();
+            foreach (Excel.Worksheet sheet in source.Worksheets)
+            {
+                Excel.Range used = sheet.UsedRange;
+                var values = new object[used.Row + used.Rows.Count - 1, used.Column + used.Columns.Count - 1];
+                object value = sheet.Range[sheet.Cells[1, 1], sheet.Cells[values.GetLength(0), values.GetLength(1)]].Value;
+                for (int r = 0; r < values.GetLength(0); r++)
+                {
+                    for (int c = 0; c < values.GetLength(1); c++)
+                    {
+                        values[r, c] = value is object[,] block ? block[r + 1, c + 1] : value;
+                    }
+                }
+
+                blocks.Add(new PiaLocalImportValueBlock { Name = sheet.Name, Values = values });
+            }
+
+            return blocks;
+        }
+        finally
+        {
+            source?.Close(false);
+            File.Delete(path);
+        }
+    }
+
+    /// <summary>
+    /// Gives the cells that hold a DateTime a date format before they are written, as the XML
+    /// path does for its Date and DateTime columns: one range per run of them down a column.
+    /// </summary>
+    private static void ApplyPiaLocalDateFormats(Excel.Worksheet targetSheet, object[,] values)
+    {
+        for (int c = 0; c < values.GetLength(1); c++)
+        {
+            for (int r = 0; r < values.GetLength(0); r++)
+            {
+                if (!(values[r, c] is DateTime date))
+                {
+                    continue;
+                }
+
+                string type = date.TimeOfDay == TimeSpan.Zero ? "Date" : "DateTime";
+                int last = r;
+                while (last + 1 < values.GetLength(0) && values[last + 1, c] is DateTime next && (next.TimeOfDay == TimeSpan.Zero) == (type == "Date"))
+                {
+                    last++;
+                }
+
+                targetSheet.Range[targetSheet.Cells[r + 1, c + 1], targetSheet.Cells[last + 1, c + 1]].NumberFormat = XmlTabularImportPlanner.GetDefaultExcelNumberFormat(type);
+                r = last;
+            }
+        }
     }
 
     /// <summary>

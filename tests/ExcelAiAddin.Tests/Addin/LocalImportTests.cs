@@ -65,7 +65,7 @@ namespace ExcelAiAddin.Tests.Addin
         }
 
         [Fact]
-        public void DocxTableAndXlsxSheetsLandAsTheirSections()
+        public void DocxTableXlsxAndXlsSheetsLandAsTheirSectionsWithDates()
         {
             byte[] docx = Zip(
                 "word/document.xml",
@@ -78,15 +78,18 @@ namespace ExcelAiAddin.Tests.Addin
                 "xl/_rels/workbook.xml.rels", "<Relationships xmlns='http://schemas.openxmlformats.org/package/2006/relationships'><Relationship Id='rId1' Target='worksheets/sheet1.xml'/><Relationship Id='rId2' Target='worksheets/sheet2.xml'/></Relationships>",
                 "xl/sharedStrings.xml", "<sst " + ns + "><si><t>客户</t></si><si><t>金额</t></si></sst>",
                 "xl/worksheets/sheet1.xml", "<worksheet " + ns + "><sheetData><row r='1'><c r='A1' t='s'><v>0</v></c><c r='B1' t='s'><v>1</v></c></row><row r='2'><c r='A2' t='inlineStr'><is><t>甲</t></is></c><c r='B2'><v>100.5</v></c></row></sheetData></worksheet>",
-                "xl/worksheets/sheet2.xml", "<worksheet " + ns + "><sheetData><row r='3'><c r='C3'><v>42</v></c></row></sheetData></worksheet>");
+                "xl/styles.xml", "<styleSheet " + ns + "><numFmts><numFmt numFmtId='164' formatCode='yyyy&quot;年&quot;m&quot;月&quot;d&quot;日&quot;'/></numFmts><cellXfs><xf numFmtId='0'/><xf numFmtId='164'/></cellXfs></styleSheet>",
+                "xl/worksheets/sheet2.xml", "<worksheet " + ns + "><sheetData><row r='3'><c r='C3'><v>42</v></c><c r='D3' s='1'><v>45352</v></c></row></sheetData></worksheet>");
+            // Made by xlwt: 北区 holds 客户/金额/日期 with 甲,100.5,2024-03-01 and 乙,7,2024-03-02; 南区 holds 42 in C3.
+            byte[] xls = System.IO.File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Addin", "regions.xls"));
             using (var h = AddinHarness.Start())
             {
                 Import(h, File("报告.docx", "application/vnd.openxmlformats-officedocument.wordprocessingml.document", docx),
-                    File("台账.xlsx", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", xlsx));
+                    File("台账.xlsx", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", xlsx), File("区域.xls", "application/vnd.ms-excel", xls));
                 h.Invoke(() =>
                 {
                     Excel.Sheets sheets = h.Excel.ActiveWorkbook.Worksheets;
-                    Assert.Equal(new[] { "Sheet1", "报告", "一月", "二月" }, sheets.Cast<Excel.Worksheet>().Select(x => x.Name));
+                    Assert.Equal(new[] { "Sheet1", "报告", "一月", "二月", "北区", "南区" }, sheets.Cast<Excel.Worksheet>().Select(x => x.Name));
                     var word = (Excel.Worksheet)sheets["报告"];
                     Assert.Equal("价格", ((Excel.Range)word.Cells[1, 2]).Value2);
                     Assert.Equal("苹果", ((Excel.Range)word.Cells[2, 1]).Value2);
@@ -95,6 +98,12 @@ namespace ExcelAiAddin.Tests.Addin
                     Assert.Equal("甲", ((Excel.Range)january.Cells[2, 1]).Value2);
                     Assert.Equal(100.5, ((Excel.Range)january.Cells[2, 2]).Value2);
                     Assert.Equal(42d, ((Excel.Range)((Excel.Worksheet)sheets["二月"]).Cells[3, 3]).Value2);
+                    Assert.Equal("2024-03-01", ((Excel.Range)((Excel.Worksheet)sheets["二月"]).Cells[3, 4]).Text);
+                    var north = (Excel.Worksheet)sheets["北区"];
+                    Assert.Equal("金额", ((Excel.Range)north.Cells[1, 2]).Value2);
+                    Assert.Equal(100.5, ((Excel.Range)north.Cells[2, 2]).Value2);
+                    Assert.Equal("2024-03-02", ((Excel.Range)north.Cells[3, 3]).Text);
+                    Assert.Equal(42d, ((Excel.Range)((Excel.Worksheet)sheets["南区"]).Cells[3, 3]).Value2);
                 });
             }
         }
