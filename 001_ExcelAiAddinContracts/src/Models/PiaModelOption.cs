@@ -7,7 +7,6 @@ namespace ExcelAiAddin.Contracts.Models
     {
         public string Key { get; set; }
         public string ProviderName { get; set; }
-        public string ProviderType { get; set; }
         public string ModelName { get; set; }
         public string DisplayName { get; set; }
         public bool IsSelectable { get; set; }

@@ -310,7 +310,6 @@ namespace ExcelAiAddin.Vsto.UI
                 {
                     Key = BuildModelOptionKey(provider.ProviderName, model),
                     ProviderName = provider.ProviderName,
-                    ProviderType = provider.ProviderType,
                     ModelName = model,
                     DisplayName = model,
                     IsSelectable = IsProviderSelectable(provider)

@@ -280,12 +280,6 @@ namespace ExcelAiAddin.Vsto.UI
                 return Task.CompletedTask;
             }
 
-            if ((password ?? string.Empty).Length < 8 || password.Length > 128)
-            {
-                RejectPiaGatewayInput("密码长度需要为 8 到 128 个字符。");
-                return Task.CompletedTask;
-            }
-
             if (!ValidatePiaRegistrationLegalAcceptance(legalAccepted))
             {
                 return Task.CompletedTask;
@@ -593,11 +587,7 @@ namespace ExcelAiAddin.Vsto.UI
         private async Task SubmitPiaResultFeedbackAsync(string rating, int? logIndex, string logKey, string message, string detail)
         {
             bool helpful = string.Equals((rating ?? "like").Trim(), "like", StringComparison.OrdinalIgnoreCase);
-            string quotedDetail = (detail ?? string.Empty).Trim();
-            if (quotedDetail.Length > 4000)
-            {
-                quotedDetail = quotedDetail.Substring(0, 4000) + "...";
-            }
+            string quotedDetail = TruncateForPiaInlineAiLog((detail ?? string.Empty).Trim(), 4000);
 
             string body = "结果反馈：" + (helpful ? "有用" : "没用") + "\n"
                 + "任务动态：" + (message ?? string.Empty).Trim() + "\n"

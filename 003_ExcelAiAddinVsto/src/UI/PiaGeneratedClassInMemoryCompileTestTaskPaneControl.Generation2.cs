@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -208,7 +207,7 @@ namespace ExcelAiAddin.Vsto.UI
                 Message = outcome.Success ? "编译通过。" : "编译失败。",
                 Compile = new PiaAuditCompileSnapshot
                 {
-                    SourceSha256 = Sha256Hex(source),
+                    SourceSha256 = JsonPayloadHasher.Sha256Hex(source),
                     Source = source,
                     Success = outcome.Success,
                     Diagnostics = outcome.Diagnostics,
@@ -657,7 +656,7 @@ namespace ExcelAiAddin.Vsto.UI
         }
 
         /// <summary>
-        /// Unset or not a number gives the settings' default 0.1; otherwise clamped to 0..2.
+        /// Unset or not a number gives the settings' default 0.1; otherwise clamped to 0..1, as the store does.
         /// </summary>
         private static double NormalizePiaTemperature(double? temperature)
         {
@@ -666,15 +665,7 @@ namespace ExcelAiAddin.Vsto.UI
                 return 0.1;
             }
 
-            return Math.Max(0d, Math.Min(2d, temperature.Value));
-        }
-
-        private static string Sha256Hex(string text)
-        {
-            using (SHA256 sha = SHA256.Create())
-            {
-                return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(text ?? string.Empty)).Select(b => b.ToString("x2")));
-            }
+            return Math.Max(0d, Math.Min(1d, temperature.Value));
         }
     }
 }

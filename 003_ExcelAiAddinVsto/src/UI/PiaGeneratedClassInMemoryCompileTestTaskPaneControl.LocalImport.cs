@@ -140,11 +140,8 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
 
     private static string FormatPiaFileAttachmentLog(IEnumerable<ChatFileAttachment>? attachments)
     {
-        return string.Join(Environment.NewLine, (attachments ?? Enumerable.Empty<ChatFileAttachment>())
-            .Where(x => x != null)
-            .Select(x => (x.FileName ?? string.Empty) + " (" + (x.MimeType ?? string.Empty) + ", " +
-                x.SizeBytes.ToString(CultureInfo.InvariantCulture) + " bytes" +
-                (string.IsNullOrEmpty(x.Sha256) ? string.Empty : ", sha256=" + x.Sha256.Substring(0, Math.Min(12, x.Sha256.Length))) + ")"));
+        return FormatPiaImageAttachmentLog(attachments?.Where(x => x != null).Select(x =>
+            new ChatImageAttachment { FileName = x.FileName, MimeType = x.MimeType, SizeBytes = x.SizeBytes, Sha256 = x.Sha256 }));
     }
 
     /// <summary>
