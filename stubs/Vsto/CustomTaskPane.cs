@@ -2,7 +2,6 @@
 // CustomTaskPaneCollection). A pane only holds its control and state; the host program decides where to
 // show the control.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Windows.Forms;
 
@@ -10,70 +9,30 @@ namespace Microsoft.Office.Tools
 {
     public class CustomTaskPane
     {
-        private bool _visible;
-
-        internal CustomTaskPane(UserControl control, string title)
+        internal CustomTaskPane(UserControl control)
         {
             Control = control;
-            Title = title;
-            Width = control.Width;
         }
-
-        public event EventHandler VisibleChanged;
 
         public UserControl Control { get; }
 
-        public string Title { get; }
-
         public int Width { get; set; }
 
-        /// <summary>A new pane is hidden; setting a different value raises VisibleChanged.</summary>
-        public bool Visible
-        {
-            get
-            {
-                return _visible;
-            }
-
-            set
-            {
-                if (_visible != value)
-                {
-                    _visible = value;
-                    VisibleChanged?.Invoke(this, EventArgs.Empty);
-                }
-            }
-        }
+        /// <summary>A new pane is hidden.</summary>
+        public bool Visible { get; set; }
     }
 
-    public class CustomTaskPaneCollection : IEnumerable<CustomTaskPane>
+    public class CustomTaskPaneCollection
     {
         private readonly List<CustomTaskPane> _panes = new List<CustomTaskPane>();
-
-        public int Count => _panes.Count;
 
         public CustomTaskPane this[int index] => _panes[index];
 
         public CustomTaskPane Add(UserControl control, string title)
         {
-            var pane = new CustomTaskPane(control ?? throw new ArgumentNullException(nameof(control)), title ?? string.Empty);
+            var pane = new CustomTaskPane(control ?? throw new ArgumentNullException(nameof(control)));
             _panes.Add(pane);
             return pane;
-        }
-
-        public bool Remove(CustomTaskPane customTaskPane)
-        {
-            return _panes.Remove(customTaskPane);
-        }
-
-        public IEnumerator<CustomTaskPane> GetEnumerator()
-        {
-            return _panes.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 }

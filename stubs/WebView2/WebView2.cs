@@ -26,10 +26,6 @@ namespace Microsoft.Web.WebView2.WinForms
         /// </summary>
         public static event EventHandler InstanceCreated;
 
-        public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
-
-        public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
-
         /// <summary>Null until EnsureCoreWebView2Async has run.</summary>
         public CoreWebView2 CoreWebView2 { get; private set; }
 
@@ -56,10 +52,7 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             if (CoreWebView2 is null)
             {
-                var core = new CoreWebView2(this, environment ?? new CoreWebView2Environment(null, null));
-                core.NavigationCompleted += (sender, e) => NavigationCompleted?.Invoke(this, e);
-                core.WebMessageReceived += (sender, e) => WebMessageReceived?.Invoke(this, e);
-                CoreWebView2 = core;
+                CoreWebView2 = new CoreWebView2(this);
             }
 
             return Task.CompletedTask;
