@@ -1,25 +1,12 @@
-// Stand-in for the Excel interop types Application, Workbooks and Window, and the Xl enums the
-// add-in and its generated classes use. Everything lives in memory; see Workbook.cs, Worksheet.cs
+// Stand-in for the Excel interop types Application, Workbooks and Window, as the add-in and its
+// generated classes use them. Everything lives in memory; see Workbook.cs, Worksheet.cs
 // and Range.cs for the rest.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 namespace Microsoft.Office.Interop.Excel
 {
-    public enum XlCalculation
-    {
-        xlCalculationAutomatic = -4105,
-        xlCalculationManual = -4135,
-        xlCalculationSemiautomatic = 2
-    }
-
-    public enum XlSheetType
-    {
-        xlWorksheet = -4167
-    }
-
     public sealed class Application
     {
         public Application()
@@ -35,33 +22,11 @@ namespace Microsoft.Office.Interop.Excel
 
         public Sheets Worksheets => ActiveWorkbook?.Worksheets;
 
-        public Sheets Sheets => ActiveWorkbook?.Worksheets;
-
         public Window ActiveWindow => ActiveWorkbook?.Window;
 
         public object Selection => (ActiveWorkbook?.ActiveSheet as Worksheet)?.SelectionRange;
 
-        public Range ActiveCell
-        {
-            get
-            {
-                Range selection = Selection as Range;
-                return selection == null ? null : new Range(selection.Sheet, selection.R1, selection.C1, selection.R1, selection.C1);
-            }
-        }
-
         public bool ScreenUpdating { get; set; } = true;
-
-        public bool DisplayAlerts { get; set; } = true;
-
-        public XlCalculation Calculation { get; set; } = XlCalculation.xlCalculationAutomatic;
-
-        public object StatusBar { get; set; } = false;
-
-        public string Version => "16.0";
-
-        // The host sets this to the handle of the window that plays the spreadsheet window.
-        public int Hwnd { get; set; }
 
         internal static bool IsMissing(object value)
         {
@@ -84,7 +49,7 @@ namespace Microsoft.Office.Interop.Excel
         }
     }
 
-    public sealed class Workbooks : IEnumerable
+    public sealed class Workbooks
     {
         private readonly Application _application;
         internal readonly List<Workbook> Items = new List<Workbook>();
@@ -93,13 +58,6 @@ namespace Microsoft.Office.Interop.Excel
         internal Workbooks(Application application)
         {
             _application = application;
-        }
-
-        public int Count => Items.Count;
-
-        public Workbook this[object Index]
-        {
-            get { return Application.Pick(Items, Index, x => x.Name); }
         }
 
         public Workbook Add(object Template = null)
@@ -131,11 +89,6 @@ namespace Microsoft.Office.Interop.Excel
 
             workbook.Saved = true;
             return Register(workbook);
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return Items.ToArray().GetEnumerator();
         }
 
         private Workbook Register(Workbook workbook)

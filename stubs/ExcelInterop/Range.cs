@@ -36,14 +36,6 @@ namespace Microsoft.Office.Interop.Excel
             Kind = kind;
         }
 
-        public Application Application => Sheet.Application;
-
-        public Worksheet Worksheet => Sheet;
-
-        public int Row => R1;
-
-        public int Column => C1;
-
         /// <summary>Cells in the range; for Rows or Columns, the number of rows or columns.</summary>
         public int Count
         {
@@ -61,41 +53,6 @@ namespace Microsoft.Office.Interop.Excel
 
         public Range Columns => new Range(Sheet, R1, C1, R2, C2, RangeKind.Columns);
 
-        public Range EntireRow => new Range(Sheet, R1, 1, R2, Worksheet.MaxColumns, RangeKind.Rows);
-
-        public Range EntireColumn => new Range(Sheet, 1, C1, Worksheet.MaxRows, C2, RangeKind.Columns);
-
-        /// <summary>
-        /// Cells: the n-th cell, row by row. Rows: the n-th row. Columns: the n-th column (a number
-        /// or letters). An address string ("1:3", "B:D") picks those rows or columns.
-        /// </summary>
-        public object this[object RowIndex]
-        {
-            get
-            {
-                if (RowIndex is string address && (Kind != RangeKind.Columns || address.Contains(":")))
-                {
-                    return Sheet.ParseAddress(address, Kind);
-                }
-
-                int index = ToIndex(RowIndex);
-                if (Kind == RangeKind.Rows)
-                {
-                    return new Range(Sheet, R1 + index - 1, C1, R1 + index - 1, C2, RangeKind.Rows);
-                }
-
-                if (Kind == RangeKind.Columns)
-                {
-                    return new Range(Sheet, R1, C1 + index - 1, R2, C1 + index - 1, RangeKind.Columns);
-                }
-
-                int width = C2 - C1 + 1;
-                return new Range(Sheet, R1 + ((index - 1) / width), C1 + ((index - 1) % width), R1 + ((index - 1) / width), C1 + ((index - 1) % width));
-            }
-
-            set { ((Range)this[RowIndex]).Value = value; }
-        }
-
         /// <summary>The cell at 1-based row and column offsets from the range's top-left cell.</summary>
         public object this[object RowIndex, object ColumnIndex]
         {
@@ -105,26 +62,12 @@ namespace Microsoft.Office.Interop.Excel
                 return new Range(Sheet, row, column, row, column);
             }
 
-            set { ((Range)this[RowIndex, ColumnIndex]).Value = value; }
+            set { ((Range)this[RowIndex, ColumnIndex]).Value2 = value; }
         }
 
         public object Value2
         {
             get { return Read((r, c) => Sheet.GetValue(r, c)); }
-            set { Write(value); }
-        }
-
-        // As Value2, but a number in a date-formatted cell reads as a DateTime.
-        public object Value
-        {
-            get { return Read((r, c) => Sheet.GetValue(r, c) is double number && Worksheet.IsDateFormat(Sheet.NumberFormatOf(r, c)) ? DateTime.FromOADate(number) : Sheet.GetValue(r, c)); }
-            set { Write(value); }
-        }
-
-        // The formula text, or else the value as invariant text.
-        public object Formula
-        {
-            get { return Read((r, c) => Sheet.GetFormula(r, c) ?? (Sheet.GetValue(r, c) is bool flag ? (flag ? "TRUE" : "FALSE") : Convert.ToString(Sheet.GetValue(r, c), CultureInfo.InvariantCulture))); }
             set { Write(value); }
         }
 
@@ -170,34 +113,6 @@ namespace Microsoft.Office.Interop.Excel
 
         public object Height => (R2 - R1 + 1) * Worksheet.RowHeightPoints;
 
-        public object Clear()
-        {
-            Sheet.ClearValues(this);
-            return ClearFormats();
-        }
-
-        public object ClearContents()
-        {
-            Sheet.ClearValues(this);
-            return true;
-        }
-
-        public object ClearFormats()
-        {
-            Sheet.ClearFormats(this);
-            return true;
-        }
-
-        // Widths and heights are fixed, so there is nothing to fit.
-        public object AutoFit() => true;
-
-        public object Select()
-        {
-            Sheet.Activate();
-            Sheet.SelectionRange = new Range(Sheet, R1, C1, R2, C2);
-            return true;
-        }
-
         public IEnumerator GetEnumerator()
         {
             if (Kind == RangeKind.Rows)
@@ -224,11 +139,6 @@ namespace Microsoft.Office.Interop.Excel
                     }
                 }
             }
-        }
-
-        internal bool Contains(int row, int column)
-        {
-            return row >= R1 && row <= R2 && column >= C1 && column <= C2;
         }
 
         // Formats read from the top-left cell and are set on the whole range.
@@ -296,12 +206,6 @@ namespace Microsoft.Office.Interop.Excel
 
         internal Font(Range range) => _range = range;
 
-        public object Bold
-        {
-            get { return _range.GetFormat("Font.Bold"); }
-            set { _range.SetFormat("Font.Bold", Convert.ToBoolean(value, CultureInfo.InvariantCulture)); }
-        }
-
         // An OLE colour (0x00BBGGRR).
         public object Color
         {
@@ -313,12 +217,6 @@ namespace Microsoft.Office.Interop.Excel
         {
             get { return _range.GetFormat("Font.Size"); }
             set { _range.SetFormat("Font.Size", Convert.ToDouble(value, CultureInfo.InvariantCulture)); }
-        }
-
-        public object Name
-        {
-            get { return _range.GetFormat("Font.Name"); }
-            set { _range.SetFormat("Font.Name", Convert.ToString(value, CultureInfo.InvariantCulture)); }
         }
     }
 

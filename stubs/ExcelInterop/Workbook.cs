@@ -1,5 +1,5 @@
 // Stand-in for the Excel interop types Workbook and Sheets (the Worksheets collection), held in
-// memory. Saving writes a text file: a .csv target gets the active sheet as CSV (as the real
+// memory. Saving a copy writes a text file: a .csv target gets the active sheet as CSV (as the real
 // application does), any other target gets every sheet as a "[name]" line followed by its CSV.
 using System;
 using System.Collections;
@@ -30,48 +30,15 @@ namespace Microsoft.Office.Interop.Excel
 
         public Sheets Worksheets { get; }
 
-        public Sheets Sheets => Worksheets;
-
         public object ActiveSheet { get; internal set; }
 
         public bool Saved { get; set; } = true;
 
         internal Window Window { get; }
 
-        public void Activate()
-        {
-            Application.ActiveWorkbook = this;
-        }
-
-        public void Save()
-        {
-            if (Path.Length == 0)
-            {
-                throw Application.Error("Workbook " + Name + " has no file yet.");
-            }
-
-            WriteTo(FullName);
-            Saved = true;
-        }
-
         public void SaveCopyAs(object Filename)
         {
             WriteTo(System.IO.Path.GetFullPath(Convert.ToString(Filename)));
-        }
-
-        public void Close(object SaveChanges = null, object Filename = null, object RouteWorkbook = null)
-        {
-            if (!Application.IsMissing(SaveChanges) && Convert.ToBoolean(SaveChanges))
-            {
-                Save();
-            }
-
-            Workbooks books = Application.Workbooks;
-            books.Items.Remove(this);
-            if (Application.ActiveWorkbook == this)
-            {
-                Application.ActiveWorkbook = books.Items.Count == 0 ? null : books.Items[books.Items.Count - 1];
-            }
         }
 
         private void WriteTo(string fullPath)

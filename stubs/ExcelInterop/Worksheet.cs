@@ -18,10 +18,8 @@ namespace Microsoft.Office.Interop.Excel
         private static readonly Dictionary<string, object> FormatDefaults = new Dictionary<string, object>
         {
             { "NumberFormat", "General" },
-            { "Font.Bold", false },
             { "Font.Color", 0d },
             { "Font.Size", 11d },
-            { "Font.Name", "Arial" },
             { "Interior.Color", 16777215d }
         };
 
@@ -42,10 +40,6 @@ namespace Microsoft.Office.Interop.Excel
 
         internal Range SelectionRange { get; set; }
 
-        public Application Application => _workbook.Application;
-
-        public object Parent => _workbook;
-
         public string Name
         {
             get { return _name; }
@@ -63,13 +57,7 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
-        public int Index => _workbook.Worksheets.Items.IndexOf(this) + 1;
-
         public Range Cells => new Range(this, 1, 1, MaxRows, MaxColumns);
-
-        public Range Rows => new Range(this, 1, 1, MaxRows, MaxColumns, RangeKind.Rows);
-
-        public Range Columns => new Range(this, 1, 1, MaxRows, MaxColumns, RangeKind.Columns);
 
         /// <summary>The smallest block holding every non-empty cell; A1 on an empty sheet.</summary>
         public Range UsedRange
@@ -109,30 +97,6 @@ namespace Microsoft.Office.Interop.Excel
             return new Range(this, Math.Min(first.R1, second.R1), Math.Min(first.C1, second.C1), Math.Max(first.R2, second.R2), Math.Max(first.C2, second.C2));
         }
 
-        public void Activate()
-        {
-            _workbook.ActiveSheet = this;
-            _workbook.Activate();
-        }
-
-        public void Delete()
-        {
-            List<Worksheet> items = _workbook.Worksheets.Items;
-            if (items.Count == 1)
-            {
-                throw Application.Error("A workbook must keep at least one sheet.");
-            }
-
-            int position = items.IndexOf(this);
-            items.Remove(this);
-            if (_workbook.ActiveSheet == this)
-            {
-                _workbook.ActiveSheet = items[Math.Min(position, items.Count - 1)];
-            }
-
-            _workbook.Saved = false;
-        }
-
         public sealed class RangeIndexer
         {
             private readonly Worksheet _sheet;
@@ -153,7 +117,7 @@ namespace Microsoft.Office.Interop.Excel
 
             if (cell is string address)
             {
-                return ParseAddress(address, RangeKind.Cells);
+                return ParseAddress(address);
             }
 
             throw Application.Error("A range is given as an address string or a Range.");
@@ -163,7 +127,7 @@ namespace Microsoft.Office.Interop.Excel
         /// Parses "A1", "$A$1:$C$3", "A:C" or "1:3". A part without a row spans all rows, one
         /// without a column all columns.
         /// </summary>
-        internal Range ParseAddress(string address, RangeKind kind)
+        internal Range ParseAddress(string address)
         {
             string[] parts = (address ?? string.Empty).Split(':');
             if (parts.Length > 2)
@@ -173,7 +137,7 @@ namespace Microsoft.Office.Interop.Excel
 
             ParsePart(parts[0], address, false, out int r1, out int c1);
             ParsePart(parts[parts.Length - 1], address, true, out int r2, out int c2);
-            return new Range(this, r1, c1, r2, c2, kind);
+            return new Range(this, r1, c1, r2, c2);
         }
 
         private static void ParsePart(string part, string address, bool isEnd, out int row, out int column)
@@ -216,27 +180,20 @@ namespace Microsoft.Office.Interop.Excel
 
         internal object GetValue(int row, int column) => _cells.TryGetValue(Key(row, column), out CellData cell) ? cell.Value : null;
 
-        internal string GetFormula(int row, int column) => _cells.TryGetValue(Key(row, column), out CellData cell) ? cell.Formula : null;
-
         /// <summary>
         /// Stores a value as typed input: numbers become double, a date its serial number in a
         /// date format, a numeric string a number (unless the cell's format is text "@"), ""
-        /// empties the cell, and a string starting with "=" is a formula (kept as text).
+        /// empties the cell, and a formula is kept as text.
         /// </summary>
         internal void SetInput(int row, int column, object input)
         {
-            string formula = null;
             object value = input;
             TypeCode type = input == null ? TypeCode.Empty : Type.GetTypeCode(input.GetType());
             bool textFormat = NumberFormatOf(row, column) == "@";
             if (input is string text)
             {
                 value = text.Length == 0 ? null : text;
-                if (text.Length > 1 && text[0] == '=' && !textFormat)
-                {
-                    formula = text;
-                }
-                else if (!textFormat && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double number))
+                if (!textFormat && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double number))
                 {
                     value = number;
                 }
@@ -266,20 +223,7 @@ namespace Microsoft.Office.Interop.Excel
             }
             else
             {
-                _cells[key] = new CellData { Value = value, Formula = formula };
-            }
-
-            _workbook.Saved = false;
-        }
-
-        internal void ClearValues(Range range)
-        {
-            foreach (long key in new List<long>(_cells.Keys))
-            {
-                if (range.Contains((int)(key >> 16), (int)(key & 0xFFFF)))
-                {
-                    _cells.Remove(key);
-                }
+                _cells[key] = new CellData { Value = value };
             }
 
             _workbook.Saved = false;
@@ -305,14 +249,6 @@ namespace Microsoft.Office.Interop.Excel
             _formats.RemoveAll(x => x.Key == key && x.R1 >= r1 && x.R2 <= r2 && x.C1 >= c1 && x.C2 <= c2);
             _formats.Add(new FormatEntry { R1 = r1, C1 = c1, R2 = r2, C2 = c2, Key = key, Value = value });
             _workbook.Saved = false;
-        }
-
-        internal void ClearFormats(Range range)
-        {
-            foreach (string key in FormatDefaults.Keys)
-            {
-                SetFormat(range.R1, range.C1, range.R2, range.C2, key, null);
-            }
         }
 
         /// <summary>The cell's display text: its value formatted with its NumberFormat.</summary>
@@ -371,7 +307,6 @@ namespace Microsoft.Office.Interop.Excel
         private sealed class CellData
         {
             public object Value;
-            public string Formula;
         }
 
         private sealed class FormatEntry
