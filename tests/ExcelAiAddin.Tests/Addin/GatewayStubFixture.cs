@@ -19,7 +19,7 @@ namespace ExcelAiAddin.Tests.Addin
 
         public GatewayStubFixture()
         {
-            string exe = Path.Combine(FindRepositoryRoot(), "stubs", "Gateway", "bin", "Debug", "net48", "ExcelAiAddin.GatewayStub.exe");
+            string exe = Path.Combine(FindRepositoryRoot(), "stubs", "Gateway", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\')).Parent.Name, "net48", "ExcelAiAddin.GatewayStub.exe");
             TcpListener probe = new TcpListener(IPAddress.Parse("127.0.0.2"), 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;

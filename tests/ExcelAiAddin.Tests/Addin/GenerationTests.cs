@@ -127,8 +127,6 @@ namespace ExcelAiAddin.Tests.Addin
         {
             using (var h = StartDirect())
             {
-                h.Post(new { type = "resetTemplate" });
-                h.WaitForState(s => (string)s["statusText"] == "已重置为默认模板。");
                 h.Post(new { type = "generate", prompt = "   ", autoRunEnabled = true });
                 JObject state = h.WaitForState(s => (string)s["statusText"] == string.Empty);
                 Assert.False(HasLog(state, "AI 提交内容。"));

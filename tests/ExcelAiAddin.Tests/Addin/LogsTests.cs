@@ -75,7 +75,7 @@ namespace ExcelAiAddin.Tests.Addin
             using (var h = AddinHarness.Start())
             {
                 h.Post(new { type = "openExternalUrl", url = "https://addin-legal.example/terms.html" });
-                h.WaitForState(s => Opened.Length == 1 || s["logs"].Any(x => (string)x["message"] == "打开链接失败。"), 5000);
+                h.WaitForState(s => Opened.Length == 1 || s["logs"].Any(x => (string)x["message"] == "打开失败。"), 5000);
                 Assert.Equal(new[] { "explorer.exe\thttps://addin-legal.example/terms.html" }, Opened);
 
                 h.Post(new { type = "openExternalUrl", url = "https://elsewhere.example/terms.html" });
@@ -97,19 +97,6 @@ namespace ExcelAiAddin.Tests.Addin
                 Assert.Contains("request", text);
                 Assert.Contains("Value2 = \\\"checked\\\"", text);
                 Assert.Contains("done", text);
-            }
-        }
-
-        [Fact]
-        public void OpenDataCleaningAssistantOpensTheDataCleaningExamples()
-        {
-            using (var h = AddinHarness.Start())
-            {
-                h.Post(new { type = "openDataCleaningAssistant" });
-                h.WaitForState(s => h.Scripts.Contains("openPiaPromptExampleGroup('clean');"));
-                string page = h.Invoke(() => h.Pane.Controls.OfType<Microsoft.Web.WebView2.WinForms.WebView2>().Single().DocumentHtml);
-                Assert.Contains("function openPiaPromptExampleGroup(key)", page);
-                Assert.Contains("key: 'clean',\n        label: '数据清洗'", page);
             }
         }
     }

@@ -95,11 +95,7 @@ window.alert = () => {}; window.confirm = () => false; window.prompt = () => nul
         public void ThePagesDefineEveryFunctionTheyCallAndRunWithoutScriptErrors()
         {
             string chromium = new[] { "/usr/bin/chromium", "/usr/bin/chromium-browser" }.FirstOrDefault(File.Exists);
-            if (chromium == null)
-            {
-                _output.WriteLine("SKIPPED: Chromium is not installed (apt-get install -y chromium); the page check did not run.");
-                return;
-            }
+            Assert.True(chromium != null, "Chromium is not installed (apt-get install -y chromium); the page check cannot run.");
 
             using (var h = AddinHarness.Start(configure: root => File.WriteAllText(Path.Combine(root, "providers.json"), JsonConvert.SerializeObject(new { GatewayBaseUrl = _gateway.BaseUrl }))))
             {

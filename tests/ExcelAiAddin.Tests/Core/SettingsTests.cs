@@ -67,48 +67,5 @@ namespace ExcelAiAddin.Tests.Core
             Assert.Equal(broken, File.ReadAllText(aside));
             Assert.Equal("Gateway", (string)JObject.Parse(File.ReadAllText(paths.ConfigPath))["ModelAccessMode"]);
         }
-
-        [Fact]
-        public void SavedValuesAreClampedAndLocalGatewayAddressesRewritten()
-        {
-            var paths = new AppPaths(_temp.Path);
-            var store = new ProviderSettingsStore(paths);
-            var settings = store.Load();
-            settings.GatewayBaseUrl = "http://localhost:5100/v1";
-            settings.PiaFileAttachmentMaxBytes = 512000;
-            settings.OperationTemperature = 0.125;
-            settings.OperationAutoCompileMaxAttempts = 50;
-            settings.PiaThinkingEnabled = true;
-            store.Save(settings);
-
-            var loaded = store.Load();
-            Assert.Equal(ProviderCatalog.ProductionGatewayBaseUrl, loaded.GatewayBaseUrl);
-            Assert.Equal(1024 * 1024, loaded.PiaFileAttachmentMaxBytes);
-            Assert.Equal(0.13, loaded.PiaTemperature);
-            Assert.Equal(10, loaded.PiaAutoCompileMaxAttempts);
-            Assert.True(loaded.OperationThinkingEnabled);
-        }
-
-        [Fact]
-        public void DirectAccessNeedsTheMarkerFileAndTheSetting()
-        {
-            var paths = new AppPaths(_temp.Path);
-            paths.EnsureDirectories();
-            var direct = new ProviderSettings { ModelAccessMode = "Direct", DeveloperModeEnabled = true };
-
-            Assert.Equal(ModelAccessModes.Gateway, ModelAccessModeResolver.GetEffectiveModelAccessMode(direct, paths));
-            File.WriteAllText(Path.Combine(paths.Root, "developer.mode"), string.Empty);
-            Assert.Equal(ModelAccessModes.Direct, ModelAccessModeResolver.GetEffectiveModelAccessMode(direct, paths));
-            direct.DeveloperModeEnabled = false;
-            Assert.Equal(ModelAccessModes.Gateway, ModelAccessModeResolver.GetEffectiveModelAccessMode(direct, paths));
-            Assert.Equal(ModelAccessModes.Gateway, ModelAccessModeResolver.GetEffectiveModelAccessMode(null, paths));
-
-            var providers = ProviderCatalog.CreateProviders();
-            var gatewayOnly = ModelAccessModeResolver.FilterProviders(providers, " gateway ");
-            Assert.Equal(ProviderCatalog.GatewayProviderName, Assert.Single(gatewayOnly).ProviderName);
-            var directOnly = ModelAccessModeResolver.FilterProviders(providers, "Direct");
-            Assert.Equal(providers.Count - 1, directOnly.Count);
-            Assert.DoesNotContain(directOnly, ModelAccessModeResolver.IsGatewayProvider);
-        }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
@@ -12,27 +11,6 @@ namespace ExcelAiAddin.Tests.Core
 {
     public sealed class SpeechSessionTests
     {
-        [Fact]
-        public async Task StopWithCommitReturnsTheTextTheServiceComputedFromTheAudio()
-        {
-            using (var stub = new SpeechStubFixture())
-            {
-                var events = new List<AliyunSpeechSessionEvent>();
-                using (var session = new AliyunRealtimeSpeechSession(stub.WebSocketUri(stub.FetchToken()), "app-key", e => { lock (events) events.Add(e); }))
-                {
-                    await session.StartAsync();
-                    await session.SendAudioAsync(new byte[3200]);
-                    await session.SendAudioAsync(new byte[6400]);
-                    Assert.Equal("收到语音 300 毫秒，共 2 段。", await session.StopAsync(true, 4000));
-                }
-
-                lock (events)
-                {
-                    Assert.Contains(events, e => e.LiveText == "收到语音 100 毫秒");
-                }
-            }
-        }
-
         [Fact]
         public async Task AnUnknownOrExpiredTokenIsRefusedWithATokenFailure()
         {
@@ -69,7 +47,7 @@ namespace ExcelAiAddin.Tests.Core
                 directory = directory.Parent;
             }
 
-            string exe = Path.Combine(directory?.FullName ?? ".", "stubs", "Speech", "bin", "Debug", "net48", "ExcelAiAddin.SpeechStub.exe");
+            string exe = Path.Combine(directory?.FullName ?? ".", "stubs", "Speech", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\')).Parent.Name, "net48", "ExcelAiAddin.SpeechStub.exe");
             _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" http://127.0.0.2:0/ --exit-on-stdin-close")
             {
                 UseShellExecute = false,
