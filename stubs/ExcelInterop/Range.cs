@@ -36,6 +36,10 @@ namespace Microsoft.Office.Interop.Excel
             Kind = kind;
         }
 
+        public int Row => R1;
+
+        public int Column => C1;
+
         /// <summary>Cells in the range; for Rows or Columns, the number of rows or columns.</summary>
         public int Count
         {
@@ -69,6 +73,12 @@ namespace Microsoft.Office.Interop.Excel
         {
             get { return Read((r, c) => Sheet.GetValue(r, c)); }
             set { Write(value); }
+        }
+
+        // As Value2, but a number in a date-formatted cell reads as a DateTime.
+        public object Value
+        {
+            get { return Read((r, c) => Sheet.GetValue(r, c) is double number && Worksheet.IsDateFormat(Sheet.NumberFormatOf(r, c)) ? DateTime.FromOADate(number) : Sheet.GetValue(r, c)); }
         }
 
         // The top-left cell's display text.

@@ -41,6 +41,17 @@ namespace Microsoft.Office.Interop.Excel
             WriteTo(System.IO.Path.GetFullPath(Convert.ToString(Filename)));
         }
 
+        // Closes without saving, as the add-in asks (Close(false)).
+        public void Close(object SaveChanges = null)
+        {
+            Workbooks books = Application.Workbooks;
+            books.Items.Remove(this);
+            if (Application.ActiveWorkbook == this)
+            {
+                Application.ActiveWorkbook = books.Items.Count == 0 ? null : books.Items[books.Items.Count - 1];
+            }
+        }
+
         private void WriteTo(string fullPath)
         {
             StringBuilder builder = new StringBuilder();
