@@ -23,13 +23,16 @@ namespace ExcelAiAddin.GatewayStub
     {
         private static int Main(string[] args)
         {
-            // Usage: [prefix] [--clients "id:secret;id:secret"] [--exit-on-stdin-close]. The default
-            // client list is the one the add-in uses as its default gateway key.
+            // Usage: [prefix] [--clients "id:secret;id:secret"] [--access-token-seconds N] [--exit-on-stdin-close].
+            // The default client list is the one the add-in uses as its default gateway key; access
+            // tokens last an hour unless N says otherwise.
             int clientsAt = Array.IndexOf(args, "--clients");
             string clients = clientsAt >= 0 && clientsAt + 1 < args.Length
                 ? args[clientsAt + 1]
                 : "excel-ai-vsto:change-me-client-secret;excel-ai-wps:change-me-wps-client-secret";
-            string prefix = args.Where((a, i) => !a.StartsWith("--", StringComparison.Ordinal) && (clientsAt < 0 || i != clientsAt + 1)).FirstOrDefault() ?? "http://127.0.0.2:18080/";
+            int secondsAt = Array.IndexOf(args, "--access-token-seconds");
+            int accessSeconds = secondsAt >= 0 && secondsAt + 1 < args.Length ? int.Parse(args[secondsAt + 1], CultureInfo.InvariantCulture) : 3600;
+            string prefix = args.Where((a, i) => !a.StartsWith("--", StringComparison.Ordinal) && (clientsAt < 0 || i != clientsAt + 1) && (secondsAt < 0 || i != secondsAt + 1)).FirstOrDefault() ?? "http://127.0.0.2:18080/";
             prefix = prefix.TrimEnd('/') + "/";
 
             Uri uri = new Uri(prefix);
@@ -43,7 +46,7 @@ namespace ExcelAiAddin.GatewayStub
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add(prefix);
             listener.Start();
-            GatewayServer server = new GatewayServer(clients);
+            GatewayServer server = new GatewayServer(clients, TimeSpan.FromSeconds(accessSeconds));
             Console.WriteLine("listening " + prefix);
             Console.Out.Flush();
             if (args.Contains("--exit-on-stdin-close"))
@@ -116,10 +119,12 @@ namespace ExcelAiAddin.GatewayStub
         private readonly Dictionary<string, IssuedCode> _codes = new Dictionary<string, IssuedCode>();
         private readonly Dictionary<string, string> _anonymousTokens = new Dictionary<string, string>();
         private readonly List<Ticket> _tickets = new List<Ticket>();
+        private readonly TimeSpan _accessTokenLifetime;
         private long _nextId = 1000;
 
-        public GatewayServer(string clients)
+        public GatewayServer(string clients, TimeSpan accessTokenLifetime)
         {
+            _accessTokenLifetime = accessTokenLifetime;
             foreach (string entry in clients.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 int separator = entry.IndexOf(':');
@@ -503,7 +508,7 @@ namespace ExcelAiAddin.GatewayStub
                 UserId = user.Id,
                 AccessToken = "at_" + RandomHex(32),
                 RefreshToken = "rt_" + RandomHex(32),
-                AccessExpiresAt = DateTimeOffset.UtcNow.AddHours(1),
+                AccessExpiresAt = DateTimeOffset.UtcNow.Add(_accessTokenLifetime),
                 RefreshExpiresAt = DateTimeOffset.UtcNow.AddDays(30)
             };
             _sessions.Add(session);

@@ -343,7 +343,7 @@ namespace ExcelAiAddin.Core.Providers
                 var error = root["error"];
                 detail = error?.Type == JTokenType.Object
                     ? (error.Value<string>("message") ?? error.Value<string>("code"))
-                    : (error?.ToString() ?? root.Value<string>("message"));
+                    : (root.Value<string>("message") ?? error?.ToString());
             }
             catch
             {

@@ -558,6 +558,7 @@ namespace ExcelAiAddin.Vsto.UI
             SyncStateToWebView();
             try
             {
+                await EnsurePiaGatewaySessionFreshAsync().ConfigureAwait(true);
                 GatewaySupportTicketDetail detail = await _piaGatewaySupportClient.CreateTicketAsync(
                     ResolveGatewayProviderForPiaAuth(),
                     string.IsNullOrWhiteSpace(category) ? "bug" : category.Trim(),
@@ -605,6 +606,7 @@ namespace ExcelAiAddin.Vsto.UI
                 + (quotedDetail.Length == 0 ? string.Empty : "\n\n" + quotedDetail);
             try
             {
+                await EnsurePiaGatewaySessionFreshAsync().ConfigureAwait(true);
                 await _piaGatewaySupportClient.CreateTicketAsync(
                     ResolveGatewayProviderForPiaAuth(),
                     "result_feedback",

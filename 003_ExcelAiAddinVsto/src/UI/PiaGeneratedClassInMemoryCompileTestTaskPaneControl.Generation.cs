@@ -503,6 +503,12 @@ namespace ExcelAiAddin.Vsto.UI
                 : new OpenAiCompatibleProvider(_httpClient, promptBuilder);
             try
             {
+                if (gateway)
+                {
+                    await EnsurePiaGatewaySessionFreshAsync().ConfigureAwait(true);
+                    request.GatewayClientContext.AccessToken = _piaGatewayUserSession?.AccessToken ?? string.Empty;
+                }
+
                 return await provider.GenerateScriptAsync(request, cancellationToken, streamChunkHandler).ConfigureAwait(true);
             }
             finally

@@ -17,7 +17,7 @@ namespace ExcelAiAddin.Tests.Addin
         private readonly Process _process;
         private readonly string _prefix;
 
-        public GatewayStubFixture()
+        public GatewayStubFixture(string options = "")
         {
             string exe = Path.Combine(FindRepositoryRoot(), "stubs", "Gateway", "bin", "Debug", "net48", "ExcelAiAddin.GatewayStub.exe");
             TcpListener probe = new TcpListener(IPAddress.Parse("127.0.0.2"), 0);
@@ -25,7 +25,7 @@ namespace ExcelAiAddin.Tests.Addin
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             _prefix = "http://127.0.0.2:" + port + "/";
-            _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + _prefix + " --exit-on-stdin-close")
+            _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + _prefix + " --exit-on-stdin-close " + options)
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,

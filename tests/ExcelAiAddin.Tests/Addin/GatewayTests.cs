@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -102,22 +103,28 @@ namespace ExcelAiAddin.Tests.Addin
         }
 
         [Fact]
-        public void GenerateIsRefusedWhileUnpaidAndRunsWithGrantedCredits()
+        public void GenerateIsRefusedWhileUnpaidAndRunsWithGrantedCreditsAndTicketIsFiledAfterTheSignInExpired()
         {
             string email = "paying.user@example.com";
             string prompt = "在 C2 写入 done\n```csharp\nusing Excel = Microsoft.Office.Interop.Excel;\npublic class PiaGeneratedOperation\n{\n    public void Run(Excel.Application app)\n    {\n        ((Excel.Range)((Excel.Worksheet)app.ActiveSheet).Cells[2, 3]).Value2 = \"done\";\n    }\n}\n```";
-            using (AddinHarness h = Start())
+            using (GatewayStubFixture stub = new GatewayStubFixture("--access-token-seconds 2"))
+            using (AddinHarness h = Start(stub: stub))
             {
                 Register(h, email);
+                h.WaitForState(s => (bool?)s.SelectToken("gatewayEntitlement.isLoaded") == true);
                 h.Post(new { type = "generate", prompt, autoRunEnabled = true });
-                JObject state = h.WaitForState(s => ((string)s["statusText"]).StartsWith("生成失败", StringComparison.Ordinal), 60000);
-                Assert.Contains(state["logs"], x => (string)x["message"] == "生成失败。" && ((string)x["detail"]).Contains("HTTP 402"));
+                h.WaitForState(s => ((string)s["statusText"]).EndsWith("额度不足，请充值后继续使用。", StringComparison.Ordinal), 60000);
 
-                _stub.GrantCredits(email, 2);
+                // Each pause outlasts the access token, so the next call works only on a refreshed sign-in.
+                stub.GrantCredits(email, 2);
+                Thread.Sleep(2500);
                 h.Post(new { type = "generate", prompt, autoRunEnabled = true });
                 h.WaitForState(s => (string)s["statusText"] == "执行完成。", 90000);
                 Assert.Equal("done", h.Invoke(() => ((Excel.Range)((Excel.Worksheet)h.Excel.ActiveSheet).Cells[2, 3]).Value2));
                 h.WaitForState(s => (int?)s.SelectToken("gatewayEntitlement.effectiveCredits") == 1);
+                Thread.Sleep(2500);
+                h.Post(new { type = "supportCreate", category = "bug", body = "过期后提交" });
+                h.WaitForState(s => ((string)s.SelectToken("support.status") ?? string.Empty).StartsWith("反馈已提交", StringComparison.Ordinal));
             }
         }
 
@@ -136,10 +143,10 @@ namespace ExcelAiAddin.Tests.Addin
             }
         }
 
-        private AddinHarness Start(string configHome = null)
+        private AddinHarness Start(string configHome = null, GatewayStubFixture stub = null)
         {
             return AddinHarness.Start(
-                configure: root => File.WriteAllText(Path.Combine(root, "providers.json"), JsonConvert.SerializeObject(new { GatewayBaseUrl = _stub.BaseUrl })),
+                configure: root => File.WriteAllText(Path.Combine(root, "providers.json"), JsonConvert.SerializeObject(new { GatewayBaseUrl = (stub ?? _stub).BaseUrl })),
                 configHome: configHome);
         }
 
