@@ -17,7 +17,13 @@ namespace ExcelAiAddin.Tests.Addin
         private readonly Process _process;
         private readonly string _prefix;
 
-        public GatewayStubFixture(string options = "")
+        public GatewayStubFixture()
+            : this(string.Empty)
+        {
+        }
+
+        /// <summary>options: further arguments for the stand-in, e.g. "--access-token-seconds 2".</summary>
+        internal GatewayStubFixture(string options)
         {
             string exe = Path.Combine(FindRepositoryRoot(), "stubs", "Gateway", "bin", "Debug", "net48", "ExcelAiAddin.GatewayStub.exe");
             TcpListener probe = new TcpListener(IPAddress.Parse("127.0.0.2"), 0);
