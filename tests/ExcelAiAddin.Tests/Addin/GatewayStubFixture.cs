@@ -18,6 +18,12 @@ namespace ExcelAiAddin.Tests.Addin
         private readonly string _prefix;
 
         public GatewayStubFixture()
+            : this(string.Empty)
+        {
+        }
+
+        /// <summary>options: further arguments for the stand-in, e.g. "--access-token-seconds 2".</summary>
+        internal GatewayStubFixture(string options)
         {
             string exe = Path.Combine(FindRepositoryRoot(), "stubs", "Gateway", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\')).Parent.Name, "net48", "ExcelAiAddin.GatewayStub.exe");
             TcpListener probe = new TcpListener(IPAddress.Parse("127.0.0.2"), 0);
@@ -25,7 +31,7 @@ namespace ExcelAiAddin.Tests.Addin
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             _prefix = "http://127.0.0.2:" + port + "/";
-            _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + _prefix + " --exit-on-stdin-close")
+            _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + _prefix + " --exit-on-stdin-close " + options)
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
