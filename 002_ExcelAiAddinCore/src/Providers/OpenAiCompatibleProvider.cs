@@ -213,7 +213,7 @@ namespace ExcelAiAddin.Core.Providers
             {
                 message.Content = new StringContent(payload, Encoding.UTF8, "application/json");
                 _authorizer.Apply(message, endpoint, payload, request);
-                ModelStreamDiagnostics.Publish("request", request, endpoint, null, "POST", payload);
+                ModelStreamDiagnostics.Publish("request", request, endpoint, null, "POST", "length=" + payload.Length + "; sha256=" + diagnostics.ClientRawBodyHash);
                 HttpResponseMessage response;
                 try
                 {

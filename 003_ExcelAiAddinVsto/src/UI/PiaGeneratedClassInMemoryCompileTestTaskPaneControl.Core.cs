@@ -290,7 +290,7 @@ namespace ExcelAiAddin.Vsto.UI
 
             if (writeLog)
             {
-                AddLog("info", enabled ? "已开启自动运行。" : "已关闭自动运行。", null);
+                AddLog("info", "自动执行开关已保存。", enabled ? "已开启自动运行。" : "已关闭自动运行。");
             }
         }
 
@@ -352,7 +352,7 @@ namespace ExcelAiAddin.Vsto.UI
                 }
             }
 
-            AddLog("info", "已切换模型。", option.ProviderName + " / " + option.ModelName);
+            AddLog("info", "模型已切换。", option.ProviderName + " / " + option.ModelName);
         }
 
         /// <summary>

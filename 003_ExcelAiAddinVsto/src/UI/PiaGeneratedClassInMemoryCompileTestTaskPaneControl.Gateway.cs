@@ -180,7 +180,7 @@ namespace ExcelAiAddin.Vsto.UI
             }
 
             _gatewayAuthOperationInFlight = true;
-            _gatewayAuthStatus = "正在发送手机验证码...";
+            _gatewayAuthStatus = "正在发送验证码...";
             SetStatus(_gatewayAuthStatus);
             try
             {
@@ -200,7 +200,7 @@ namespace ExcelAiAddin.Vsto.UI
             {
                 _gatewayAuthStatus = IsGatewayAlreadyRegisteredException(exception)
                     ? FormatGatewayAuthExceptionMessage(exception)
-                    : "发送手机验证码失败: " + FormatGatewayAuthExceptionMessage(exception);
+                    : "发送验证码失败: " + FormatGatewayAuthExceptionMessage(exception);
             }
             finally
             {
@@ -219,7 +219,7 @@ namespace ExcelAiAddin.Vsto.UI
                 return Task.CompletedTask;
             }
 
-            return RunPiaGatewaySignInAsync("正在登录...", "登录失败: ", "登录成功。", (provider, context) =>
+            return RunPiaGatewaySignInAsync("正在验证邮箱...", "邮箱登录失败: ", "登录成功。", (provider, context) =>
                 _gatewayEmailAuthClient.VerifyEmailCodeAsync(provider, normalizedEmail, normalizedCode, context, CancellationToken.None));
         }
 
@@ -445,7 +445,7 @@ namespace ExcelAiAddin.Vsto.UI
             {
                 ClearPiaGatewayUserSession("expired");
                 _gatewayAuthStatus = FormatGatewayAuthExceptionMessage(exception);
-                AddLog("warning", "登录状态已失效，请重新登录。", null);
+                AddLog("warning", "登录状态已过期，请重新登录。", null);
             }
         }
 

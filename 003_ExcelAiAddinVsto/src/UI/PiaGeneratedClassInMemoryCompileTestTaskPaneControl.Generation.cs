@@ -72,8 +72,8 @@ namespace ExcelAiAddin.Vsto.UI
             _pendingPiaImageAttachments = ClonePiaImageAttachments(imageAttachments);
             _pendingPiaFileAttachments = ClonePiaFileAttachments(fileAttachments);
             _pendingPiaIntentDecision = decision;
-            AddLog("warning", "请确认统计口径。", decision.Reason);
-            SetStatus("请确认统计口径后继续。");
+            AddLog("warning", "请选择本次统计过滤口径，确认后继续生成。", decision.Reason);
+            SetStatus("请选择本次统计过滤口径，确认后继续生成。");
         }
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace ExcelAiAddin.Vsto.UI
             IReadOnlyList<ChatImageAttachment> imageAttachments,
             IReadOnlyList<ChatFileAttachment> fileAttachments)
         {
-            if (!TryBeginPiaOperation("thinking", "正在生成代码..."))
+            if (!TryBeginPiaOperation("thinking", "正在思考..."))
             {
                 return;
             }
@@ -194,9 +194,11 @@ namespace ExcelAiAddin.Vsto.UI
             CancellationToken userToken = _piaOperationCancellation.Token;
             string flowId = "flow_" + Guid.NewGuid().ToString("N").Substring(0, 16);
             string status = "任务已结束。";
+            PiaAuditLogWriter auditWriter = null;
+            PiaAuditSubmissionSummary summary = null;
             try
             {
-                PiaAuditLogWriter auditWriter = CreatePiaAuditWriter(flowId);
+                auditWriter = CreatePiaAuditWriter(flowId);
                 string modelDisplayName;
                 AIModelConfig modelConfig = ResolvePiaModelConfig(null, out modelDisplayName);
                 ChatTaskRequest request = BuildPiaChatTaskRequest(flowId, userPrompt, modelConfig, imageAttachments, fileAttachments, false);
@@ -207,7 +209,7 @@ namespace ExcelAiAddin.Vsto.UI
                     EventType = "submission",
                     Status = "info",
                     Message = "提交任务。",
-                    Summary = new PiaAuditSubmissionSummary
+                    Summary = summary = new PiaAuditSubmissionSummary
                     {
                         UserPrompt = ExtractUserPromptFromMergedPrompt(userPrompt),
                         ModelDisplayName = modelDisplayName,
@@ -238,7 +240,7 @@ namespace ExcelAiAddin.Vsto.UI
                         attempt++;
                         _piaWorkState = failures == 0 ? "thinking" : "hairpulling";
                         request.EnableThinking = IsPiaThinkingEnabledAfter(failures);
-                        SetStatus("正在请求模型（第 " + attempt + " 次）...");
+                        SetStatus(failures == 0 ? "正在思考..." : "正在调整代码...");
                         int timeoutMilliseconds = Math.Max(1, _piaAiApiTimeoutSeconds) * 1000;
                         PythonScriptGenerationResponse output;
                         using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(userToken))
@@ -268,8 +270,8 @@ namespace ExcelAiAddin.Vsto.UI
                     if (assembly == null)
                     {
                         _piaWorkState = "fainting";
-                        status = "自动编译 " + maxCompileAttempts + " 次仍未通过，请查看日志。";
-                        AddLog("error", "自动编译未通过。", status);
+                        status = "生成失败：自动修正达到上限。";
+                        AddLog("error", status, "自动编译 " + maxCompileAttempts + " 次仍未通过。");
                         return;
                     }
 
@@ -277,7 +279,7 @@ namespace ExcelAiAddin.Vsto.UI
                     if (!autoRun)
                     {
                         _piaWorkState = "victory";
-                        status = "代码已生成并编译通过，可点击运行。";
+                        status = "源码已生成并通过编译。";
                         return;
                     }
 
@@ -297,7 +299,7 @@ namespace ExcelAiAddin.Vsto.UI
                     if (runRound >= maxRunRepairs)
                     {
                         _piaWorkState = "fainting";
-                        status = "运行失败，请查看日志。";
+                        status = "自动执行失败，运行异常修正达到上限。";
                         return;
                     }
 
@@ -309,8 +311,8 @@ namespace ExcelAiAddin.Vsto.UI
             catch (OperationCanceledException) when (userToken.IsCancellationRequested)
             {
                 _piaWorkState = "idle";
-                status = "任务已中断。";
-                AddLog("warning", "任务已中断。", null);
+                status = "PIA 提交任务已中断。";
+                AddLog("warning", status, null);
             }
             catch (TimeoutException ex)
             {
@@ -325,6 +327,7 @@ namespace ExcelAiAddin.Vsto.UI
             }
             finally
             {
+                AppendPiaFlowEndAudit(auditWriter, flowId, summary, status);
                 EndPiaOperation(status);
             }
         }
@@ -340,41 +343,64 @@ namespace ExcelAiAddin.Vsto.UI
                 return;
             }
 
-            if (!TryBeginPiaOperation("typing", "正在编译..."))
+            if (!TryBeginPiaOperation("typing", "正在检查编译效果..."))
             {
                 return;
             }
 
             string flowId = "run_" + Guid.NewGuid().ToString("N").Substring(0, 16);
             string status = "任务已结束。";
+            PiaAuditLogWriter auditWriter = null;
             try
             {
                 _generatedSource = source;
-                PiaAuditLogWriter auditWriter = CreatePiaAuditWriter(flowId);
+                auditWriter = CreatePiaAuditWriter(flowId);
                 PiaGeneratedClassCompilationOutcome outcome = await CompilePiaSourceLoggedAsync(source, flowId, "execute", 1, auditWriter).ConfigureAwait(true);
                 _lastGenerateCompileSuccess = outcome.Success;
                 if (!outcome.Success)
                 {
                     _piaWorkState = "fainting";
-                    status = "编译失败，未运行。";
+                    status = "编译失败。";
                     return;
                 }
 
                 TryBackupPiaWorkbook(flowId, flowId, auditWriter);
                 string runError = ExecutePiaAssemblyLogged(outcome.Assembly, flowId, "execute", 1, auditWriter);
                 _piaWorkState = runError != null ? "fainting" : _piaWorkState == "timeout" ? "timeout" : "victory";
-                status = runError == null ? "执行完成。" : "运行失败，请查看日志。";
+                status = runError == null ? "执行完成。" : "执行失败。";
             }
             catch (Exception ex)
             {
                 _piaWorkState = "fainting";
-                status = "运行失败: " + ex.Message;
-                AddLog("error", "运行失败。", ex.ToString());
+                status = "执行失败。";
+                AddLog("error", status, ex.ToString());
             }
             finally
             {
+                AppendPiaFlowEndAudit(auditWriter, flowId, null, status);
                 EndPiaOperation(status);
             }
+        }
+
+        /// <summary>
+        /// The flow_end event, whose summary the audit HTML shows: a copy of the submission's
+        /// summary (the execute flow has none) with the final status and the latest backup.
+        /// </summary>
+        private void AppendPiaFlowEndAudit(PiaAuditLogWriter auditWriter, string flowId, PiaAuditSubmissionSummary summary, string status)
+        {
+            PiaAuditSubmissionSummary final = summary == null
+                ? new PiaAuditSubmissionSummary { AutoBackupEnabled = _settings.PiaAutoBackupEnabled, AuditNdjsonPath = auditWriter?.NdjsonPath, AuditHtmlPath = auditWriter?.HtmlPath }
+                : Newtonsoft.Json.Linq.JObject.FromObject(summary).ToObject<PiaAuditSubmissionSummary>();
+            final.FinalStatus = status;
+            final.LatestBackupPath = _latestWorkbookBackup?.SnapshotPath;
+            TryAppendPiaAudit(auditWriter, new PiaAuditEvent
+            {
+                FlowId = flowId,
+                EventType = "flow_end",
+                Status = _piaWorkState == "victory" ? "success" : _piaWorkState == "fainting" ? "error" : "warning",
+                Message = status,
+                Summary = final
+            });
         }
 
         private async Task CheckPiaClassSourceAsync(string source)
@@ -397,13 +423,13 @@ namespace ExcelAiAddin.Vsto.UI
                 PiaGeneratedClassCompilationOutcome outcome = await CompilePiaSourceLoggedAsync(source, null, "check", 1, null).ConfigureAwait(true);
                 _lastGenerateCompileSuccess = outcome.Success;
                 _piaWorkState = outcome.Success ? "victory" : "fainting";
-                status = outcome.Success ? "代码检查通过。" : "代码检查未通过，请查看日志。";
+                status = outcome.Success ? "代码检查通过。" : "检查失败。";
             }
             catch (Exception ex)
             {
                 _piaWorkState = "fainting";
-                status = "代码检查失败: " + ex.Message;
-                AddLog("error", "代码检查失败。", ex.ToString());
+                status = "代码检查失败。";
+                AddLog("error", status, ex.ToString());
             }
             finally
             {
@@ -427,7 +453,7 @@ namespace ExcelAiAddin.Vsto.UI
                 }
             }
 
-            SetStatus(cancelled ? "正在中断任务..." : "当前没有进行中的任务。");
+            SetStatus(cancelled ? "正在中断当前 PIA 提交任务..." : "当前没有可中断的 PIA 提交任务。");
         }
 
         private async Task TestPiaModelAsync(string modelKey, string prompt)

@@ -185,13 +185,13 @@ namespace ExcelAiAddin.Vsto.UI
             PiaAuditLogWriter auditWriter)
         {
             _piaWorkState = "typing";
-            SetStatus("正在编译...");
+            SetStatus("正在检查编译效果...");
             Stopwatch watch = Stopwatch.StartNew();
             PiaGeneratedClassCompilationOutcome outcome = await Task.Run(() => CompileGeneratedPiaClassSource(source)).ConfigureAwait(true);
             watch.Stop();
             if (outcome.Success)
             {
-                AddLog("success", "编译通过。", "耗时: " + FormatElapsed(watch.ElapsedMilliseconds));
+                AddLog("success", "C# 内存编译成功。", "耗时: " + FormatElapsed(watch.ElapsedMilliseconds));
             }
             else
             {
@@ -227,7 +227,7 @@ namespace ExcelAiAddin.Vsto.UI
         private string ExecutePiaAssemblyLogged(Assembly assembly, string flowId, string stage, int attempt, PiaAuditLogWriter auditWriter)
         {
             _piaWorkState = "running";
-            SetStatus("正在运行...");
+            SetStatus("正在执行代码...");
             Stopwatch watch = Stopwatch.StartNew();
             object result = null;
             string error = null;
@@ -246,17 +246,21 @@ namespace ExcelAiAddin.Vsto.UI
             _lastPiaRunError = error ?? string.Empty;
             if (error == null)
             {
-                AddLog("success", "运行完成。", "耗时: " + FormatElapsed(watch.ElapsedMilliseconds) + (result == null ? string.Empty : Environment.NewLine + "返回值: " + Convert.ToString(result, CultureInfo.InvariantCulture)));
+                AddLog("success", "执行完成。", "耗时: " + FormatElapsed(watch.ElapsedMilliseconds));
+                if (result != null)
+                {
+                    AddLog("success", "执行结果。", PiaBusinessSummaryFormatter.FormatValue(result));
+                }
             }
             else
             {
-                AddLog("error", "运行失败。", error);
+                AddLog("error", "执行失败。", error);
             }
 
             if (timedOut)
             {
                 _piaWorkState = "timeout";
-                AddLog("warning", "运行超时。", "耗时 " + FormatElapsed(watch.ElapsedMilliseconds) + " 超过运行超时设置 " + _piaRunTimeoutSeconds + " 秒。");
+                AddLog("warning", "执行超时。", "耗时 " + FormatElapsed(watch.ElapsedMilliseconds) + " 超过运行超时设置 " + _piaRunTimeoutSeconds + " 秒。");
             }
 
             TryAppendPiaAudit(auditWriter, new PiaAuditEvent

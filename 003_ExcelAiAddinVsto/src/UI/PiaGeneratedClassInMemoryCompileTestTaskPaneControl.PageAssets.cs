@@ -60,15 +60,15 @@ namespace ExcelAiAddin.Vsto.UI
         /// <summary>
         /// Task activity helpers the log renderer calls. They recognise entries by the messages
         /// the C# side logs: the submitted request, the assistant's reply, the run result and its
-        /// business summary, the elapsed-time lines, and the model traces (shown in developer
-        /// mode only).
+        /// business summary, and the model traces (shown in developer mode only). The C# side
+        /// logs no elapsed-time line, so that list is empty.
         /// </summary>
         private static string BuildPiaTaskActivityScript()
         {
             return @"
     const piaBusinessSummaryMessages = ['执行结果。'];
-    const piaElapsedLogMessages = ['本次运行总耗时。', '已处理时长。'];
-    const piaResultLogMessages = ['执行完成。', '运行完成。', '自动执行完成。', '代码执行完成。'];
+    const piaElapsedLogMessages = [];
+    const piaResultLogMessages = ['执行完成。'];
     const piaDeveloperTraceMessages = ['AI 提交内容。', 'AI 返回内容。', 'AI 返回流。', 'AI 提交/错误返回内容。', 'PIA AI 响应已记录。', '请求已记录。'];
 
     function getPiaLogMessage(item) {

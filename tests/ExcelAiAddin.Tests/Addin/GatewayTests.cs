@@ -67,7 +67,7 @@ namespace ExcelAiAddin.Tests.Addin
                 h.Post(new { type = "startPiaEmailLogin", email, purpose = "login" });
                 string wrongCode = DebugCode(h) == "000000" ? "111111" : "000000";
                 h.Post(new { type = "verifyPiaEmailLogin", email, code = wrongCode });
-                h.WaitForState(s => (string)s["gatewayAuthStatus"] == "登录失败: 验证码不正确。");
+                h.WaitForState(s => (string)s["gatewayAuthStatus"] == "邮箱登录失败: 验证码不正确。");
             }
         }
 

@@ -22,10 +22,11 @@ namespace ExcelAiAddin.Tests.Addin
             "using Excel = Microsoft.Office.Interop.Excel;\n" +
             "public class PiaGeneratedOperation\n" +
             "{\n" +
-            "    public void Run(Excel.Application app)\n" +
+            "    public object Run(Excel.Application app)\n" +
             "    {\n" +
             "        Excel.Worksheet sheet = (Excel.Worksheet)app.ActiveSheet;\n" +
             "        ((Excel.Range)sheet.Cells[2, 3]).Value2 = \"done\";\n" +
+            "        return new object[] { \"done\", 2.50 };\n" +
             "    }\n" +
             "}\n" +
             "```";
@@ -61,7 +62,8 @@ namespace ExcelAiAddin.Tests.Addin
             {
                 h.Post(new { type = "generate", prompt = "在 C2 写入 done\n" + WriteClass, autoRunEnabled = true });
                 JObject state = h.WaitForState(s => (string)s["statusText"] == "执行完成。", 90000);
-                Assert.True(HasLog(state, "编译通过。") && HasLog(state, "运行完成。"));
+                Assert.True(HasLog(state, "C# 内存编译成功。") && HasLog(state, "执行完成。"));
+                Assert.Equal("done；2.5", (string)state["logs"].Single(x => (string)x["message"] == "执行结果。")["detail"]);
                 Assert.True(HasLog(state, "已备份工作簿。"));
                 Assert.Equal("done", Cell(h, 2, 3));
                 Assert.False((bool)state["isBusy"]);
@@ -74,7 +76,7 @@ namespace ExcelAiAddin.Tests.Addin
             using (var h = StartDirect())
             {
                 h.Post(new { type = "generate", prompt = "在 C2 写入 done\n" + WriteClass, autoRunEnabled = false });
-                JObject state = h.WaitForState(s => (string)s["statusText"] == "代码已生成并编译通过，可点击运行。", 90000);
+                JObject state = h.WaitForState(s => (string)s["statusText"] == "源码已生成并通过编译。", 90000);
                 Assert.Null(Cell(h, 2, 3));
                 Assert.Contains("\"done\"", (string)state["generatedSource"]);
 
@@ -90,7 +92,7 @@ namespace ExcelAiAddin.Tests.Addin
             using (var h = StartDirect())
             {
                 h.Post(new { type = "checkCode", source = BrokenClass });
-                JObject state = h.WaitForState(s => (string)s["statusText"] == "代码检查未通过，请查看日志。", 90000);
+                JObject state = h.WaitForState(s => (string)s["statusText"] == "检查失败。", 90000);
                 Assert.True(HasLog(state, "编译失败。", "CS0029"));
             }
         }
@@ -102,7 +104,7 @@ namespace ExcelAiAddin.Tests.Addin
             {
                 h.Post(new { type = "repairGenerate", source = BrokenClass });
                 // The stand-in answers with the broken class it was sent, so the repair fails too.
-                JObject state = h.WaitForState(s => ((string)s["statusText"]).StartsWith("自动编译 1 次仍未通过", StringComparison.Ordinal), 90000);
+                JObject state = h.WaitForState(s => (string)s["statusText"] == "生成失败：自动修正达到上限。", 90000);
                 Assert.True(HasLog(state, "AI 提交内容。", "CS0029"));
                 Assert.True(HasLog(state, "AI 返回内容。", "int x = \"a\""));
             }

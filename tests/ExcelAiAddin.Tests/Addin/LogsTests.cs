@@ -58,6 +58,9 @@ namespace ExcelAiAddin.Tests.Addin
                 Assert.Equal("explorer.exe\t" + html, Opened.Last());
 
                 string backup = (string)state["logs"].First(x => !string.IsNullOrEmpty((string)x["actionPath"]))["actionPath"];
+                string audit = System.Net.WebUtility.HtmlDecode(File.ReadAllText(html));
+                Assert.Contains("最终状态</div><div class=\"v\">执行完成。<", audit);
+                Assert.Contains("Latest backup</div><div class=\"v\">" + backup + "<", audit);
                 h.Post(new { type = "openPathInExplorer", path = backup });
                 h.WaitForState(s => Opened.Length == 2);
                 Assert.Equal("explorer.exe\t/select," + backup, Opened.Last());
@@ -95,6 +98,7 @@ namespace ExcelAiAddin.Tests.Addin
                 string text = h.Invoke(() => Application.OpenForms.Cast<Form>().Single(x => x.Text == "模型流诊断").Controls[0].Text);
                 Assert.Contains("call  LocalCodex / gpt-5.4", text);
                 Assert.Contains("request", text);
+                Assert.DoesNotContain("\"messages\"", text);
                 Assert.Contains("Value2 = \\\"checked\\\"", text);
                 Assert.Contains("done", text);
             }
