@@ -225,7 +225,8 @@ namespace ExcelAiAddin.Vsto.UI
                 _settings.PiaShowPaneOnStartup = showPaneOnStartup ?? _settings.PiaShowPaneOnStartup;
                 _settings.UiLanguage = string.IsNullOrWhiteSpace(uiLanguage) ? _settings.UiLanguage : uiLanguage.Trim();
                 SaveAndApplySettings();
-                AddLog("success", "设置已保存。", logAction == null ? null : "操作: " + logAction);
+                string mode = (_settings.PiaThinkingMode ?? string.Empty).Trim().ToLowerInvariant();
+                AddLog("success", logAction == "thinkingModeChanged" ? "执行策略切换到 " + (mode == "reasoning" ? "推理" : mode == "hybrid" ? "综合" : "速度") + "模式。" : "设置已保存。", logAction == null ? null : "操作: " + logAction);
             }
             catch (Exception ex)
             {

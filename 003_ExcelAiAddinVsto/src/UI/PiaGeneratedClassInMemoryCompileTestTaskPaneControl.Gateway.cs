@@ -180,7 +180,7 @@ namespace ExcelAiAddin.Vsto.UI
             }
 
             _gatewayAuthOperationInFlight = true;
-            _gatewayAuthStatus = "正在发送验证码...";
+            _gatewayAuthStatus = "正在发送手机验证码...";
             SetStatus(_gatewayAuthStatus);
             try
             {
@@ -200,7 +200,7 @@ namespace ExcelAiAddin.Vsto.UI
             {
                 _gatewayAuthStatus = IsGatewayAlreadyRegisteredException(exception)
                     ? FormatGatewayAuthExceptionMessage(exception)
-                    : "发送验证码失败: " + FormatGatewayAuthExceptionMessage(exception);
+                    : "发送手机验证码失败: " + FormatGatewayAuthExceptionMessage(exception);
             }
             finally
             {
