@@ -115,7 +115,7 @@ window.alert = () => {}; window.confirm = () => false; window.prompt = () => nul
                 state["logs"] = JArray.FromObject(new[]
                 {
                     Log("提交的提示词。", "把 A1 写成 OK", null), Log("AI万能助手。", "你好", null), Log("执行结果。", "合计：3", null),
-                    Log("本次运行总耗时。", "1.2 秒", null), Log("运行完成。", "耗时: 1 秒", null), Log("AI 返回流。", "[片段]\nabc", null),
+                    Log("本次运行总耗时。", "1.2 秒", null), Log("执行完成。", "耗时: 1 秒", null), Log("AI 返回流。", "[片段]\nabc", null),
                     Log("已备份工作簿。", "/tmp/book.xlsx", "/tmp/book.xlsx")
                 });
                 paneScripts.Add("window.receivePiaGeneratedClassInMemoryCompileTestState(" + state.ToString(Formatting.None) + ");");
