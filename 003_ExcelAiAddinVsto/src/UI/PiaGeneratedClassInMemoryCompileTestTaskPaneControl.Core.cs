@@ -233,7 +233,8 @@ namespace ExcelAiAddin.Vsto.UI
                 _settings.PiaShowPaneOnStartup = showPaneOnStartup ?? _settings.PiaShowPaneOnStartup;
                 _settings.UiLanguage = string.IsNullOrWhiteSpace(uiLanguage) ? _settings.UiLanguage : uiLanguage.Trim();
                 SaveAndApplySettings();
-                AddLog("success", "设置已保存。", logAction == null ? null : "操作: " + logAction);
+                string mode = (_settings.PiaThinkingMode ?? string.Empty).Trim().ToLowerInvariant();
+                AddLog("success", logAction == "thinkingModeChanged" ? "执行策略切换到 " + (mode == "reasoning" ? "推理" : mode == "hybrid" ? "综合" : "速度") + "模式。" : "设置已保存。", logAction == null ? null : "操作: " + logAction);
             }
             catch (Exception ex)
             {
@@ -298,7 +299,7 @@ namespace ExcelAiAddin.Vsto.UI
 
             if (writeLog)
             {
-                AddLog("info", enabled ? "已开启自动运行。" : "已关闭自动运行。", null);
+                AddLog("info", "自动执行开关已保存。", enabled ? "已开启自动运行。" : "已关闭自动运行。");
             }
         }
 
@@ -359,7 +360,7 @@ namespace ExcelAiAddin.Vsto.UI
                 }
             }
 
-            AddLog("info", "已切换模型。", option.ProviderName + " / " + option.ModelName);
+            AddLog("info", "模型已切换。", option.ProviderName + " / " + option.ModelName);
         }
 
         /// <summary>

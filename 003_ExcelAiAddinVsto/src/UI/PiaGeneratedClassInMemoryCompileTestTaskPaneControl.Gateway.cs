@@ -219,7 +219,7 @@ namespace ExcelAiAddin.Vsto.UI
                 return Task.CompletedTask;
             }
 
-            return RunPiaGatewaySignInAsync("正在登录...", "登录失败: ", "登录成功。", (provider, context) =>
+            return RunPiaGatewaySignInAsync("正在验证邮箱...", "邮箱登录失败: ", "登录成功。", (provider, context) =>
                 _gatewayEmailAuthClient.VerifyEmailCodeAsync(provider, normalizedEmail, normalizedCode, context, CancellationToken.None));
         }
 
@@ -439,7 +439,7 @@ namespace ExcelAiAddin.Vsto.UI
             {
                 ClearPiaGatewayUserSession("expired");
                 _gatewayAuthStatus = FormatGatewayAuthExceptionMessage(exception);
-                AddLog("warning", "登录状态已失效，请重新登录。", null);
+                AddLog("warning", "登录状态已过期，请重新登录。", null);
             }
         }
 
