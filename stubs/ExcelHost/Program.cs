@@ -1,9 +1,11 @@
 // Stand-in for Excel as the host program of the add-in: it makes the in-memory Excel application with a
 // workbook (a CSV path on the command line fills the first sheet), creates ThisAddIn and starts it as
 // Excel would, shows the task pane in a window, posts each line of standard input (a JSON web message)
-// to the pane as its page would, prints each script the pane runs on its page (the state it sends),
-// and at the end of input, once the pane is quiet, prints the workbook's used cells and exits.
+// to the newest open page (a dialog the pane opened, else the pane) as that page would, prints each
+// script run on any page (`script:` for the pane, `dialog script:` for a dialog), and at the end of
+// input, once the pages are quiet, prints the workbook's used cells and exits.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -13,8 +15,8 @@ using Excel = Microsoft.Office.Interop.Excel;
 
 internal static class Program
 {
-    private static WebView2 _webView;
-    private static int _printed;
+    private static readonly List<WebView2> _webViews = new List<WebView2>();
+    private static readonly Dictionary<WebView2, int> _printed = new Dictionary<WebView2, int>();
     private static DateTime _lastScriptAt = DateTime.Now;
 
     [STAThread]
@@ -31,7 +33,7 @@ internal static class Program
             excel.Workbooks.Add();
         }
 
-        WebView2.InstanceCreated += (sender, e) => _webView = _webView ?? (WebView2)sender;
+        WebView2.InstanceCreated += (sender, e) => _webViews.Add((WebView2)sender);
         var addIn = new ThisAddIn(excel);
         addIn.InitializeAndStart();
         var form = new Form { Text = "Excel", Width = 520, Height = 800 };
@@ -47,22 +49,29 @@ internal static class Program
 
     private static void PrintNewScripts()
     {
-        var scripts = _webView?.ExecutedScripts;
-        if (scripts == null)
+        foreach (WebView2 view in _webViews)
         {
-            return;
-        }
+            IReadOnlyList<string> scripts = view.ExecutedScripts;
+            _printed.TryGetValue(view, out int printed);
+            for (; printed < scripts.Count; printed++)
+            {
+                Console.WriteLine((view == _webViews[0] ? "script: " : "dialog script: ") + scripts[printed]);
+                _lastScriptAt = DateTime.Now;
+            }
 
-        for (; _printed < scripts.Count; _printed++)
-        {
-            Console.WriteLine("script: " + scripts[_printed]);
-            _lastScriptAt = DateTime.Now;
+            _printed[view] = printed;
         }
+    }
+
+    /// <summary>The newest page that is loaded and not closed: an open dialog's, else the pane's.</summary>
+    private static WebView2 Target()
+    {
+        return _webViews.LastOrDefault(x => x.DocumentHtml != null && !x.IsDisposed);
     }
 
     private static void FeedInput(Form form, Excel.Application excel)
     {
-        while (form.IsHandleCreated && (bool)form.Invoke(new Func<bool>(() => _webView?.DocumentHtml == null)))
+        while (form.IsHandleCreated && (bool)form.Invoke(new Func<bool>(() => Target() == null)))
         {
             Thread.Sleep(50);
         }
@@ -76,7 +85,7 @@ internal static class Program
             }
 
             string message = line;
-            form.Invoke(new Action(() => _webView.PostWebMessageFromPage(message)));
+            form.Invoke(new Action(() => Target().PostWebMessageFromPage(message)));
             Thread.Sleep(200);
         }
 
