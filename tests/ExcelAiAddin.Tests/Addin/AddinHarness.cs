@@ -89,22 +89,18 @@ namespace ExcelAiAddin.Tests.Addin
         }
 
         /// <summary>
-        /// Starts the add-in in developer mode (Direct access) and points the LocalCodex provider
-        /// at the model stand-in through the settings page's provider edit, as a user would.
+        /// Starts the add-in in developer mode (Direct access) with the catalog's LocalCodex model,
+        /// whose address is the model stand-in's (LocalCodexStubFixture).
         /// </summary>
-        public static AddinHarness StartDirect(string modelBaseUrl, object settings = null)
+        public static AddinHarness StartDirect(object settings = null)
         {
-            AddinHarness h = Start(configure: root =>
+            return Start(configure: root =>
             {
                 File.WriteAllText(Path.Combine(root, "developer.mode"), string.Empty);
                 JObject json = JObject.FromObject(new { DeveloperModeEnabled = true, ModelAccessMode = "Direct", PiaSelectedModelKey = "LocalCodex|gpt-5.4" });
                 json.Merge(settings == null ? new JObject() : JObject.FromObject(settings));
                 File.WriteAllText(Path.Combine(root, "providers.json"), json.ToString());
             });
-            WebView2 dialog = WebDialog.Open(h, new { type = "openPiaSettingsDialog" });
-            WebDialog.Send(dialog, new { type = "savePiaSettingsDialog", saveProvider = true, providerName = "LocalCodex", providerBaseUrl = modelBaseUrl }, "receivePiaSettingsState");
-            h.Invoke(() => dialog.FindForm()?.Close());
-            return h;
         }
 
         /// <summary>

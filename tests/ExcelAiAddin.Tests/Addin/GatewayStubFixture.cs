@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Newtonsoft.Json;
 
 namespace ExcelAiAddin.Tests.Addin
@@ -12,28 +13,49 @@ namespace ExcelAiAddin.Tests.Addin
     /// <summary>
     /// Runs the gateway stand-in (stubs/Gateway) on a free 127.0.0.2 port for the life of a test.
     /// </summary>
-    public sealed class GatewayStubFixture : IDisposable
+    public class GatewayStubFixture : IDisposable
     {
         private readonly Process _process;
         private readonly string _prefix;
 
         public GatewayStubFixture()
+            : this(null)
+        {
+        }
+
+        /// <summary>
+        /// Runs it on a fixed prefix; another test run may hold that port for a while, so starting
+        /// is retried for a minute.
+        /// </summary>
+        protected GatewayStubFixture(string prefix)
         {
             string exe = Path.Combine(FindRepositoryRoot(), "stubs", "Gateway", "bin", "Debug", "net48", "ExcelAiAddin.GatewayStub.exe");
             TcpListener probe = new TcpListener(IPAddress.Parse("127.0.0.2"), 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            _prefix = "http://127.0.0.2:" + port + "/";
-            _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + _prefix + " --exit-on-stdin-close")
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true
-            });
+            _prefix = prefix ?? "http://127.0.0.2:" + port + "/";
             string line;
-            while ((line = _process.StandardOutput.ReadLine()) != null && !line.StartsWith("listening", StringComparison.Ordinal))
+            DateTime deadline = DateTime.Now.AddMinutes(1);
+            while (true)
             {
+                _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + _prefix + " --exit-on-stdin-close")
+                {
+                    UseShellExecute = false,
+                    RedirectStandardInput = true,
+                    RedirectStandardOutput = true
+                });
+                while ((line = _process.StandardOutput.ReadLine()) != null && !line.StartsWith("listening", StringComparison.Ordinal))
+                {
+                }
+
+                if (line != null || prefix == null || DateTime.Now > deadline)
+                {
+                    break;
+                }
+
+                _process.Dispose();
+                Thread.Sleep(1000);
             }
 
             if (line == null)
@@ -84,6 +106,18 @@ namespace ExcelAiAddin.Tests.Addin
             }
 
             return directory?.FullName ?? throw new DirectoryNotFoundException("stubs/Gateway not found above the test folder.");
+        }
+    }
+
+    /// <summary>
+    /// The stand-in as Direct mode's model, where the catalog's provider LocalCodex points:
+    /// http://127.0.0.1:8787/v1.
+    /// </summary>
+    public sealed class LocalCodexStubFixture : GatewayStubFixture
+    {
+        public LocalCodexStubFixture()
+            : base("http://127.0.0.1:8787/")
+        {
         }
     }
 }

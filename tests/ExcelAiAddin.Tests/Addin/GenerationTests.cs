@@ -11,11 +11,10 @@ using Excel = Microsoft.Office.Interop.Excel;
 namespace ExcelAiAddin.Tests.Addin
 {
     /// <summary>
-    /// Runs the model stand-in (stubs/Gateway) where Direct mode's catalog provider LocalCodex
-    /// points: http://127.0.0.1:8787/v1. Another test run may hold the port for a while, so
-    /// starting is retried.
+    /// Direct mode with the model stand-in (stubs/Gateway) where the catalog's provider
+    /// LocalCodex points: http://127.0.0.1:8787/v1.
     /// </summary>
-    public sealed class GenerationTests : IClassFixture<GatewayStubFixture>
+    public sealed class GenerationTests : IClassFixture<LocalCodexStubFixture>
     {
         private const string WriteClass =
             "```csharp\n" +
@@ -32,16 +31,9 @@ namespace ExcelAiAddin.Tests.Addin
 
         private const string BrokenClass = "public class PiaGeneratedOperation { public void Run() { int x = \"a\"; } }";
 
-        private readonly GatewayStubFixture _model;
-
-        public GenerationTests(GatewayStubFixture model)
+        private static AddinHarness StartDirect()
         {
-            _model = model;
-        }
-
-        private AddinHarness StartDirect()
-        {
-            return AddinHarness.StartDirect(_model.BaseUrl, new { PiaAutoCompileMaxAttempts = 1, PiaAutoRunRepairMaxAttempts = 1 });
+            return AddinHarness.StartDirect(new { PiaAutoCompileMaxAttempts = 1, PiaAutoRunRepairMaxAttempts = 1 });
         }
 
         private static object Cell(AddinHarness h, int row, int column)

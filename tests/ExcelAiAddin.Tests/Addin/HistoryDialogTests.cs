@@ -35,8 +35,8 @@ namespace ExcelAiAddin.Tests.Addin
         [Fact]
         public void SubmittedRequestsAppearOneIsDeletedOneIsAppliedBack()
         {
-            using (var model = new GatewayStubFixture())
-            using (var h = AddinHarness.StartDirect(model.BaseUrl))
+            using (new LocalCodexStubFixture())
+            using (var h = AddinHarness.StartDirect())
             {
                 h.Post(new { type = "generate", prompt = Request("第一个请求"), autoRunEnabled = false });
                 h.WaitForState(s => s["promptHistory"].Count() == 1 && !(bool)s["isBusy"], 90000);

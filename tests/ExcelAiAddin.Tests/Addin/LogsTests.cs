@@ -46,8 +46,8 @@ namespace ExcelAiAddin.Tests.Addin
         [Fact]
         public void AfterAGenerateTheAuditHtmlAndALoggedPathOpenAndAMissingPathIsReported()
         {
-            using (var model = new GatewayStubFixture())
-            using (var h = AddinHarness.StartDirect(model.BaseUrl))
+            using (new LocalCodexStubFixture())
+            using (var h = AddinHarness.StartDirect())
             {
                 string value = "checked-" + Guid.NewGuid().ToString("N");
                 JObject state = Generate(h, value);
@@ -87,8 +87,8 @@ namespace ExcelAiAddin.Tests.Addin
         [Fact]
         public void OpenModelStreamDiagnosticsShowsTheEventsOfTheLastModelCall()
         {
-            using (var model = new GatewayStubFixture())
-            using (var h = AddinHarness.StartDirect(model.BaseUrl))
+            using (new LocalCodexStubFixture())
+            using (var h = AddinHarness.StartDirect())
             {
                 Generate(h, "checked");
                 h.Post(new { type = "openModelStreamDiagnostics" });
