@@ -107,7 +107,7 @@ namespace ExcelAiAddin.Tests.Addin
         {
             string email = "paying.user@example.com";
             string prompt = "在 C2 写入 done\n```csharp\nusing Excel = Microsoft.Office.Interop.Excel;\npublic class PiaGeneratedOperation\n{\n    public void Run(Excel.Application app)\n    {\n        ((Excel.Range)((Excel.Worksheet)app.ActiveSheet).Cells[2, 3]).Value2 = \"done\";\n    }\n}\n```";
-            using (GatewayStubFixture stub = new GatewayStubFixture("--access-token-seconds 2"))
+            using (GatewayStubFixture stub = new GatewayStubFixture(null, "--access-token-seconds 2"))
             using (AddinHarness h = Start(stub: stub))
             {
                 Register(h, email);
