@@ -15,6 +15,9 @@ namespace ExcelAiAddin.Tests.Addin
                 Assert.Contains("public void Run(Excel.Application app)", (string)state["generatedSource"]);
                 Assert.Contains(state["modelOptions"], option => (string)option["providerName"] == "ExcelAiGateway");
 
+                // The page-start read of the login options fails on the closed gateway port and
+                // logs it in the background; clearLogs comes after it.
+                h.WaitForState(s => s["logs"].Any(x => (string)x["message"] == "读取登录/注册入口配置失败。"));
                 h.Post(new { type = "clearLogs" });
                 state = h.WaitForState(s => (string)s["statusText"] == "任务动态已清空。");
                 Assert.Empty(state["logs"]);
