@@ -3,7 +3,8 @@
 // Excel would, shows the task pane in a window, posts each line of standard input (a JSON web message)
 // to the newest open page (a dialog the pane opened, else the pane) as that page would, prints each
 // script run on any page (`script:` for the pane, `dialog script:` for a dialog), and at the end of
-// input, once the pages are quiet, prints the workbook's used cells and exits.
+// input, once the pane's state shows nothing in progress and the pages are quiet, prints the workbook's
+// used cells and exits.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,6 +12,7 @@ using System.Threading;
 using System.Windows.Forms;
 using ExcelAiAddIn.Vsto;
 using Microsoft.Web.WebView2.WinForms;
+using Newtonsoft.Json.Linq;
 using Excel = Microsoft.Office.Interop.Excel;
 
 internal static class Program
@@ -69,6 +71,15 @@ internal static class Program
         return _webViews.LastOrDefault(x => x.DocumentHtml != null && !x.IsDisposed);
     }
 
+    /// <summary>Whether the pane's latest state has a busy flag set.</summary>
+    private static bool PaneBusy()
+    {
+        const string prefix = "window.receivePiaGeneratedClassInMemoryCompileTestState && window.receivePiaGeneratedClassInMemoryCompileTestState(";
+        string script = _webViews[0].ExecutedScripts.LastOrDefault(x => x.StartsWith(prefix, StringComparison.Ordinal));
+        JObject state = script == null ? new JObject() : JObject.Parse(script.Substring(prefix.Length, script.Length - prefix.Length - 2));
+        return new[] { "isBusy", "modelTestBusy", "gatewayAuthBusy", "support.busy", "gatewayEntitlement.isRefreshing" }.Any(x => (bool?)state.SelectToken(x) == true);
+    }
+
     private static void FeedInput(Form form, Excel.Application excel)
     {
         while (form.IsHandleCreated && (bool)form.Invoke(new Func<bool>(() => Target() == null)))
@@ -89,9 +100,10 @@ internal static class Program
             Thread.Sleep(200);
         }
 
-        // The pane's handlers run on; the host waits until no script has come for two seconds.
+        // The pane's handlers run on; the host waits until the pane's latest state shows nothing in
+        // progress and no script has come for two seconds.
         DateTime deadline = DateTime.Now.AddMinutes(5);
-        while (DateTime.Now < deadline && DateTime.Now - _lastScriptAt < TimeSpan.FromSeconds(2))
+        while (DateTime.Now < deadline && ((bool)form.Invoke(new Func<bool>(PaneBusy)) || DateTime.Now - _lastScriptAt < TimeSpan.FromSeconds(2)))
         {
             Thread.Sleep(100);
         }
