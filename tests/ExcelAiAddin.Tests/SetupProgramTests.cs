@@ -111,15 +111,7 @@ namespace ExcelAiAddin.Tests
 
         private static string SetupExe()
         {
-            // tests/ExcelAiAddin.Tests/bin/<Configuration>/net48 -> 004_part/bin/<Configuration>/net48
-            DirectoryInfo bin = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\'));
-            DirectoryInfo root = bin;
-            while (root != null && !Directory.Exists(Path.Combine(root.FullName, "004_part")))
-            {
-                root = root.Parent;
-            }
-            Assert.True(root != null, "repository root not found above " + bin.FullName);
-            string exe = Path.Combine(root.FullName, "004_part", "bin", bin.Parent.Name, "net48", "ExcelAiAddin.OfficeSetup.exe");
+            string exe = StubProcess.BuiltExe("004_part", "ExcelAiAddin.OfficeSetup.exe");
             Assert.True(File.Exists(exe), "build 004_part first: " + exe);
             return exe;
         }

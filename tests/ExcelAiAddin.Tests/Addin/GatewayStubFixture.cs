@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -13,9 +12,8 @@ namespace ExcelAiAddin.Tests.Addin
     /// <summary>
     /// Runs the gateway stand-in (stubs/Gateway) on a free 127.0.0.2 port for the life of a test.
     /// </summary>
-    public class GatewayStubFixture : IDisposable
+    public class GatewayStubFixture : StubProcess
     {
-        private readonly Process _process;
         private readonly string _prefix;
 
         public GatewayStubFixture()
@@ -30,7 +28,7 @@ namespace ExcelAiAddin.Tests.Addin
         /// </summary>
         internal GatewayStubFixture(string prefix, string options)
         {
-            string exe = Path.Combine(FindRepositoryRoot(), "stubs", "Gateway", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\')).Parent.Name, "net48", "ExcelAiAddin.GatewayStub.exe");
+            string exe = BuiltExe(Path.Combine("stubs", "Gateway"), "ExcelAiAddin.GatewayStub.exe");
             TcpListener probe = new TcpListener(IPAddress.Parse("127.0.0.2"), 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -40,22 +38,12 @@ namespace ExcelAiAddin.Tests.Addin
             DateTime deadline = DateTime.Now.AddMinutes(1);
             while (true)
             {
-                _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + _prefix + " --exit-on-stdin-close " + options)
-                {
-                    UseShellExecute = false,
-                    RedirectStandardInput = true,
-                    RedirectStandardOutput = true
-                });
-                while ((line = _process.StandardOutput.ReadLine()) != null && !line.StartsWith("listening", StringComparison.Ordinal))
-                {
-                }
-
+                line = Start(exe, _prefix + " " + options);
                 if (line != null || prefix == null || DateTime.Now > deadline)
                 {
                     break;
                 }
 
-                _process.Dispose();
                 Thread.Sleep(1000);
             }
 
@@ -79,34 +67,6 @@ namespace ExcelAiAddin.Tests.Addin
                 HttpResponseMessage response = client.PostAsync(_prefix + "__stub/grant-credits", new StringContent(json, Encoding.UTF8, "application/json")).Result;
                 response.EnsureSuccessStatusCode();
             }
-        }
-
-        public void Dispose()
-        {
-            try
-            {
-                _process.StandardInput.Close();
-                if (!_process.WaitForExit(3000))
-                {
-                    _process.Kill();
-                }
-            }
-            catch (InvalidOperationException)
-            {
-            }
-
-            _process.Dispose();
-        }
-
-        private static string FindRepositoryRoot()
-        {
-            DirectoryInfo directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (directory != null && !Directory.Exists(Path.Combine(directory.FullName, "stubs", "Gateway")))
-            {
-                directory = directory.Parent;
-            }
-
-            return directory?.FullName ?? throw new DirectoryNotFoundException("stubs/Gateway not found above the test folder.");
         }
     }
 

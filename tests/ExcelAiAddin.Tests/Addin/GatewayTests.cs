@@ -13,14 +13,14 @@ namespace ExcelAiAddin.Tests.Addin
     /// <summary>
     /// The pane's gateway account, credits, support and feedback against the gateway stand-in.
     /// </summary>
-    public sealed class GatewayTests : IDisposable
+    public sealed class GatewayTests : IClassFixture<GatewayStubFixture>
     {
         private const string Password = "secret-pass-1";
-        private readonly GatewayStubFixture _stub = new GatewayStubFixture();
+        private readonly GatewayStubFixture _stub;
 
-        public void Dispose()
+        public GatewayTests(GatewayStubFixture stub)
         {
-            _stub.Dispose();
+            _stub = stub;
         }
 
         [Fact]

@@ -18,13 +18,7 @@ namespace ExcelAiAddin.Tests.Addin
 
         public LogsTests()
         {
-            DirectoryInfo root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(root.FullName, "stubs", "opener")))
-            {
-                root = root.Parent;
-            }
-
-            string opener = Path.Combine(root.FullName, "stubs", "opener");
+            string opener = Path.Combine(StubProcess.RepositoryRoot(Path.Combine("stubs", "opener")), "stubs", "opener");
             string path = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
             if (!path.Split(Path.PathSeparator).Contains(opener))
             {

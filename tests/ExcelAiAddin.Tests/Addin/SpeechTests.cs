@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading;
 using ExcelAiAddin.Tests.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json.Linq;
@@ -81,19 +80,7 @@ namespace ExcelAiAddin.Tests.Addin
         /// </summary>
         private static void SaveSpeechSettingsInTheSettingsPage(AddinHarness h, bool enabled, string appKey, SpeechStubFixture stub)
         {
-            WebView2 dialog = null;
-            EventHandler created = (sender, e) => dialog = (WebView2)sender;
-            WebView2.InstanceCreated += created;
-            try
-            {
-                h.Post(new { type = "openPiaSettingsDialog" });
-                SpinWait.SpinUntil(() => dialog?.DocumentHtml != null, 10000);
-            }
-            finally
-            {
-                WebView2.InstanceCreated -= created;
-            }
-
+            WebView2 dialog = WebDialog.Open(h, new { type = "openPiaSettingsDialog" });
             string message = new JObject
             {
                 ["type"] = "saveAndClosePiaSettingsDialog",
@@ -102,7 +89,7 @@ namespace ExcelAiAddin.Tests.Addin
                 ["aliyunTokenEndpoint"] = stub.BaseUrl + "token",
                 ["aliyunWebSocketUrl"] = stub.WebSocketUrl
             }.ToString();
-            h.Invoke(() => dialog.PostWebMessageFromPage(message));
+            dialog.PostWebMessageFromPage(message);
             h.WaitForState(s => (bool)s["speechEnabled"] == enabled && (string)s["aliyunTokenEndpoint"] == stub.BaseUrl + "token");
         }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -34,28 +33,15 @@ namespace ExcelAiAddin.Tests.Core
     /// <summary>
     /// Runs the realtime speech stand-in (stubs/Speech) on a free 127.0.0.2 port for one test.
     /// </summary>
-    public sealed class SpeechStubFixture : IDisposable
+    public sealed class SpeechStubFixture : StubProcess
     {
-        private readonly Process _process;
         private readonly HttpClient _http = new HttpClient();
 
         public SpeechStubFixture()
         {
-            DirectoryInfo directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (directory != null && !Directory.Exists(Path.Combine(directory.FullName, "stubs", "Speech")))
-            {
-                directory = directory.Parent;
-            }
-
-            string exe = Path.Combine(directory?.FullName ?? ".", "stubs", "Speech", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\')).Parent.Name, "net48", "ExcelAiAddin.SpeechStub.exe");
-            _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" http://127.0.0.2:0/ --exit-on-stdin-close")
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true
-            });
-            string line = _process.StandardOutput.ReadLine();
-            if (line == null || !line.StartsWith("listening ", StringComparison.Ordinal))
+            string exe = BuiltExe(Path.Combine("stubs", "Speech"), "ExcelAiAddin.SpeechStub.exe");
+            string line = Start(exe, "http://127.0.0.2:0/");
+            if (line == null)
             {
                 throw new InvalidOperationException("The speech stand-in did not start: " + exe);
             }
@@ -77,21 +63,9 @@ namespace ExcelAiAddin.Tests.Core
         /// <summary>{"tokensIssued":n,"connections":n} counted by the stand-in.</summary>
         public JObject Stats() => JObject.Parse(_http.GetStringAsync(BaseUrl + "__stub/stats").Result);
 
-        public void Dispose()
+        public override void Dispose()
         {
-            try
-            {
-                _process.StandardInput.Close();
-                if (!_process.WaitForExit(3000))
-                {
-                    _process.Kill();
-                }
-            }
-            catch (InvalidOperationException)
-            {
-            }
-
-            _process.Dispose();
+            base.Dispose();
             _http.Dispose();
         }
     }
