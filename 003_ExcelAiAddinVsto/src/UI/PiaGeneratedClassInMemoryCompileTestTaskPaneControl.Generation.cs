@@ -201,7 +201,7 @@ namespace ExcelAiAddin.Vsto.UI
                 auditWriter = CreatePiaAuditWriter(flowId);
                 string modelDisplayName;
                 AIModelConfig modelConfig = ResolvePiaModelConfig(null, out modelDisplayName);
-                ChatTaskRequest request = BuildPiaChatTaskRequest(flowId, userPrompt, modelConfig, imageAttachments, fileAttachments, false);
+                ChatTaskRequest request = BuildPiaChatTaskRequest(flowId, userPrompt, modelConfig, imageAttachments, fileAttachments, IsPiaThinkingEnabledAfter(0));
                 TryAppendPiaAudit(auditWriter, new PiaAuditEvent
                 {
                     FlowId = flowId,

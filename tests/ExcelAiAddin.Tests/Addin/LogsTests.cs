@@ -44,6 +44,7 @@ namespace ExcelAiAddin.Tests.Addin
             using (var h = AddinHarness.StartDirect())
             {
                 string value = "checked-" + Guid.NewGuid().ToString("N");
+                h.Post(new { type = "setThinkingMode", thinkingMode = "reasoning" });
                 JObject state = Generate(h, value);
                 string html = (string)state["latestPiaAuditHtmlPath"];
                 Assert.Contains(value, File.ReadAllText(html));
@@ -54,6 +55,7 @@ namespace ExcelAiAddin.Tests.Addin
                 string backup = (string)state["logs"].First(x => !string.IsNullOrEmpty((string)x["actionPath"]))["actionPath"];
                 string audit = System.Net.WebUtility.HtmlDecode(File.ReadAllText(html));
                 Assert.Contains("最终状态</div><div class=\"v\">执行完成。<", audit);
+                Assert.Contains("思考模式</div><div class=\"v\">开启<", audit);
                 Assert.Contains("Latest backup</div><div class=\"v\">" + backup + "<", audit);
                 h.Post(new { type = "openPathInExplorer", path = backup });
                 h.WaitForState(s => Opened.Length == 2);
