@@ -30,6 +30,8 @@ namespace ExcelAiAddin.Vsto.UI
         private GatewayAnonymousSession _piaGatewayAnonymousSession;
         private GatewayEntitlementSnapshot _piaGatewayEntitlement;
         private bool _piaGatewayEntitlementRefreshing;
+        // The access-token renewal under way, shared by the calls that come meanwhile.
+        private Task _piaGatewaySessionRenewal;
         // "signedOut" or "expired" after the session ended; the page then offers the login form.
         private string _piaGatewayAuthReason = string.Empty;
         private bool _piaSupportBusy;
@@ -323,6 +325,7 @@ namespace ExcelAiAddin.Vsto.UI
             {
                 GatewayEmailAuthResult result = await signIn(ResolveGatewayProviderForPiaAuth(), BuildGatewayClientContextForGateway(false)).ConfigureAwait(true);
                 SavePiaGatewayUserSession(result);
+                _piaGatewayEntitlement = null;
                 signedIn = _piaGatewayUserSession != null;
                 _gatewayAuthStatus = signedIn ? successStatus : failurePrefix + "未收到登录凭据。";
                 if (signedIn)
@@ -351,7 +354,6 @@ namespace ExcelAiAddin.Vsto.UI
             _piaGatewayUserSessionStore.Save(result);
             _piaGatewayUserSession = _piaGatewayUserSessionStore.Load();
             _piaGatewayUserSessionHint = _piaGatewayUserSessionStore.LoadHint();
-            _piaGatewayEntitlement = null;
             _piaGatewayAuthReason = string.Empty;
         }
 
@@ -415,8 +417,20 @@ namespace ExcelAiAddin.Vsto.UI
         /// <summary>
         /// Renews the access token with the refresh token when it has expired or is about to; a
         /// refresh token the gateway rejects ends the session, and the page asks for a new login.
+        /// Callers that come while a renewal runs share it, as the gateway takes each refresh
+        /// token once.
         /// </summary>
-        private async Task EnsurePiaGatewaySessionFreshAsync()
+        private Task EnsurePiaGatewaySessionFreshAsync()
+        {
+            if (_piaGatewaySessionRenewal == null || _piaGatewaySessionRenewal.IsCompleted)
+            {
+                _piaGatewaySessionRenewal = RenewPiaGatewaySessionIfDueAsync();
+            }
+
+            return _piaGatewaySessionRenewal;
+        }
+
+        private async Task RenewPiaGatewaySessionIfDueAsync()
         {
             GatewayUserSession session = _piaGatewayUserSession;
             if (session == null

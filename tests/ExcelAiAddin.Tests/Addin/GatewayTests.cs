@@ -124,7 +124,8 @@ namespace ExcelAiAddin.Tests.Addin
                 h.WaitForState(s => (int?)s.SelectToken("gatewayEntitlement.effectiveCredits") == 1);
                 Thread.Sleep(2500);
                 h.Post(new { type = "supportCreate", category = "bug", body = "过期后提交" });
-                h.WaitForState(s => ((string)s.SelectToken("support.status") ?? string.Empty).StartsWith("反馈已提交", StringComparison.Ordinal));
+                JObject state = h.WaitForState(s => ((string)s.SelectToken("support.status") ?? string.Empty).StartsWith("反馈已提交", StringComparison.Ordinal));
+                Assert.Equal(1, (int)state.SelectToken("gatewayEntitlement.effectiveCredits"));
             }
         }
 
