@@ -11,16 +11,22 @@ namespace ExcelAiAddin.Core.Services
     public sealed class BackupService : IBackupService
     {
         private readonly AppPaths _paths;
+        private readonly string _backupsDir;
         /// <summary>
         /// Kept in memory only, so the list starts empty for each instance even if backup files
         /// remain on disk.
         /// </summary>
         private readonly List<BackupSnapshot> _snapshots = new List<BackupSnapshot>();
 
-        public BackupService(AppPaths paths)
+        /// <summary>
+        /// Snapshots go to backupsDir, or to AppPaths.BackupsDir when it is blank.
+        /// </summary>
+        public BackupService(AppPaths paths, string backupsDir = null)
         {
             _paths = paths;
             _paths.EnsureDirectories();
+            _backupsDir = string.IsNullOrWhiteSpace(backupsDir) ? _paths.BackupsDir : backupsDir;
+            Directory.CreateDirectory(_backupsDir);
         }
 
         public BackupSnapshot CreateSnapshot(string workbookPath, string taskId)
@@ -36,14 +42,14 @@ namespace ExcelAiAddin.Core.Services
                 ? timestampPrefix
                 : timestampPrefix + "_" + taskId;
             string id = baseName;
-            string snapshotPath = System.IO.Path.Combine(_paths.BackupsDir, id + extension);
+            string snapshotPath = System.IO.Path.Combine(_backupsDir, id + extension);
             int duplicateIndex = 1;
             // If the name is taken, e.g. 20240101120000_t.xlsx, the next tries are _01, _02 and so
             // on until a free name is found.
             while (File.Exists(snapshotPath))
             {
                 id = baseName + "_" + duplicateIndex.ToString("00");
-                snapshotPath = System.IO.Path.Combine(_paths.BackupsDir, id + extension);
+                snapshotPath = System.IO.Path.Combine(_backupsDir, id + extension);
                 duplicateIndex++;
             }
             // Overwrite is false, so a file created between the check and the copy makes this

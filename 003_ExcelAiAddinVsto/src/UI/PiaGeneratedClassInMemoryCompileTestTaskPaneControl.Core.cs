@@ -389,7 +389,7 @@ namespace ExcelAiAddin.Vsto.UI
                 ["piaAutoRunEnabled"] = _settings.PiaAutoRunEnabled,
                 ["piaAutoBackupEnabled"] = _settings.PiaAutoBackupEnabled,
                 ["piaBackupDirectory"] = _settings.PiaBackupDirectory ?? string.Empty,
-                ["effectivePiaBackupDirectory"] = string.IsNullOrWhiteSpace(_settings.PiaBackupDirectory) ? _paths.BackupsDir : _settings.PiaBackupDirectory,
+                ["effectivePiaBackupDirectory"] = GetEffectivePiaBackupDirectory(),
                 ["latestWorkbookBackup"] = _latestWorkbookBackup,
                 ["piaPageTheme"] = _settings.PiaPageTheme,
                 ["piaShowPaneOnStartup"] = _settings.PiaShowPaneOnStartup,

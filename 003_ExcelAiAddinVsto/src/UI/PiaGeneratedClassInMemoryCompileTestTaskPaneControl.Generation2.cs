@@ -311,7 +311,7 @@ namespace ExcelAiAddin.Vsto.UI
                 string extension = Path.GetExtension(workbook.Name);
                 tempPath = Path.Combine(Path.GetTempPath(), "excelai_backup_" + Guid.NewGuid().ToString("N") + (string.IsNullOrEmpty(extension) ? ".xlsx" : extension));
                 workbook.SaveCopyAs(tempPath);
-                BackupSnapshot snapshot = new BackupService(_paths).CreateSnapshot(tempPath, taskId);
+                BackupSnapshot snapshot = new BackupService(_paths, GetEffectivePiaBackupDirectory()).CreateSnapshot(tempPath, taskId);
                 snapshot.SourceWorkbookPath = workbook.FullName;
                 _latestWorkbookBackup = snapshot;
                 audit.Success = true;

@@ -143,7 +143,7 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
         }
         else if (string.Equals(type, "openPiaBackupDirectory", StringComparison.OrdinalIgnoreCase))
         {
-            string directory = string.IsNullOrWhiteSpace(_settings.PiaBackupDirectory) ? _paths.BackupsDir : _settings.PiaBackupDirectory;
+            string directory = GetEffectivePiaBackupDirectory();
             Directory.CreateDirectory(directory);
             OpenPathInExplorer(directory);
         }
@@ -161,6 +161,14 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
         {
             SavePiaBackupDirectory(string.Empty);
         }
+    }
+
+    /// <summary>
+    /// The folder backups go to: the setting, or the data folder's backups when it is blank.
+    /// </summary>
+    private string GetEffectivePiaBackupDirectory()
+    {
+        return string.IsNullOrWhiteSpace(_settings.PiaBackupDirectory) ? _paths.BackupsDir : _settings.PiaBackupDirectory;
     }
 
     /// <summary>

@@ -40,8 +40,9 @@ namespace ExcelAiAddin.Tests.Addin
         [Fact]
         public void AfterAGenerateTheAuditHtmlAndALoggedPathOpenAndAMissingPathIsReported()
         {
+            string backups = Path.Combine(Path.GetTempPath(), "backups-" + Guid.NewGuid().ToString("N"));
             using (new LocalCodexStubFixture())
-            using (var h = AddinHarness.StartDirect())
+            using (var h = AddinHarness.StartDirect(new { PiaBackupDirectory = backups }))
             {
                 string value = "checked-" + Guid.NewGuid().ToString("N");
                 h.Post(new { type = "setThinkingMode", thinkingMode = "reasoning" });
@@ -53,6 +54,7 @@ namespace ExcelAiAddin.Tests.Addin
                 Assert.Equal("explorer.exe\t" + html, Opened.Last());
 
                 string backup = (string)state["logs"].First(x => !string.IsNullOrEmpty((string)x["actionPath"]))["actionPath"];
+                Assert.Equal(backups, Path.GetDirectoryName(backup));
                 string audit = System.Net.WebUtility.HtmlDecode(File.ReadAllText(html));
                 Assert.Contains("最终状态</div><div class=\"v\">执行完成。<", audit);
                 Assert.Contains("思考模式</div><div class=\"v\">开启<", audit);
