@@ -1,6 +1,4 @@
 using System;
-using ExcelAiAddin.Core.Configuration;
-using ExcelAiAddin.Core.Services;
 using ExcelAiAddin.Vsto.UI;
 using Microsoft.Office.Tools;
 using Excel = Microsoft.Office.Interop.Excel;
@@ -31,7 +29,7 @@ namespace ExcelAiAddIn.Vsto
             var pane = new PiaGeneratedClassInMemoryCompileTestTaskPaneControl(Application);
             TaskPane = CustomTaskPanes.Add(pane, "Excel AI 万能助手");
             TaskPane.Width = 460;
-            TaskPane.Visible = new ProviderSettingsStore(new AppPaths(null)).Load().PiaShowPaneOnStartup;
+            TaskPane.Visible = pane.ShowPaneOnStartup;
         }
 
         private void ThisAddIn_Shutdown(object sender, EventArgs e)

@@ -85,7 +85,6 @@ namespace ExcelAiAddin.Vsto.UI
         private int _piaRunTimeoutSeconds;
         private int _piaAiApiTimeoutSeconds;
         private double _piaTemperature;
-        private string _selectedModelKey = string.Empty;
         private string _latestPiaAuditHtmlPath = string.Empty;
         private BackupSnapshot _latestWorkbookBackup;
 
@@ -121,6 +120,9 @@ namespace ExcelAiAddin.Vsto.UI
         private string _speechLiveText = string.Empty;
         private string _speechCommittedText = string.Empty;
         private int _speechCommitVersion;
+
+        /// <summary>The setting that says whether Excel shows the pane when it starts.</summary>
+        internal bool ShowPaneOnStartup => _settings.PiaShowPaneOnStartup;
 
         public PiaGeneratedClassInMemoryCompileTestTaskPaneControl(Excel.Application excelApplication)
         {
@@ -177,7 +179,6 @@ namespace ExcelAiAddin.Vsto.UI
             _piaRunTimeoutSeconds = _settings.PiaRunTimeoutSeconds;
             _piaAiApiTimeoutSeconds = _settings.PiaAiApiTimeoutSeconds;
             _piaTemperature = _settings.PiaTemperature;
-            _selectedModelKey = _settings.PiaSelectedModelKey ?? string.Empty;
             AliyunSpeechProviderSettings aliyun = _settings.Speech?.Aliyun ?? new AliyunSpeechProviderSettings();
             _speechAliyunEnabled = aliyun.Enabled;
             _speechAliyunAppKey = aliyun.AppKey ?? string.Empty;
@@ -331,21 +332,24 @@ namespace ExcelAiAddin.Vsto.UI
         /// </summary>
         private PiaModelOption ResolveSelectedPiaModelOption(List<PiaModelOption> options)
         {
-            return options.FirstOrDefault(x => x.IsSelectable && string.Equals(x.Key, _selectedModelKey, StringComparison.Ordinal))
+            return FindSelectablePiaModelOption(options, _settings.PiaSelectedModelKey)
                 ?? options.FirstOrDefault(x => x.IsSelectable);
+        }
+
+        private static PiaModelOption FindSelectablePiaModelOption(List<PiaModelOption> options, string modelKey)
+        {
+            return options.FirstOrDefault(x => x.IsSelectable && string.Equals(x.Key, modelKey, StringComparison.Ordinal));
         }
 
         private void SelectPiaModelByKey(string modelKey, bool persist)
         {
-            PiaModelOption option = BuildPiaModelOptions()
-                .FirstOrDefault(x => x.IsSelectable && string.Equals(x.Key, (modelKey ?? string.Empty).Trim(), StringComparison.Ordinal));
+            PiaModelOption option = FindSelectablePiaModelOption(BuildPiaModelOptions(), (modelKey ?? string.Empty).Trim());
             if (option == null)
             {
                 AddLog("warning", "所选模型不可用。", modelKey);
                 return;
             }
 
-            _selectedModelKey = option.Key;
             _settings.PiaSelectedModelKey = _settings.OperationSelectedModelKey = option.Key;
             if (persist)
             {

@@ -146,9 +146,7 @@ namespace ExcelAiAddin.Vsto.UI
                 return true;
             }
 
-            _gatewayAuthStatus = "请先阅读并同意服务条款和个人信息保护政策。";
-            SetStatus(_gatewayAuthStatus);
-            return false;
+            return RejectPiaGatewayInput("请先阅读并同意服务条款和个人信息保护政策。");
         }
 
         /// <summary>
@@ -650,17 +648,12 @@ namespace ExcelAiAddin.Vsto.UI
                 return;
             }
 
-            OpenPiaUrlInBrowser(new Uri(url.Trim()).AbsoluteUri);
+            StartPiaExplorer(new Uri(url.Trim()).AbsoluteUri, false);
         }
 
         private void OpenPiaSupportContact()
         {
-            OpenPiaUrlInBrowser(PiaSupportContactUrl);
-        }
-
-        private void OpenPiaUrlInBrowser(string url)
-        {
-            StartPiaExplorer(url, false);
+            StartPiaExplorer(PiaSupportContactUrl, false);
         }
 
         /// <summary>

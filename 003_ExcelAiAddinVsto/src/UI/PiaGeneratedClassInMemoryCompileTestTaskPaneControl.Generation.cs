@@ -46,7 +46,7 @@ namespace ExcelAiAddin.Vsto.UI
         {
             if (imageAttachments.Count == 0 && ShouldRouteToPiaLocalFileImport(prompt, fileAttachments))
             {
-                await RunPiaLocalFileImportAsync(prompt, fileAttachments).ConfigureAwait(true);
+                await RunPiaLocalFileImportAsync(fileAttachments).ConfigureAwait(true);
                 return;
             }
 

@@ -70,7 +70,7 @@ namespace ExcelAiAddin.Vsto.UI
         {
             PiaModelOption option = string.IsNullOrWhiteSpace(modelKey)
                 ? ResolveSelectedPiaModelOption(BuildPiaModelOptions())
-                : BuildPiaModelOptions().FirstOrDefault(x => x.IsSelectable && string.Equals(x.Key, modelKey.Trim(), StringComparison.Ordinal));
+                : FindSelectablePiaModelOption(BuildPiaModelOptions(), modelKey.Trim());
             ProviderDefinition provider = option == null
                 ? null
                 : (_settings.Providers ?? new List<ProviderDefinition>()).FirstOrDefault(x => x != null && string.Equals(x.ProviderName, option.ProviderName, StringComparison.Ordinal));

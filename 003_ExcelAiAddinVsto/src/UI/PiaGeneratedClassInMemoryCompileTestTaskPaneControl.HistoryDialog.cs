@@ -138,7 +138,7 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
 
         var noImages = Array.Empty<ChatImageAttachment>();
         var noFiles = Array.Empty<ChatFileAttachment>();
-        if (!ShouldRouteToPiaLocalFileImport(text, noFiles) && !RequirePiaGatewayLogin())
+        if (!RequirePiaGatewayLogin())
         {
             return;
         }

@@ -149,7 +149,7 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
     /// model call: CSV/TXT as text rows, XML as the planner's typed tables, each Word table and
     /// each workbook sheet as its own sheet. A file that fails is logged and the rest go on.
     /// </summary>
-    private async Task RunPiaLocalFileImportAsync(string prompt, IReadOnlyList<ChatFileAttachment> fileAttachments)
+    private async Task RunPiaLocalFileImportAsync(IReadOnlyList<ChatFileAttachment> fileAttachments)
     {
         List<ChatFileAttachment> files = ClonePiaFileAttachments(fileAttachments).Where(IsPiaLocalImportableAttachment).ToList();
         var cancellation = new CancellationTokenSource();
@@ -162,7 +162,6 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
         bool screenUpdating = _excelApplication.ScreenUpdating;
         var results = new List<string>();
         int failedFiles = 0;
-        int addedSheets = 0;
         string finalStatus;
         try
         {
@@ -173,11 +172,7 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
                 string fileName = string.IsNullOrWhiteSpace(file.FileName) ? "附件" + fileIndex.ToString(CultureInfo.InvariantCulture) : file.FileName;
                 try
                 {
-                    foreach (string line in await ImportPiaLocalFileAsync(workbook, file, fileName, fileIndex, files.Count, cancellation.Token).ConfigureAwait(true))
-                    {
-                        results.Add(line);
-                        addedSheets++;
-                    }
+                    results.AddRange(await ImportPiaLocalFileAsync(workbook, file, fileName, fileIndex, files.Count, cancellation.Token).ConfigureAwait(true));
                 }
                 catch (Exception ex) when (!(ex is OperationCanceledException))
                 {
@@ -188,7 +183,7 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
 
             finalStatus = "已导入 " + (files.Count - failedFiles).ToString(CultureInfo.InvariantCulture) + "/" +
                 files.Count.ToString(CultureInfo.InvariantCulture) + " 个附件，新增 " +
-                addedSheets.ToString(CultureInfo.InvariantCulture) + " 个工作表。";
+                results.Count.ToString(CultureInfo.InvariantCulture) + " 个工作表。";
             UpsertLog(_piaLocalImportLogKey, failedFiles == 0 ? "success" : (failedFiles < files.Count ? "warning" : "error"),
                 failedFiles == files.Count ? "附件导入失败。" : "附件已导入到工作表。",
                 finalStatus + Environment.NewLine + string.Join(Environment.NewLine, results));
