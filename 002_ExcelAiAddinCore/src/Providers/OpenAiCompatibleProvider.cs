@@ -70,7 +70,7 @@ namespace ExcelAiAddin.Core.Providers
             var watch = Stopwatch.StartNew();
             try
             {
-                var answer = await SendAsync(request, endpoint, payload, streamChunkHandler, diagnostics, cancellationToken).ConfigureAwait(false);
+                var answer = await SendAsync(request, endpoint, payload, request.EnableThinking, streamChunkHandler, diagnostics, cancellationToken).ConfigureAwait(false);
                 // A model that rejects the thinking parameters is asked once more without them.
                 if (answer == null && request.EnableThinking)
                 {
@@ -78,7 +78,7 @@ namespace ExcelAiAddin.Core.Providers
                     diagnostics.ThinkingFallbackTriggered = true;
                     ModelStreamDiagnostics.Publish("thinking_fallback", request, endpoint, diagnostics.HttpStatusCode, "retry without thinking parameters");
                     payload = BuildPayload(request, streamChunkHandler != null, false);
-                    answer = await SendAsync(request, endpoint, payload, streamChunkHandler, diagnostics, cancellationToken).ConfigureAwait(false);
+                    answer = await SendAsync(request, endpoint, payload, false, streamChunkHandler, diagnostics, cancellationToken).ConfigureAwait(false);
                 }
 
                 if (answer == null)
@@ -195,6 +195,7 @@ namespace ExcelAiAddin.Core.Providers
             ChatTaskRequest request,
             string endpoint,
             string payload,
+            bool thinking,
             Action<string> streamChunkHandler,
             ModelCallDiagnostics diagnostics,
             CancellationToken cancellationToken)
@@ -233,7 +234,7 @@ namespace ExcelAiAddin.Core.Providers
                     {
                         diagnostics.ErrorResponseBody = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                         ModelStreamDiagnostics.Publish("error", request, endpoint, diagnostics.HttpStatusCode, null, diagnostics.ErrorResponseBody);
-                        if ((int)response.StatusCode == 400 && payload.IndexOf("\"thinking\"", StringComparison.Ordinal) >= 0)
+                        if ((int)response.StatusCode == 400 && thinking)
                         {
                             return null;
                         }

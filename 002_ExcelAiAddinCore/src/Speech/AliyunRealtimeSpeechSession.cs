@@ -116,10 +116,7 @@ namespace ExcelAiAddin.Core.Speech
                 return string.Empty;
             }
 
-            lock (_sentences)
-            {
-                return string.Concat(_sentences).Trim();
-            }
+            return JoinSentences().Trim();
         }
 
         public void Dispose()
