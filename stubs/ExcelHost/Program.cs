@@ -39,7 +39,7 @@ internal static class Program
         var addIn = new ThisAddIn(excel);
         addIn.InitializeAndStart();
         var form = new Form { Text = "Excel", Width = 520, Height = 800 };
-        form.Controls.Add(addIn.CustomTaskPanes[0].Control);
+        form.Controls.Add(addIn.TaskPane.Control);
         var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (sender, e) => PrintNewScripts();
         timer.Start();

@@ -78,7 +78,14 @@ namespace Microsoft.Office.Interop.Excel
         // As Value2, but a number in a date-formatted cell reads as a DateTime.
         public object Value
         {
-            get { return Read((r, c) => Sheet.GetValue(r, c) is double number && Worksheet.IsDateFormat(Sheet.NumberFormatOf(r, c)) ? DateTime.FromOADate(number) : Sheet.GetValue(r, c)); }
+            get
+            {
+                return Read((r, c) =>
+                {
+                    object value = Sheet.GetValue(r, c);
+                    return value is double number && Worksheet.IsDateFormat(Sheet.NumberFormatOf(r, c)) ? DateTime.FromOADate(number) : value;
+                });
+            }
         }
 
         // The top-left cell's display text.

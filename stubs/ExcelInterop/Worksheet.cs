@@ -26,7 +26,7 @@ namespace Microsoft.Office.Interop.Excel
         private static readonly Regex CellPattern = new Regex(@"^\$?([A-Za-z]{0,3})\$?([0-9]*)$");
 
         private readonly Workbook _workbook;
-        private readonly Dictionary<long, CellData> _cells = new Dictionary<long, CellData>();
+        private readonly Dictionary<long, object> _cells = new Dictionary<long, object>();
         // Format settings in the order they were made; the last one covering a cell wins.
         private readonly List<FormatEntry> _formats = new List<FormatEntry>();
         private string _name;
@@ -178,7 +178,7 @@ namespace Microsoft.Office.Interop.Excel
             return letters;
         }
 
-        internal object GetValue(int row, int column) => _cells.TryGetValue(Key(row, column), out CellData cell) ? cell.Value : null;
+        internal object GetValue(int row, int column) => _cells.TryGetValue(Key(row, column), out object value) ? value : null;
 
         /// <summary>
         /// Stores a value as typed input: numbers become double, a date its serial number in a
@@ -189,11 +189,10 @@ namespace Microsoft.Office.Interop.Excel
         {
             object value = input;
             TypeCode type = input == null ? TypeCode.Empty : Type.GetTypeCode(input.GetType());
-            bool textFormat = NumberFormatOf(row, column) == "@";
             if (input is string text)
             {
                 value = text.Length == 0 ? null : text;
-                if (!textFormat && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double number))
+                if (NumberFormatOf(row, column) != "@" && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double number))
                 {
                     value = number;
                 }
@@ -223,7 +222,7 @@ namespace Microsoft.Office.Interop.Excel
             }
             else
             {
-                _cells[key] = new CellData { Value = value };
+                _cells[key] = value;
             }
 
             _workbook.Saved = false;
@@ -303,11 +302,6 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         private static long Key(int row, int column) => ((long)row << 16) | (uint)column;
-
-        private sealed class CellData
-        {
-            public object Value;
-        }
 
         private sealed class FormatEntry
         {

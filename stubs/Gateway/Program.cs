@@ -23,16 +23,13 @@ namespace ExcelAiAddin.GatewayStub
     {
         private static int Main(string[] args)
         {
-            // Usage: [prefix] [--clients "id:secret;id:secret"] [--access-token-seconds N] [--exit-on-stdin-close].
-            // The default client list is the one the add-in uses as its default gateway key; access
-            // tokens last an hour unless N says otherwise.
-            int clientsAt = Array.IndexOf(args, "--clients");
-            string clients = clientsAt >= 0 && clientsAt + 1 < args.Length
-                ? args[clientsAt + 1]
-                : "excel-ai-vsto:change-me-client-secret;excel-ai-wps:change-me-wps-client-secret";
+            // Usage: [prefix] [--access-token-seconds N] [--exit-on-stdin-close].
+            // The clients are the ones the add-in uses as its default gateway key; access tokens last
+            // an hour unless N says otherwise.
+            string clients = "excel-ai-vsto:change-me-client-secret;excel-ai-wps:change-me-wps-client-secret";
             int secondsAt = Array.IndexOf(args, "--access-token-seconds");
             int accessSeconds = secondsAt >= 0 && secondsAt + 1 < args.Length ? int.Parse(args[secondsAt + 1], CultureInfo.InvariantCulture) : 3600;
-            string prefix = args.Where((a, i) => !a.StartsWith("--", StringComparison.Ordinal) && (clientsAt < 0 || i != clientsAt + 1) && (secondsAt < 0 || i != secondsAt + 1)).FirstOrDefault() ?? "http://127.0.0.2:18080/";
+            string prefix = args.Where((a, i) => !a.StartsWith("--", StringComparison.Ordinal) && (secondsAt < 0 || i != secondsAt + 1)).FirstOrDefault() ?? "http://127.0.0.2:18080/";
             prefix = prefix.TrimEnd('/') + "/";
 
             Uri uri = new Uri(prefix);

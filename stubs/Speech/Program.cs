@@ -9,7 +9,7 @@
 // A token it did not issue, or one that expired, gets TaskFailed. No recogniser can be had here: the text
 // is computed from the audio received: the length of its samples above a plain level (silence holds no
 // words) at the announced sample rate, 16-bit mono, and the number of frames holding such samples.
-// Usage: [http://127.0.0.x:port/ (port 0 = any free)] [--token-ttl seconds] [--exit-on-stdin-close];
+// Usage: [http://127.0.0.x:port/ (port 0 = any free)] [--exit-on-stdin-close]; tokens last an hour;
 // prints "listening <prefix>" once ready.
 using System;
 using System.Collections.Generic;
@@ -29,18 +29,12 @@ namespace ExcelAiAddin.SpeechStub
     {
         private static readonly object Sync = new object();
         private static readonly Dictionary<string, DateTimeOffset> Tokens = new Dictionary<string, DateTimeOffset>();
-        private static int _tokenTtlSeconds = 3600;
+        private const int TokenTtlSeconds = 3600;
         private static int _connections;
 
         private static int Main(string[] args)
         {
-            int ttlAt = Array.IndexOf(args, "--token-ttl");
-            if (ttlAt >= 0 && ttlAt + 1 < args.Length)
-            {
-                _tokenTtlSeconds = int.Parse(args[ttlAt + 1]);
-            }
-
-            string prefix = args.Where((a, i) => !a.StartsWith("--", StringComparison.Ordinal) && (ttlAt < 0 || i != ttlAt + 1)).FirstOrDefault() ?? "http://127.0.0.2:18090/";
+            string prefix = args.FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal)) ?? "http://127.0.0.2:18090/";
             Uri uri = new Uri(prefix);
             IPAddress address;
             if (!IPAddress.TryParse(uri.Host, out address) || !IPAddress.IsLoopback(address))
@@ -151,7 +145,7 @@ namespace ExcelAiAddin.SpeechStub
             }
 
             string id = BitConverter.ToString(random).Replace("-", string.Empty).ToLowerInvariant();
-            DateTimeOffset expiresAt = DateTimeOffset.UtcNow.AddSeconds(_tokenTtlSeconds);
+            DateTimeOffset expiresAt = DateTimeOffset.UtcNow.AddSeconds(TokenTtlSeconds);
             lock (Sync)
             {
                 Tokens[id] = expiresAt;

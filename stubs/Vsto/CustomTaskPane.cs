@@ -2,7 +2,6 @@
 // CustomTaskPaneCollection). A pane only holds its control and state; the host program decides where to
 // show the control.
 using System;
-using System.Collections.Generic;
 using System.Windows.Forms;
 
 namespace Microsoft.Office.Tools
@@ -24,15 +23,9 @@ namespace Microsoft.Office.Tools
 
     public class CustomTaskPaneCollection
     {
-        private readonly List<CustomTaskPane> _panes = new List<CustomTaskPane>();
-
-        public CustomTaskPane this[int index] => _panes[index];
-
         public CustomTaskPane Add(UserControl control, string title)
         {
-            var pane = new CustomTaskPane(control ?? throw new ArgumentNullException(nameof(control)));
-            _panes.Add(pane);
-            return pane;
+            return new CustomTaskPane(control ?? throw new ArgumentNullException(nameof(control)));
         }
     }
 }
