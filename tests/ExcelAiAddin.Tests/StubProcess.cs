@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 
 namespace ExcelAiAddin.Tests
 {
@@ -29,6 +31,16 @@ namespace ExcelAiAddin.Tests
         {
             string configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\')).Parent.Name;
             return Path.Combine(RepositoryRoot(project), project, "bin", configuration, "net48", exe);
+        }
+
+        /// <summary>A 127.0.0.2 port that was free a moment ago.</summary>
+        internal static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Parse("127.0.0.2"), 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         /// <summary>

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
@@ -29,11 +27,7 @@ namespace ExcelAiAddin.Tests.Addin
         internal GatewayStubFixture(string prefix, string options)
         {
             string exe = BuiltExe(Path.Combine("stubs", "Gateway"), "ExcelAiAddin.GatewayStub.exe");
-            TcpListener probe = new TcpListener(IPAddress.Parse("127.0.0.2"), 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _prefix = prefix ?? "http://127.0.0.2:" + port + "/";
+            _prefix = prefix ?? "http://127.0.0.2:" + FreePort() + "/";
             string line;
             DateTime deadline = DateTime.Now.AddMinutes(1);
             while (true)

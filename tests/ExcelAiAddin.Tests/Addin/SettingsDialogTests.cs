@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;
@@ -138,10 +136,7 @@ namespace ExcelAiAddin.Tests.Addin
                 Assert.Equal(200, (int)ok["httpStatusCode"]);
                 Assert.Equal(gateway.BaseUrl + "/auth/options", (string)ok["endpoint"]);
 
-                var probe = new TcpListener(IPAddress.Parse("127.0.0.2"), 0);
-                probe.Start();
-                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
+                int port = StubProcess.FreePort();
                 JObject failed = WebDialog.Send(dialog, new { type = "testPiaGateway", gatewayBaseUrl = "http://127.0.0.2:" + port + "/v1" }, "receivePiaGatewayTestResult");
                 Assert.False((bool)failed["success"]);
                 Assert.StartsWith("中心网关验证失败", (string)failed["message"]);
