@@ -684,7 +684,13 @@ namespace ExcelAiAddin.Core.Configuration
             DateTimeOffset value;
             foreach (string name in names ?? new string[0])
             {
-                if (DateTimeOffset.TryParse(token?[name]?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out value))
+                JToken item = token?[name];
+                if (item != null && item.Type == JTokenType.Date)
+                {
+                    return (DateTimeOffset)item;
+                }
+
+                if (DateTimeOffset.TryParse(item?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out value))
                 {
                     return value;
                 }

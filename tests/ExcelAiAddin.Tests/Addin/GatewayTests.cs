@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -107,8 +108,11 @@ namespace ExcelAiAddin.Tests.Addin
         {
             string email = "paying.user@example.com";
             string prompt = "在 C2 写入 done\n```csharp\nusing Excel = Microsoft.Office.Interop.Excel;\npublic class PiaGeneratedOperation\n{\n    public void Run(Excel.Application app)\n    {\n        ((Excel.Range)((Excel.Worksheet)app.ActiveSheet).Cells[2, 3]).Value2 = \"done\";\n    }\n}\n```";
+            // A machine with a German date culture: the sign-in's expiry must still be read, or the token is never renewed.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
             using (GatewayStubFixture stub = new GatewayStubFixture(null, "--access-token-seconds 2"))
             using (AddinHarness h = Start(stub: stub))
+            try
             {
                 Register(h, email);
                 h.WaitForState(s => (bool?)s.SelectToken("gatewayEntitlement.isLoaded") == true);
@@ -126,6 +130,10 @@ namespace ExcelAiAddin.Tests.Addin
                 h.Post(new { type = "supportCreate", category = "bug", body = "过期后提交" });
                 JObject state = h.WaitForState(s => ((string)s.SelectToken("support.status") ?? string.Empty).StartsWith("反馈已提交", StringComparison.Ordinal));
                 Assert.Equal(1, (int)state.SelectToken("gatewayEntitlement.effectiveCredits"));
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
             }
         }
 
