@@ -386,7 +386,13 @@ namespace ExcelAiAddin.Core.Configuration
             {
                 // Unparseable or absent dates become DateTimeOffset.MinValue, which callers must
                 // treat as "unknown" rather than a real time.
-                if (DateTimeOffset.TryParse(token?[name]?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var value))
+                var field = token?[name];
+                if (field != null && field.Type == JTokenType.Date)
+                {
+                    return (DateTimeOffset)field;
+                }
+
+                if (DateTimeOffset.TryParse(field?.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var value))
                 {
                     return value;
                 }
