@@ -44,14 +44,33 @@ namespace ExcelAiAddin.Core.Services
                         await writer.WriteLineAsync(JsonConvert.SerializeObject(msg)).ConfigureAwait(false);
                         // Protocol is one JSON line each way; a closed pipe yields null, handled
                         // as no result.
-                        var response = await reader.ReadLineAsync().ConfigureAwait(false);
+                        string response;
+                        using (cancellationToken.Register(() => pipe.Dispose()))
+                        {
+                            try
+                            {
+                                response = await reader.ReadLineAsync().ConfigureAwait(false);
+                            }
+                            catch (Exception) when (cancellationToken.IsCancellationRequested)
+                            {
+                                throw new OperationCanceledException(cancellationToken);
+                            }
+                        }
 
                         if (string.IsNullOrWhiteSpace(response))
                         {
                             return new ExecutionResult { TaskId = request.TaskId, Success = false, Error = "Python 执行服务未返回任何结果。请检查 Python 进程是否正常启动。" };
                         }
 
-                        var result = JsonConvert.DeserializeObject<ExecutionResult>(response);
+                        ExecutionResult result;
+                        try
+                        {
+                            result = JsonConvert.DeserializeObject<ExecutionResult>(response);
+                        }
+                        catch (JsonException)
+                        {
+                            result = null;
+                        }
                         return result ?? new ExecutionResult
                         {
                             TaskId = request.TaskId,
