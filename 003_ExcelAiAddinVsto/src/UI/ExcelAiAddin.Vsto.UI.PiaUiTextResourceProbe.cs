@@ -777,7 +777,7 @@ namespace ExcelAiAddin.Vsto.UI
         copyGatewayEmailToEmptyInputs(String(user.lastEmail || ''));
         if (user.lastPhoneNumber) {
           [gatewayLoginAccount, gatewayRegisterAccount, gatewayLoginPhone, gatewayRegisterPhone].forEach(input => {
-            if (input) {
+            if (input && !readInputValue(input, true)) {
               input.value = String(user.lastPhoneNumber || '');
             }
           });
