@@ -409,8 +409,9 @@ namespace ExcelAiAddin.Vsto.UI
       window.addEventListener('keydown', event => {
         if (event.key === 'Escape' && piaUpwardSelectOpen) {
           event.preventDefault();
-          closePiaUpwardSelect(piaUpwardSelectOpen);
-          piaUpwardSelectOpen.button.focus();
+          const openInstance = piaUpwardSelectOpen;
+          closePiaUpwardSelect(openInstance);
+          openInstance.button.focus();
         }
       });
     }

@@ -118,6 +118,7 @@ window.alert = () => {}; window.confirm = () => false; window.prompt = () => nul
                 state["developerChromeVisible"] = true;
                 paneScripts.Add("window.receivePiaGeneratedClassInMemoryCompileTestState(" + state.ToString(Formatting.None) + ");");
                 paneScripts.Add("if (piaPromptExamplesPanel.hidden || piaPromptExampleActiveGroup !== 'clean') { throw new Error('the data-cleaning examples are not open'); }");
+                paneScripts.Add("document.querySelector('.piaUpSelectHost.thinkingMode .piaUpSelectButton').click(); if (!piaUpwardSelectOpen) { throw new Error('the thinking-mode menu did not open'); } window.dispatchEvent(new KeyboardEvent('keydown', { key: 'Escape' }));");
                 AssertPageRuns(chromium, "pane", pane.DocumentHtml, paneScripts);
                 AssertPageRuns(chromium, "settings", settings.DocumentHtml, settings.ExecutedScripts.ToList());
                 AssertPageRuns(chromium, "history", history.DocumentHtml, history.ExecutedScripts.ToList());
