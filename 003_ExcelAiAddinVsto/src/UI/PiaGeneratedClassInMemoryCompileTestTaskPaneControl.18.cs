@@ -2368,6 +2368,7 @@ namespace ExcelAiAddin.Vsto.UI
     let speechCaptureActive = false;
     let speechPointerActive = false;
     let speechPointerId = null;
+    let speechCaptureSession = 0;
     let speechAudioContext = null;
     let speechAudioStream = null;
     let speechAudioSource = null;
@@ -2855,6 +2856,7 @@ namespace ExcelAiAddin.Vsto.UI
       }
 
       speechCaptureActive = true;
+      const captureSession = ++speechCaptureSession;
       speechSessionActive = true;
       speechPromptPrefix = (promptBox.value || '').replace(/\s+$/g, '');
       speechLiveTextApplied = '';
@@ -2873,7 +2875,7 @@ namespace ExcelAiAddin.Vsto.UI
           }
         });
 
-        if (!speechCaptureActive) {
+        if (!speechCaptureActive || captureSession !== speechCaptureSession) {
           if (stream && stream.getTracks) {
             stream.getTracks().forEach(track => {
               try {
