@@ -262,8 +262,14 @@ namespace ExcelAiAddin.Core.Configuration
         {
             foreach (string name in names ?? new string[0])
             {
+                JToken item = token?[name];
+                if (item != null && item.Type == JTokenType.Date)
+                {
+                    return (DateTimeOffset)item;
+                }
+
                 if (DateTimeOffset.TryParse(
-                    token?[name]?.ToString(),
+                    item?.ToString(),
                     CultureInfo.InvariantCulture,
                     DateTimeStyles.RoundtripKind,
                     out DateTimeOffset value))
