@@ -11,8 +11,8 @@ using Xunit;
 namespace ExcelAiAddin.Tests
 {
     /// <summary>
-    /// Runs the built setup program (004_part) under Mono on the display of xvfb-run. Needs on PATH:
-    /// powershell.exe and reg.exe (004_part/setup-tools.sh), mono, xdotool and xclip.
+    /// Runs the built setup program (ExcelAiAddin.OfficeSetup) under Mono on the display of xvfb-run. Needs on PATH:
+    /// powershell.exe and reg.exe (ExcelAiAddin.OfficeSetup/setup-tools.sh), mono, xdotool and xclip.
     /// </summary>
     public class SetupProgramTests
     {
@@ -71,7 +71,7 @@ namespace ExcelAiAddin.Tests
         {
             foreach (string tool in new[] { "mono", "powershell.exe", "reg.exe", "xdotool", "xclip" })
             {
-                Assert.True(OnPath(tool), tool + " is not on PATH: export PATH=\"$(bash 004_part/setup-tools.sh):$PATH\" and apt-get install mono-devel xdotool xclip");
+                Assert.True(OnPath(tool), tool + " is not on PATH: export PATH=\"$(bash ExcelAiAddin.OfficeSetup/setup-tools.sh):$PATH\" and apt-get install mono-devel xdotool xclip");
             }
             Assert.False(string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")), "no X display: run the tests under xvfb-run -a");
 
@@ -111,8 +111,8 @@ namespace ExcelAiAddin.Tests
 
         private static string SetupExe()
         {
-            string exe = StubProcess.BuiltExe("004_part", "ExcelAiAddin.OfficeSetup.exe");
-            Assert.True(File.Exists(exe), "build 004_part first: " + exe);
+            string exe = StubProcess.BuiltExe("ExcelAiAddin.OfficeSetup", "ExcelAiAddin.OfficeSetup.exe");
+            Assert.True(File.Exists(exe), "build ExcelAiAddin.OfficeSetup first: " + exe);
             return exe;
         }
 

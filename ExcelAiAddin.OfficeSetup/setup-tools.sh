@@ -2,7 +2,7 @@
 # Installs the tools the setup program calls on a machine without Windows:
 # the real PowerShell (NuGet tool package) under the Windows name powershell.exe,
 # and puts the reg.exe and explorer.exe stand-ins (stubs/reg, stubs/opener) beside it.
-# Prints the folders to add to PATH, e.g.: export PATH="$(bash 004_part/setup-tools.sh):$PATH"
+# Prints the folders to add to PATH, e.g.: export PATH="$(bash ExcelAiAddin.OfficeSetup/setup-tools.sh):$PATH"
 set -euo pipefail
 toolDir="${EXCELAI_TOOLS_DIR:-$HOME/.dotnet-tools-excelai}"
 stubDir="$(cd "$(dirname "$0")/../stubs/reg" && pwd)"
