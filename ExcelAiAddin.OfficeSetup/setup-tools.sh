@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs the tools the setup program calls on a machine without Windows:
 # the real PowerShell (NuGet tool package) under the Windows name powershell.exe,
-# and puts the reg.exe and explorer.exe stand-ins (stubs/reg, stubs/opener) beside it.
+# and makes the reg.exe and explorer.exe stand-ins (stubs/reg, stubs/opener) executable.
 # Prints the folders to add to PATH, e.g.: export PATH="$(bash ExcelAiAddin.OfficeSetup/setup-tools.sh):$PATH"
 set -euo pipefail
 toolDir="${EXCELAI_TOOLS_DIR:-$HOME/.dotnet-tools-excelai}"

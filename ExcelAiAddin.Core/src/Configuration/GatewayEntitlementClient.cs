@@ -87,7 +87,7 @@ namespace ExcelAiAddin.Core.Configuration
             JObject entitlement = json["entitlement"] as JObject;
             JObject controls = json["controls"] as JObject;
             JObject user = json["user"] as JObject;
-            var snapshot = new GatewayEntitlementSnapshot
+            return new GatewayEntitlementSnapshot
             {
                 User = new GatewayEntitlementUser
                 {
@@ -136,7 +136,6 @@ namespace ExcelAiAddin.Core.Configuration
                     CreditDebitPerRequest = ReadInt(controls, "creditDebitPerRequest", "CreditDebitPerRequest")
                 }
             };
-            return snapshot;
         }
 
         private static HttpRequestMessage BuildSignedRequest(
@@ -252,10 +251,9 @@ namespace ExcelAiAddin.Core.Configuration
 
         private static DateTimeOffset ReadDate(JToken token, params string[] names)
         {
-            DateTimeOffset? value = ReadNullableDate(token, names);
             // A missing or unparsable date becomes DateTimeOffset.MinValue, not null; callers must
             // test for MinValue to detect absence.
-            return value ?? DateTimeOffset.MinValue;
+            return ReadNullableDate(token, names) ?? DateTimeOffset.MinValue;
         }
 
         private static DateTimeOffset? ReadNullableDate(JToken token, params string[] names)
@@ -573,9 +571,8 @@ namespace ExcelAiAddin.Core.Configuration
                 return null;
             }
 
-            string text = token.ToString();
             return DateTimeOffset.TryParse(
-                text,
+                token.ToString(),
                 CultureInfo.InvariantCulture,
                 DateTimeStyles.RoundtripKind,
                 out DateTimeOffset value)

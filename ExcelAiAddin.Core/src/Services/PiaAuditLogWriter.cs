@@ -155,7 +155,7 @@ namespace ExcelAiAddin.Core.Services
             sb.AppendLine("<head>");
             sb.AppendLine("<meta charset=\"utf-8\" />");
             sb.AppendLine("<meta name=\"viewport\" content=\"width=device-width, initial-scale=1\" />");
-            sb.AppendLine("<title>PIA Audit " + H(first?.SubmissionId ?? "unknown") + "</title>");
+            sb.AppendLine("<title>PIA Audit " + HtmlEncode(first?.SubmissionId ?? "unknown") + "</title>");
             sb.AppendLine("<style>");
             sb.AppendLine("body{font-family:Segoe UI,Microsoft YaHei,Arial,sans-serif;margin:0;background:#f6f7f9;color:#1f2328;line-height:1.45}");
             sb.AppendLine("header{background:#20242b;color:#fff;padding:18px 24px}main{max-width:1280px;margin:0 auto;padding:18px 20px 36px}");
@@ -170,7 +170,7 @@ namespace ExcelAiAddin.Core.Services
             sb.AppendLine("<body>");
             sb.AppendLine("<header>");
             sb.AppendLine("<h1>PIA 全链路审计日志</h1>");
-            sb.AppendLine("<div>" + H(first?.SubmissionId ?? string.Empty) + "</div>");
+            sb.AppendLine("<div>" + HtmlEncode(first?.SubmissionId ?? string.Empty) + "</div>");
             sb.AppendLine("</header>");
             sb.AppendLine("<main>");
 
@@ -241,9 +241,9 @@ namespace ExcelAiAddin.Core.Services
             {
                 var reason = DescribeReason(item);
                 sb.AppendLine("<div class=\"why\">");
-                sb.AppendLine("<strong>" + H(item.StepId) + "</strong>");
-                sb.AppendLine("<span><span class=\"badge " + H(NormalizeStatus(item.Status)) + "\">" + H(item.EventType) + "</span></span>");
-                sb.AppendLine("<div class=\"reason\">" + H(RedactPlainText(reason)) + "</div>");
+                sb.AppendLine("<strong>" + HtmlEncode(item.StepId) + "</strong>");
+                sb.AppendLine("<span><span class=\"badge " + HtmlEncode(NormalizeStatus(item.Status)) + "\">" + HtmlEncode(item.EventType) + "</span></span>");
+                sb.AppendLine("<div class=\"reason\">" + HtmlEncode(RedactPlainText(reason)) + "</div>");
                 sb.AppendLine("</div>");
             }
             sb.AppendLine("</section>");
@@ -254,22 +254,22 @@ namespace ExcelAiAddin.Core.Services
             var status = NormalizeStatus(item.Status);
             sb.AppendLine("<section class=\"event\">");
             sb.AppendLine("<div class=\"eventHead\">");
-            sb.AppendLine("<strong>" + H(item.StepId) + "</strong>");
-            sb.AppendLine("<span class=\"badge " + H(status) + "\">" + H(item.EventType) + "</span>");
+            sb.AppendLine("<strong>" + HtmlEncode(item.StepId) + "</strong>");
+            sb.AppendLine("<span class=\"badge " + HtmlEncode(status) + "\">" + HtmlEncode(item.EventType) + "</span>");
             if (!string.IsNullOrWhiteSpace(item.Stage))
             {
-                sb.AppendLine("<span class=\"badge\">" + H(item.Stage) + "</span>");
+                sb.AppendLine("<span class=\"badge\">" + HtmlEncode(item.Stage) + "</span>");
             }
             if (item.AttemptInFlow > 0)
             {
                 sb.AppendLine("<span class=\"badge\">attempt " + item.AttemptInFlow + "</span>");
             }
-            sb.AppendLine("<span class=\"k\">" + H(item.TimestampLocal) + "</span>");
+            sb.AppendLine("<span class=\"k\">" + HtmlEncode(item.TimestampLocal) + "</span>");
             sb.AppendLine("</div>");
 
             if (!string.IsNullOrWhiteSpace(item.Message))
             {
-                sb.AppendLine("<div>" + H(RedactPlainText(item.Message)) + "</div>");
+                sb.AppendLine("<div>" + HtmlEncode(RedactPlainText(item.Message)) + "</div>");
             }
 
             AppendModelDetails(sb, item.Model);
@@ -619,7 +619,7 @@ namespace ExcelAiAddin.Core.Services
             {
                 return;
             }
-            sb.AppendLine("<div class=\"section\"><div class=\"sectionTitle\">" + H(title) + "</div><pre class=\"code\">" + H(RedactPlainText(code)) + "</pre></div>");
+            sb.AppendLine("<div class=\"section\"><div class=\"sectionTitle\">" + HtmlEncode(title) + "</div><pre class=\"code\">" + HtmlEncode(RedactPlainText(code)) + "</pre></div>");
         }
 
         private static void AppendTextBlock(StringBuilder sb, string title, string text)
@@ -628,7 +628,7 @@ namespace ExcelAiAddin.Core.Services
             {
                 return;
             }
-            sb.AppendLine("<div class=\"section\"><div class=\"sectionTitle\">" + H(title) + "</div><pre>" + H(RedactPlainText(text)) + "</pre></div>");
+            sb.AppendLine("<div class=\"section\"><div class=\"sectionTitle\">" + HtmlEncode(title) + "</div><pre>" + HtmlEncode(RedactPlainText(text)) + "</pre></div>");
         }
 
         private static void AppendDetails(StringBuilder sb, string title, string text)
@@ -644,12 +644,12 @@ namespace ExcelAiAddin.Core.Services
 
         private static void AppendPre(StringBuilder sb, string text)
         {
-            sb.AppendLine("<pre>" + H(RedactPlainText(text)) + "</pre>");
+            sb.AppendLine("<pre>" + HtmlEncode(RedactPlainText(text)) + "</pre>");
         }
 
         private static void BeginDetails(StringBuilder sb, string title, bool open = false)
         {
-            sb.AppendLine("<details" + (open ? " open" : string.Empty) + "><summary>" + H(title) + "</summary>");
+            sb.AppendLine("<details" + (open ? " open" : string.Empty) + "><summary>" + HtmlEncode(title) + "</summary>");
         }
 
         private static void EndDetails(StringBuilder sb)
@@ -881,7 +881,7 @@ namespace ExcelAiAddin.Core.Services
             }
             // Blank values render as "-" so grid cells keep their height. Every value passes
             // through endpoint redaction before HTML encoding.
-            sb.AppendLine("<div class=\"kv\"><div class=\"k\">" + H(key) + "</div><div class=\"v\">" + H(RedactPlainText(value)) + "</div></div>");
+            sb.AppendLine("<div class=\"kv\"><div class=\"k\">" + HtmlEncode(key) + "</div><div class=\"v\">" + HtmlEncode(RedactPlainText(value)) + "</div></div>");
         }
 
         private void AttachPaths(PiaAuditEvent auditEvent)
@@ -923,7 +923,7 @@ namespace ExcelAiAddin.Core.Services
             return sb.ToString();
         }
 
-        private static string H(string value)
+        private static string HtmlEncode(string value)
         {
             // All dynamic text is HTML-encoded here. Null becomes an empty string, so callers need
             // no null checks.

@@ -674,13 +674,12 @@ namespace ExcelAiAddin.Core.Services
                 providersSection.Remove();
 
                 root.Element(SpeechSectionName)?.Remove();
-                var settingsFile = configPath;
                 var xmlWriterSettings = new System.Xml.XmlWriterSettings
                 {
                     Encoding = new System.Text.UTF8Encoding(false),
                     Indent = true
                 };
-                using (var writer = System.Xml.XmlWriter.Create(settingsFile, xmlWriterSettings))
+                using (var writer = System.Xml.XmlWriter.Create(configPath, xmlWriterSettings))
                 {
                     doc.Save(writer);
                 }

@@ -942,7 +942,7 @@ namespace ExcelAiAddin.Core.Services
                 TaskId = reader.IsDBNull(4) ? string.Empty : reader.GetString(4),
                 SourceType = reader.IsDBNull(5) ? string.Empty : reader.GetString(5),
                 SortOrder = reader.IsDBNull(6) ? 0 : reader.GetInt32(6),
-                SourceCreatedAt = reader.IsDBNull(7) ? (DateTime?)null : ParseStoredNullableLocal(reader.GetString(7)),
+                SourceCreatedAt = reader.IsDBNull(7) ? null : ParseStoredNullableLocal(reader.GetString(7)),
                 CreatedAt = reader.IsDBNull(8) ? DateTime.Now : ParseStoredLocal(reader.GetString(8)),
                 UpdatedAt = reader.IsDBNull(9) ? DateTime.Now : ParseStoredLocal(reader.GetString(9))
             };
