@@ -297,11 +297,10 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
         using SHA256 sha = SHA256.Create();
         // Base64url without padding: a 32-byte SHA-256 gives 44 base64 characters, and 43 once the
         // single '=' is dropped.
-        string hash = Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(raw)))
+        return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(raw)))
             .TrimEnd('=')
             .Replace('+', '-')
             .Replace('/', '_');
-        return hash;
     }
 
     private static DateTime ParsePiaPromptHistoryTimestamp(string? timestamp)
@@ -558,8 +557,7 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
 
         string level = "info";
         string message = NormalizeLogMessage("提交的提示词。");
-        string detail = sanitizedPrompt;
-        string normalizedDetail = NormalizeLogDetail(level, message, detail);
+        string normalizedDetail = NormalizeLogDetail(level, message, sanitizedPrompt);
         // A consecutive identical submission is skipped. Attachments are compared by their
         // formatted log text.
         if (_logs.Count > 0)

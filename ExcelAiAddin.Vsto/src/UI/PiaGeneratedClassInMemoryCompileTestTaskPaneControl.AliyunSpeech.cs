@@ -527,8 +527,7 @@ namespace ExcelAiAddin.Vsto.UI
                 return false;
             }
 
-            string text = exception.ToString();
-            return IsAliyunSpeechTokenFailureText(text);
+            return IsAliyunSpeechTokenFailureText(exception.ToString());
         }
 
         private static bool IsAliyunSpeechTokenFailureText(string text)

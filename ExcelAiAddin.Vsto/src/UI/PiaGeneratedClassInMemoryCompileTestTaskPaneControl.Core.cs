@@ -161,7 +161,7 @@ namespace ExcelAiAddin.Vsto.UI
                 _webView.CoreWebView2.WebMessageReceived += WebView_WebMessageReceived;
                 _webViewReady = true;
                 _webHostStatusLabel.Visible = false;
-                _webView.NavigateToString(InjectPiaScopeConfirmationAssets(BuildHtml()));
+                _webView.NavigateToString(InjectPiaPageAssets(BuildHtml()));
             }
             catch (Exception ex)
             {

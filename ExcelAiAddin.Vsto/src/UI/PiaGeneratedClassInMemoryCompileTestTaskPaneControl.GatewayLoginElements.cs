@@ -85,7 +85,7 @@ namespace ExcelAiAddin.Vsto.UI
     const gatewayAccountRegisterButton = document.getElementById('gatewayAccountRegister');
     const gatewaySignOutButton = document.getElementById('gatewaySignOut');
     let gatewayUserLoggedIn = false;
-    let gatewayGatewayUsable = false;
+    let gatewayUsable = false;
     let gatewayAnonymousTrialUsable = false;
     let gatewayAuthOverlayPinned = false;
     let gatewayAuthStateInitialized = false;

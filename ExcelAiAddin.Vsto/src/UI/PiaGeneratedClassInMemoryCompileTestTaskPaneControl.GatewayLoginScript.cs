@@ -398,7 +398,7 @@ namespace ExcelAiAddin.Vsto.UI
 
     function focusPiaGatewayLogin(message, preferredMode, isError) {
       gatewayUserLoggedIn = false;
-      gatewayGatewayUsable = false;
+      gatewayUsable = false;
       gatewayAuthOverlayPinned = true;
       if (gatewayLoginSuccessTimer) {
         clearTimeout(gatewayLoginSuccessTimer);
@@ -708,23 +708,23 @@ namespace ExcelAiAddin.Vsto.UI
       gatewaySuggestedLoginPageMode = preferredAuthPage;
       gatewayAuthStateInitialized = true;
       gatewayUserLoggedIn = loggedIn;
-      gatewayGatewayUsable = loggedIn || anonymousAvailable;
+      gatewayUsable = loggedIn || anonymousAvailable;
       gatewayAnonymousTrialUsable = anonymousAvailable;
       if (loggedIn && !wasLoggedIn && !firstAuthRender) {
         showGatewayLoginSuccessTransition();
       } else if (gatewayLoginOverlay) {
-        gatewayLoginOverlay.hidden = gatewayGatewayUsable && !gatewayAuthOverlayPinned;
+        gatewayLoginOverlay.hidden = gatewayUsable && !gatewayAuthOverlayPinned;
         gatewayLoginOverlay.classList.remove('success');
       }
       if (gatewayContinueTrialButton && gatewayLoginOverlay) {
         gatewayContinueTrialButton.hidden = !anonymousAvailable || gatewayLoginOverlay.hidden;
       }
       if (gatewayAccountBar) {
-        gatewayAccountBar.hidden = !gatewayGatewayUsable;
+        gatewayAccountBar.hidden = !gatewayUsable;
         gatewayAccountBar.classList.toggle('registered', loggedIn);
         gatewayAccountBar.classList.toggle('anonymous', anonymousAvailable);
         gatewayAccountBar.classList.toggle('blocked', hasAnonymousIdentity && !anonymousAvailable);
-        if (!gatewayGatewayUsable) {
+        if (!gatewayUsable) {
           gatewayAccountBar.classList.remove('enter');
         }
       }
@@ -740,7 +740,7 @@ namespace ExcelAiAddin.Vsto.UI
         gatewayAccountStatusText.hidden = !loggedIn;
       }
       if (gatewayAccountBar) {
-        gatewayAccountBar.title = gatewayGatewayUsable && gatewayAccountText
+        gatewayAccountBar.title = gatewayUsable && gatewayAccountText
           ? gatewayAccountText.textContent
           : '';
       }

@@ -10,7 +10,7 @@ namespace ExcelAiAddin.Vsto.UI
         /// read or kept. Every feature is spliced in by exact-text replacement, so a change to the
         /// page template can silently disable the matching step.
         /// </summary>
-        private static string InjectPiaScopeConfirmationAssets(string html)
+        private static string InjectPiaPageAssets(string html)
         {
             // Returns null or empty input unchanged. Calling Replace on null would throw
             // NullReferenceException, and an empty page has no anchors to match.
@@ -514,7 +514,7 @@ namespace ExcelAiAddin.Vsto.UI
                     "      setPiaSelectOption('modelAccessMode', 'Direct', '本地模式', 'Local Mode', '使用插件本地 Provider 配置和本地下拉列表', 'Use local provider configuration and local model list.');\n      setPiaSelectOption('modelAccessMode', 'Gateway', '网关模式', 'Gateway Mode', '通过中心网关读取模型清单并访问模型服务', 'Use the central gateway model catalog and gateway access.');\n      setPiaSelectOption('modelSelect', '__model_header__',")
                 .Replace(
                     "    window.receivePiaGeneratedClassInMemoryCompileTestState = function(state) {",
-                    BuildPiaUiLocalizationScript() + Environment.NewLine + BuildPiaConcurrentBusyWarningScript() + Environment.NewLine + "    window.receivePiaGeneratedClassInMemoryCompileTestState = function(state) {\n      applyPiaUiLanguage(state && state.uiLanguage);")
+                    BuildPiaUiLocalizationScript() + Environment.NewLine + BuildPiaStatusDisplayScript() + Environment.NewLine + "    window.receivePiaGeneratedClassInMemoryCompileTestState = function(state) {\n      applyPiaUiLanguage(state && state.uiLanguage);")
                 .Replace(
                     "        ? ('打开审计 HTML\\n' + latestPiaAuditHtmlPath)\n        : '打开审计 HTML';",
                     "        ? (piaUiText('打开审计 HTML', 'Open Audit HTML') + '\\n' + latestPiaAuditHtmlPath)\n        : piaUiText('打开审计 HTML', 'Open Audit HTML');")))))

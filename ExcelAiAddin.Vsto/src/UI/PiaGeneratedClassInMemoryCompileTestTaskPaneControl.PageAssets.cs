@@ -4,7 +4,7 @@ using System.Windows.Forms;
 namespace ExcelAiAddin.Vsto.UI
 {
     /// <summary>
-    /// Page pieces spliced in by InjectPiaScopeConfirmationAssets: the data-cleaning button, the
+    /// Page pieces spliced in by InjectPiaPageAssets: the data-cleaning button, the
     /// task activity helpers, the attachment and example-request events, and the developer-only
     /// plan mode and stream diagnostics controls.
     /// </summary>

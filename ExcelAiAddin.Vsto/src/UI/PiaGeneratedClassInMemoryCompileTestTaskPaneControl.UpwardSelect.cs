@@ -206,7 +206,7 @@ namespace ExcelAiAddin.Vsto.UI
     }";
         }
 
-        // selected model/strategy now share the upward dropdown presentation.
+        // The selected model and the strategy share the upward dropdown presentation.
         private static string BuildPiaUpwardSelectCss()
         {
             // The native select is shrunk to 1px and made transparent rather than removed, so it

@@ -488,7 +488,7 @@ namespace ExcelAiAddin.Vsto.UI
           gatewayLoginOverlay.classList.remove('success');
         }
         gatewayContinueTrialButton.hidden = true;
-        gatewayGatewayUsable = true;
+        gatewayUsable = true;
         if (gatewayAccountBar) {
           gatewayAccountBar.hidden = false;
         }
