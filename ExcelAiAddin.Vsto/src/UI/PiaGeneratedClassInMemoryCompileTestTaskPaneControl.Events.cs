@@ -111,12 +111,12 @@ namespace ExcelAiAddin.Vsto.UI
                 }
                 else if (IsPiaPromptArchiveCommand(type))
                 {
-                    // The handler reports its outcome through archiveState. The dialog is then
-                    // refreshed, sent that state, and the pane resynced.
-                    string archiveState;
-                    HandlePiaPromptArchiveCommand(message, out archiveState);
+                    // The handler reports its outcome through toastMessage. The dialog is then
+                    // refreshed, sent that toast, and the pane resynced.
+                    string toastMessage;
+                    HandlePiaPromptArchiveCommand(message, out toastMessage);
                     ShowPiaPromptHistoryDialog(message.Value<int?>("limit") ?? 300);
-                    SendPiaPromptHistoryDialogState(archiveState);
+                    SendPiaPromptHistoryDialogState(toastMessage);
                     SyncStateToWebView();
                 }
                 else if (string.Equals(type, "modelChanged", StringComparison.OrdinalIgnoreCase))

@@ -99,8 +99,8 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
         }
         else if (IsPiaPromptArchiveCommand(type))
         {
-            HandlePiaPromptArchiveCommand(message, out string archiveState);
-            SendPiaPromptHistoryDialogState(archiveState);
+            HandlePiaPromptArchiveCommand(message, out string toastMessage);
+            SendPiaPromptHistoryDialogState(toastMessage);
             SyncStateToWebView();
         }
         else if (string.Equals(type, "refreshHistoryDialog", StringComparison.OrdinalIgnoreCase))
@@ -166,10 +166,10 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
     }
 
     /// <summary>
-    /// Runs one history or archive command against the SQLite archive. archiveState is the toast
+    /// Runs one history or archive command against the SQLite archive. toastMessage is the toast
     /// the page shows: the outcome, or the reason a folder name was refused (blank).
     /// </summary>
-    private void HandlePiaPromptArchiveCommand(JObject message, out string archiveState)
+    private void HandlePiaPromptArchiveCommand(JObject message, out string toastMessage)
     {
         string type = (message.Value<string>("type") ?? string.Empty).Trim().ToLowerInvariant();
         try
@@ -181,7 +181,7 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
                     string prompt = SanitizePiaSubmittedUserPrompt(message.Value<string>("prompt"));
                     if (string.IsNullOrWhiteSpace(prompt))
                     {
-                        archiveState = "操作失败：提示词为空。";
+                        toastMessage = "操作失败：提示词为空。";
                         return;
                     }
 
@@ -201,25 +201,25 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
                         sourceCreatedAt,
                         "pia_prompt_history");
                     _piaPromptArchiveSelectedPath = "item:" + item.Id.ToString(CultureInfo.InvariantCulture);
-                    archiveState = "已存入存档目录。";
+                    toastMessage = "已存入存档目录。";
                     return;
                 }
                 case "deleteprompthistoryitem":
-                    archiveState = DeletePiaPromptHistoryItem(message.Value<string>("historyKey")) ? "对话记录已删除。" : "未找到要删除的对话记录。";
+                    toastMessage = DeletePiaPromptHistoryItem(message.Value<string>("historyKey")) ? "对话记录已删除。" : "未找到要删除的对话记录。";
                     return;
                 case "createarchivedirectory":
                 {
                     long? parentId = ParsePiaArchiveFolderId(message.Value<string>("parentPath"));
                     string name = (message.Value<string>("name") ?? string.Empty).Trim();
-                    archiveState = CheckPiaArchiveFolderName(name);
-                    if (archiveState.Length > 0)
+                    toastMessage = CheckPiaArchiveFolderName(name);
+                    if (toastMessage.Length > 0)
                     {
                         return;
                     }
 
                     PromptArchiveFolderRecord folder = _archiveLogService.CreatePromptArchiveFolder(parentId, name);
                     _piaPromptArchiveSelectedPath = "folder:" + folder.Id.ToString(CultureInfo.InvariantCulture);
-                    archiveState = "目录已创建。";
+                    toastMessage = "目录已创建。";
                     return;
                 }
                 case "renamearchivedirectory":
@@ -228,18 +228,18 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
                     PromptArchiveFolderRecord? folder = _archiveLogService.GetPromptArchiveFolders().FirstOrDefault(x => x.Id == folderId);
                     if (folder is null)
                     {
-                        archiveState = "请选择要重命名的目录。";
+                        toastMessage = "请选择要重命名的目录。";
                         return;
                     }
 
                     string name = (message.Value<string>("name") ?? string.Empty).Trim();
-                    archiveState = CheckPiaArchiveFolderName(name);
-                    if (archiveState.Length > 0)
+                    toastMessage = CheckPiaArchiveFolderName(name);
+                    if (toastMessage.Length > 0)
                     {
                         return;
                     }
 
-                    archiveState = _archiveLogService.RenamePromptArchiveFolder(folder.Id, name) ? "目录已重命名。" : "目录重命名失败。";
+                    toastMessage = _archiveLogService.RenamePromptArchiveFolder(folder.Id, name) ? "目录已重命名。" : "目录重命名失败。";
                     _piaPromptArchiveSelectedPath = "folder:" + folder.Id.ToString(CultureInfo.InvariantCulture);
                     return;
                 }
@@ -250,7 +250,7 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
                         ? _archiveLogService.DeletePromptArchiveFolder(ParsePiaArchiveNodeId(path, "folder:"))
                         : _archiveLogService.DeletePromptArchiveItem(ParsePiaArchiveNodeId(path, "item:"));
                     _piaPromptArchiveSelectedPath = string.IsNullOrWhiteSpace(message.Value<string>("parentPath")) ? PiaPromptArchiveRootPath : message.Value<string>("parentPath")!;
-                    archiveState = deleted ? "存档已删除。" : "未找到要删除的存档。";
+                    toastMessage = deleted ? "存档已删除。" : "未找到要删除的存档。";
                     return;
                 }
                 case "movearchivenode":
@@ -261,7 +261,7 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
                         ? _archiveLogService.MovePromptArchiveFolder(ParsePiaArchiveNodeId(path, "folder:"), targetId)
                         : _archiveLogService.MovePromptArchiveItem(ParsePiaArchiveNodeId(path, "item:"), targetId);
                     _piaPromptArchiveSelectedPath = path;
-                    archiveState = moved ? "存档已移动。" : "存档移动失败。";
+                    toastMessage = moved ? "存档已移动。" : "存档移动失败。";
                     return;
                 }
                 case "movearchivenodewithinfolder":
@@ -272,7 +272,7 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
                         ? _archiveLogService.MovePromptArchiveFolderWithinParent(ParsePiaArchiveNodeId(path, "folder:"), up)
                         : _archiveLogService.MovePromptArchiveItemWithinFolder(ParsePiaArchiveNodeId(path, "item:"), up);
                     _piaPromptArchiveSelectedPath = path;
-                    archiveState = moved ? "存档顺序已更新。" : "当前项不能继续移动。";
+                    toastMessage = moved ? "存档顺序已更新。" : "当前项不能继续移动。";
                     return;
                 }
                 case "reorderarchivefiles":
@@ -282,18 +282,18 @@ public sealed partial class PiaGeneratedClassInMemoryCompileTestTaskPaneControl 
                         .ToList();
                     bool reordered = _archiveLogService.ReorderPromptArchiveItems(ParsePiaArchiveFolderId(message.Value<string>("parentPath")), ids);
                     _piaPromptArchiveSelectedPath = message.Value<string>("selectedPath") ?? _piaPromptArchiveSelectedPath;
-                    archiveState = reordered ? "存档顺序已更新。" : "当前项不能继续移动。";
+                    toastMessage = reordered ? "存档顺序已更新。" : "当前项不能继续移动。";
                     return;
                 }
                 default:
-                    archiveState = string.Empty;
+                    toastMessage = string.Empty;
                     return;
             }
         }
         catch (Exception exception)
         {
             AddLog("error", "存档操作失败。", exception.Message);
-            archiveState = "操作失败：" + exception.Message;
+            toastMessage = "操作失败：" + exception.Message;
         }
     }
 

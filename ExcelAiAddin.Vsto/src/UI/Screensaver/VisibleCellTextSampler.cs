@@ -280,8 +280,7 @@ namespace ExcelAiAddin.Vsto.UI.Screensaver
         {
             try
             {
-                int numeric = Convert.ToInt32(value, CultureInfo.InvariantCulture);
-                return Math.Max(0, numeric);
+                return Math.Max(0, Convert.ToInt32(value, CultureInfo.InvariantCulture));
             }
             catch
             {
