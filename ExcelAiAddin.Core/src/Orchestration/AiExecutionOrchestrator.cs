@@ -49,7 +49,7 @@ namespace ExcelAiAddin.Core.Orchestration
             return (response, risk);
         }
 
-        public async Task<(ExecutionResult result, BackupSnapshot snapshot)> ExecuteAsync(
+        public async Task<(ExecutionResult result, IReadOnlyList<BackupSnapshot> snapshots)> ExecuteAsync(
             string taskId,
             string pythonScript,
             WorkbookContext context,
@@ -57,7 +57,7 @@ namespace ExcelAiAddin.Core.Orchestration
             CancellationToken cancellationToken)
         {
             // Unconfirmed requests return before any backup, audit entry or execution; the
-            // snapshot is null.
+            // snapshots are null.
             if (!confirmed)
             {
                 return (new ExecutionResult
@@ -114,7 +114,6 @@ namespace ExcelAiAddin.Core.Orchestration
                 }
             }
 
-            var primarySnapshot = snapshots.FirstOrDefault();
             var request = new ExecutionRequest
             {
                 TaskId = taskId,
@@ -126,15 +125,15 @@ namespace ExcelAiAddin.Core.Orchestration
             // The gateway runs even if no snapshot could be created; the result then carries no
             // RollbackId.
             var executionResult = await _executionGateway.ExecuteAsync(request, cancellationToken).ConfigureAwait(false);
-            // RollbackId joins every snapshot id, e.g. "s1, s2", yet only the first snapshot is
-            // returned to the caller; Rollback receives one snapshot at a time.
+            // RollbackId joins every snapshot id, e.g. "s1, s2", and every snapshot is returned to
+            // the caller; Rollback receives one snapshot at a time.
             if (snapshots.Count > 0)
             {
                 executionResult.RollbackId = string.Join(", ", snapshots.Select(x => x.SnapshotId));
             }
 
             _auditLogService.AppendResult(taskId, executionResult);
-            return (executionResult, primarySnapshot);
+            return (executionResult, snapshots);
         }
 
         /// <summary>
